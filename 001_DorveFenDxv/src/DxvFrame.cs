@@ -1,0 +1,14 @@
+namespace DorveFen.Dxv;
+
+/// <summary>
+/// Members take implicit values 0..3, so reordering them changes their numbers.
+/// </summary>
+public enum DxvTextureFormat
+{
+    Bc1,               // BC1 plano
+    Bc3Premultiplied,  // DXT5 pré-multiplicado
+    HqYCoCg,           // HQ YCoCg
+    HqYCoCgAlpha,      // HQ YCoCg + alfa
+}
+
+public enum DxvCompression { Lz = 0, Lzf = 1, Raw = 2 }
