@@ -17,7 +17,7 @@ public static class MotionSpout
     private static readonly object Lock = new();
     private static CoreWebView2? _cw;
     private static CoreWebView2SharedBuffer? _buf;
-    private static Gpu? _gpu;
+    private static Apresentacao.Gpu? _gpu;
     private static SpoutSender? _spout;
     private static ID3D11Texture2D? _tmp;
     private static byte[]? _bgra;
@@ -50,7 +50,7 @@ public static class MotionSpout
             Stop();
             lock (Lock)
             {
-                _gpu ??= new Gpu();
+                _gpu ??= new Apresentacao.Gpu();
                 // Stop has just cleared _spout, so a new sender is always created here. _gpu
                 // survives Stop and is reused.
                 _spout ??= new SpoutSender(_gpu!.Device, Name);

@@ -13,8 +13,6 @@ namespace DorveFen.Apresentacao;
 /// <summary>Apresentação PowerPoint. Janela: PPTFrameClass → screenClass (verificado).</summary>
 public sealed partial class PptController : IDisposable
 {
-    public string? Path;
-    public string? WindowInfo;
 
     public int SlideCount
     {

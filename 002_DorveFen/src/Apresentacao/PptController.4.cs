@@ -11,8 +11,6 @@ namespace DorveFen.Apresentacao
     /// </summary>
     public sealed partial class PptController : IDisposable
     {
-        public string? Path;
-        public bool InTaskbar;
 
         // ---------- comandos ----------
         public void Prev() { if ((int)((dynamic)View).State == 3) ((dynamic)View).State = 1; View.Previous(); }

@@ -1,4 +1,3 @@
-using DorveFen.Acoes;
 using System;
 using System.Diagnostics;
 using System.Linq;
@@ -12,10 +11,6 @@ namespace DorveFen.Apresentacao
     /// </summary>
     public sealed partial class PptController : IDisposable
     {
-        /// <summary>
-        /// Guards s_users and s_weStarted, which all instances share.
-        /// </summary>
-        private static readonly object s_appLock = new object();
 
         public bool ProcessoVivo
         {
@@ -47,7 +42,6 @@ namespace DorveFen.Apresentacao
             catch (Exception erro) when (ErroApresentacao.PowerPointMorreu(erro)) { return false; }
             catch { return true; }   // erro de "conectar" não é morte: não zera nem apresentação ao vivo nem mídia não encerrada
         }
-        public bool InTaskbar;
         public void Descartar(string motivo)
         {
             // Solta cada referência COM de forma independente, sem consultar o PowerPoint.

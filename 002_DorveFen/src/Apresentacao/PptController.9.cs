@@ -5,10 +5,10 @@ namespace DorveFen.Apresentacao;
 /// <summary>Operações em slides PPT via PowerPoint (late-bound).</summary>
 public sealed partial class PptController : IDisposable
 {
-    private static object CriarSlideTitulo(int idx, int rgb, string title, string sub, ref PptController.azu a)
+    private static object Title(dynamic pres, int idx, int rgb, string title, string? sub)
     {
         // Slide só com título: fundo sólido na cor indicada e texto branco.
-    dynamic slide = a.pres.Slides.Add(idx, 11);
+    dynamic slide = pres.Slides.Add(idx, 11);
     // Cleared first so the slide stops using the master background and the fill below shows.
     slide.FollowMasterBackground = 0;
     slide.Background.Fill.Solid();

@@ -26,10 +26,7 @@ public sealed partial class PptController : IDisposable
     static int s_users;                         // quantos PptController já contaram o Application
     bool _counted;
 
-    public string? Path;
-    public bool InTaskbar;
 
-    static readonly object s_appLock = new();
 
     // Liga a um PowerPoint já aberto, se houver (o usuário pode estar mexendo num deck e queremos apresentar o
     // mesmo processo) ou cria um dedicado com /AUTOMATION. Devolve o objeto Application.

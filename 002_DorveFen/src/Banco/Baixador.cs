@@ -1,6 +1,6 @@
 using System.Net;
 using System.Security.Cryptography;
-using DorveFen.Catalogo;
+using static DorveFen.Banco.Catalogo;
 
 namespace DorveFen.Banco;
 

@@ -1,5 +1,4 @@
 using DorveFen.Nova;
-using DorveFen.Nova.Util;
 
 namespace DorveFen.Nova.Classic;
 

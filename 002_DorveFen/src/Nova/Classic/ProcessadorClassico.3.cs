@@ -6,10 +6,6 @@ using System.Linq;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
-using DorveFen.Nova.ConnectionManager;
-using DorveFen.Nova.Endereco;
-using DorveFen.Nova.Mapeamento;
-using DorveFen.Nova.Relatorio;
 
 namespace DorveFen.Nova.Classic;
 

@@ -1,7 +1,6 @@
 using System.IO;
 using System.Text.Json;
 using DorveFen;
-using DorveFen.Nova.Classic.Protocolo;
 
 namespace DorveFen.Nova.Classic;
 

@@ -1,5 +1,4 @@
 using System.Collections.Concurrent;
-using DorveFen.Base;
 using System.Diagnostics;
 using System.Management;
 using System.Net;
