@@ -270,6 +270,44 @@ static class Interop
         IntPtr CreateForMonitor([System.Runtime.InteropServices.In] IntPtr monitor, [System.Runtime.InteropServices.In] ref Guid iid);
     }
 
+    /// <summary>A textura D3D11 por trás da superfície WinRT do quadro (IDirect3DDxgiInterfaceAccess).</summary>
+    public static unsafe ID3D11Texture2D TextureFromSurface(Windows.Graphics.DirectX.Direct3D11.IDirect3DSurface surface)
+    {
+        var unk = ((WinRT.IWinRTObject)surface).NativeObject.ThisPtr;
+        System.Runtime.InteropServices.Marshal.QueryInterface(unk, DxgiAccessIid, out var access).CheckHr();
+        try
+        {
+            var iid = Tex2DIid;
+            IntPtr tex;
+            // GetInterface é o primeiro método depois do IUnknown
+            ((delegate* unmanaged[Stdcall]<IntPtr, Guid*, IntPtr*, int>)(*(void***)access)[3])(access, &iid, &tex).CheckHr();
+            return new ID3D11Texture2D(tex);
+        }
+        finally { System.Runtime.InteropServices.Marshal.Release(access); }
+    }
+
+    /// <summary>
+    /// Tira a borda amarela da captura: a projeção 19041 não tem IsBorderRequired, então vai pela
+    /// IGraphicsCaptureSession3 quando o Windows a tem. Devolve uma nota curta e nunca lança.
+    /// </summary>
+    public static unsafe string TrySetBorderRequired(Windows.Graphics.Capture.GraphicsCaptureSession session, bool required)
+    {
+        try
+        {
+            var unk = ((WinRT.IWinRTObject)session).NativeObject.ThisPtr;
+            if (System.Runtime.InteropServices.Marshal.QueryInterface(unk, Session3Iid, out var s3) < 0)
+                return "borda: Windows sem IsBorderRequired; ";
+            try
+            {
+                // put_IsBorderRequired vem depois dos 6 do IInspectable e do get_IsBorderRequired
+                int hr = ((delegate* unmanaged[Stdcall]<IntPtr, byte, int>)(*(void***)s3)[7])(s3, required ? (byte)1 : (byte)0);
+                return hr < 0 ? $"borda: 0x{hr:X8}; " : "borda: " + (required ? "com" : "sem") + "; ";
+            }
+            finally { System.Runtime.InteropServices.Marshal.Release(s3); }
+        }
+        catch (Exception e) { return "borda: " + e.Message + "; "; }
+    }
+
     public struct POINT { public int X, Y; }
     public struct RECT { public int L, T, R, B; }
 

@@ -209,7 +209,7 @@ public sealed class WinRtPdfRender : IPdfRender
             if (cy < 0 || cy >= h) continue;
             // This clamps each row so the copy never runs past the canvas width.
             int n = Math.Min(rw, w - Math.Max(left, 0));
-            Buffer.BlockCopy(bgra, row * rw * 4, canvas, (cy * w + Math.Max(left, 0)) * 4, n * 4);
+            System.Buffer.BlockCopy(bgra, row * rw * 4, canvas, (cy * w + Math.Max(left, 0)) * 4, n * 4);
         }
     }
     public byte[] ThumbJpeg(int index, int width)

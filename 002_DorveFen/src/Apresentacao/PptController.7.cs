@@ -47,8 +47,8 @@ public sealed partial class PptController : IDisposable
             vid.AnimationSettings.PlaySettings.LoopUntilStopped = -1;
             vid.AnimationSettings.PlaySettings.HideWhileNotPlaying = 0;
 
-            string pptPath = Path.Combine(outDir, "teste.pptx");
-            string pdfPath = Path.Combine(outDir, "teste.pdf");
+            string pptPath = System.IO.Path.Combine(outDir, "teste.pptx");
+            string pdfPath = System.IO.Path.Combine(outDir, "teste.pdf");
             pres.SaveAs(pptPath, 24);
             pres.SaveAs(pdfPath, 32);
             Console.WriteLine($"ok: {pptPath} | {pdfPath} | slides={pres.Slides.Count} | vídeo={vid.MediaType}");

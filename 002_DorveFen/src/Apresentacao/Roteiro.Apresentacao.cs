@@ -13,6 +13,14 @@ namespace DorveFen.Apresentacao
 {
     internal static class W
     {
+        public const uint GA_ROOT = 2;
+        public const uint LSFW_LOCK = 1, LSFW_UNLOCK = 2;
+        public const uint SWP_NOSIZE = 0x1, SWP_NOMOVE = 0x2, SWP_NOZORDER = 0x4, SWP_NOACTIVATE = 0x10, SWP_FRAMECHANGED = 0x20;
+        public const int HWND_BOTTOM = 1;
+        public const int GWL_EXSTYLE = -20;
+        public const int SW_HIDE = 0, SW_SHOWNA = 8;
+        public const long WS_EX_TOOLWINDOW = 0x80, WS_EX_APPWINDOW = 0x40000;
+
         [DllImport("user32.dll")] public static extern bool EnumChildWindows(IntPtr parent, EnumProc cb, IntPtr l);
         [DllImport("user32.dll")] public static extern bool EnumWindows(EnumProc cb, IntPtr l);
         [DllImport("user32.dll")] public static extern uint GetWindowThreadProcessId(IntPtr h, out uint pid);
