@@ -169,7 +169,7 @@ public static class Midias
             // Binary .ppt/.pps files are not scanned; they report "antigo" with no media, and that
             // result is cached too.
             if (ext is ".ppt" or ".pps")
-            { object r = new { ok = true, path, antigo = true, midias = Array.Empty<object>(), resumo = new { total = 0, ok = 0, aviso = 0, nao = 0 }, ffmpeg = Ffmpeg() ?? "" }; _cache[key] = r; return r; }
+            { object r = new { ok = true, path, antigo = true, midias = Array.Empty<object>(), resumo = new { total = 0, ok = 0, aviso = 0, nao = 0 }, ffmpeg = Ffmpeg() ?? "" }; _itens[path] = new(); _cache[key] = r; return r; }
 
             var sw = Stopwatch.StartNew();
             var itens = Ler(path);

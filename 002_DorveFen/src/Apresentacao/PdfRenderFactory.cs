@@ -17,8 +17,8 @@ public sealed class PdfMotorFalhou : Exception
 //   auto     — PROVA os dois na abertura, escolhe o mais rápido e GUARDA a escolha para a próxima vez.
 public static class PdfRenderFactory
 {
-    public static string? PrefPath;
-    public static string? EscolhasPath;
+    public static string? PrefPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "DorveFen", "pdf-motor-pref.txt");
+    public static string? EscolhasPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "DorveFen", "pdf-motor.json");
 
     // "pdfium" pedido mas DLL ausente cai em windows.
     public static string Modo

@@ -14,8 +14,6 @@ namespace DorveFen.Apresentacao;
 /// </summary>
 public sealed class PdfSource
 {
-    static readonly string Dados = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "DorveFen");
-
     readonly Gpu _gpu;
     readonly SpoutSender _spout;
     IPdfRender? _doc;
@@ -33,17 +31,6 @@ public sealed class PdfSource
     public object? AvisoPptx;
 
     public PdfSource(Gpu gpu, SpoutSender spout) { _gpu = gpu; _spout = spout; }
-
-    /// <summary>
-    /// Sets the data file paths before any factory or package call made through this class.
-    /// </summary>
-    static PdfSource()
-    {
-        PdfRenderFactory.EscolhasPath = System.IO.Path.Combine(Dados, "pdf-motor.json");
-        PdfRenderFactory.PrefPath = System.IO.Path.Combine(Dados, "pdf-motor-pref.txt");
-        PdfiumPacote.Dados = Dados;
-        PptxEstatico.Dados = Dados;
-    }
 
     public void Open(string path, int w, int h)
     {

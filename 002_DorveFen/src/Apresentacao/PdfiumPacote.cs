@@ -13,7 +13,7 @@ public static class PdfiumPacote
     public const string Url = "https://dorvefen.example/download/motores/pdfium-8100-win-x64.zip";
     public const string ShaZip = "e11ea3d3db22df31b70b67287cc8c61e7345fa795518a96ff98e695df0f4a228";
     public const string ShaDll = "ae913f407e8d3f5cdbf08a9869564d647b13e132e01eb376c0a5a33b7a227a45";
-    public static string Dados;   // dado do usuário, ou null
+    public static string Dados = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "DorveFen");   // dado do usuário
 
     /// <summary>
     /// Cada pasta onde o componente pode estar: ao lado do programa e o dado
@@ -76,8 +76,7 @@ public static class PdfiumPacote
     {
         var url = Environment.GetEnvironmentVariable("LH_PDFIUM_URL");      // teste: hospedar o pacote em outro lugar
         if (string.IsNullOrEmpty(url)) url = Url;
-        // Beside the program wins when writable. With Dados null the fallback path throws inside
-        // the worker, and the task ends in "erro".
+        // Beside the program wins when writable; otherwise the user's data folder.
         return Baixar.Iniciar("pdfium", url, ShaZip,
             () =>
             {

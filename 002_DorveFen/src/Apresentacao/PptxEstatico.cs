@@ -20,10 +20,7 @@ public static class PptxEstatico
     public const string ShaZip = "e5827aed2ab47e85aae7fc64b70c1fcdff7974d194a1ce6da52844016c30390a";
     public const string FonteTdf = "https://download.documentfoundation.org/libreoffice/src/26.8.1/"; // apontada na rota, não baixamos
 
-    /// <summary>
-    /// Must be set before any path below is read, because Path.Combine throws on a null first part.
-    /// </summary>
-    public static string Dados = null!;
+    public static string Dados = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "DorveFen");
     public static string Pasta => Path.Combine(Dados, "conversor-pptx");  // soffice.com e o resto do LibreOffice
     public static string Soffice => Path.Combine(Pasta, "LibreOffice", "program", "soffice.com");
     private static string PrefPath => Path.Combine(Dados, "pptx-pref.txt");
