@@ -125,7 +125,7 @@ internal sealed class Retrato : IDisposable
             var j = st[(n - (Anel - 1)) % Anel];
             // DoNotWait makes Map fail instead of blocking when the GPU has not finished that
             // copy, and the frame is then skipped.
-            var r = ctx.Map(j, 0, MapMode.Read, MapFlags.DoNotWait, out var m);
+            var r = ctx.Map(j, 0, MapMode.Read, Vortice.Direct3D11.MapFlags.DoNotWait, out var m);
             if (r.Success)
             {
                 try
@@ -148,7 +148,7 @@ internal sealed class Retrato : IDisposable
         var buf = new byte[W * H * 4];
         if (Rt == null) return buf;
         ctx.CopyResource(st[0], Rt);
-        var m = ctx.Map(st[0], 0, MapMode.Read, MapFlags.None);
+        var m = ctx.Map(st[0], 0, MapMode.Read, Vortice.Direct3D11.MapFlags.None);
         try
         {
             for (int y = 0; y < H; y++)

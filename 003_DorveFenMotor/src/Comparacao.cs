@@ -4,6 +4,9 @@ namespace DorveFen.Motor;
 public sealed record ResultadoComparacao(int Blocos, int Iguais, int Diferentes,
     double IguaisPct, double Pior, BlocoDif PiorBloco, List<BlocoDif> Lista);
 
+/// <summary>Um bloco diferente: a coluna e a linha dele na grade e a diferença média no pior canal.</summary>
+public sealed record BlocoDif(int Bx, int By, double Dif);
+
 /// <summary>
 /// Compara a saída do motor com a tela em blocos, na resolução do motor. As duas
 /// imagens têm a mesma geometria BGRA8.

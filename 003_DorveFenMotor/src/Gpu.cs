@@ -176,7 +176,7 @@ float4 padrao(V i) : SV_Target
         // Passing an explicit adapter requires DriverType.Unknown. Level 11_1 is tried first, then
         // 11_0.
         D3D11CreateDevice(Adapter, DriverType.Unknown, DeviceCreationFlags.BgraSupport,
-            new[] { FeatureLevel.Level_11_1, FeatureLevel.Level_11_0 }, out var device, out var ctx).CheckError();
+            new[] { FeatureLevel.Level_11_1, FeatureLevel.Level_11_0 }, out ID3D11Device device, out ID3D11DeviceContext ctx).CheckError();
         Device = device;
         Ctx = ctx;
 

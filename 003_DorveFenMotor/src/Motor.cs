@@ -152,7 +152,7 @@ internal sealed class Motor
     }
 
     /// <summary>Pedido local (canal do app dentro do motor): vai para a thread do quadro e espera a resposta.</summary>
-    public Task<JsonObject> Pedir(string t, JsonElement d)
+    public Task<JsonObject> Pedir(string t, JsonElement d = default)
     {
         var tcs = new TaskCompletionSource<JsonObject>(TaskCreationOptions.RunContinuationsAsynchronously);
         // The element is cloned so it does not depend on the caller's JsonDocument; an absent
@@ -418,6 +418,21 @@ internal sealed class Motor
         Linha(ref d, 2, $"{gpu.RtW}x{gpu.RtH}", ww / 2, hh * 0.36f + tamH1 * 1.3f + tamT * 1.4f, tamC, 0.3f, 0.9f, 1);
         Linha(ref d, 3, m.Qps.ToString("00.00", CultureInfo.InvariantCulture) + " " + m.Perdidos, ww / 2, hh * 0.36f + tamH1 * 1.3f + tamT * 1.4f + tamC * 1.5f, tamC, 0.4f, 1, 0.4f);
         return d;
+    }
+
+    /// <summary>Linha de texto <paramref name="L"/> (0..3) do padrão de teste, centrada em
+    /// <paramref name="cx"/>: até 24 glifos de 0,72·h de largura, na cor dada. Os códigos são os do
+    /// sombreador: dígitos 0..9, ':' 10, '.' 11, 'x' 12, '-' 14; o resto fica em branco.</summary>
+    private static unsafe void Linha(ref PadraoCb d, int L, string s, float cx, float y, float h, float r, float g, float b)
+    {
+        int n = Math.Min(s.Length, 24);
+        d.LinhaPos[4 * L] = cx - n * 0.72f * h / 2; d.LinhaPos[4 * L + 1] = y; d.LinhaPos[4 * L + 2] = h; d.LinhaPos[4 * L + 3] = n;
+        d.LinhaCor[4 * L] = r; d.LinhaCor[4 * L + 1] = g; d.LinhaCor[4 * L + 2] = b; d.LinhaCor[4 * L + 3] = 1;
+        for (int i = 0; i < 24; i++)
+        {
+            char c = i < n ? s[i] : ' ';
+            d.Glifos[24 * L + i] = c switch { >= '0' and <= '9' => (uint)(c - '0'), ':' => 10u, '.' => 11u, 'x' => 12u, '-' => 14u, _ => 15u };
+        }
     }
 
     [DllImport("kernel32.dll")] private static extern uint WaitForSingleObjectEx(nint h, uint ms, bool alertable);

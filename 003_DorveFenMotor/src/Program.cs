@@ -160,7 +160,7 @@ static class Program
         if (cap != null && th.IsAlive)
         {
             motor.PermitirCaptura = true;
-            try { var r = motor.Pedir("captura", JsonDocument.Parse(JsonSerializer.Serialize(new { arq = Path.GetFullPath(cap) })).RootElement).GetAwaiter().GetResult(); Log.E("captura: " + r.ToJsonString()); }
+            try { var r = motor.Pedir("captura", JsonDocument.Parse(JsonSerializer.Serialize(new { arquivo = Path.GetFullPath(cap) })).RootElement).GetAwaiter().GetResult(); Log.E("captura: " + r.ToJsonString()); }
             catch (Exception e) { Log.E("captura: " + e.Message); }
         }
         var fim = motor.Saude();

@@ -31,7 +31,7 @@ internal sealed class Servidor
     long desconectadoEm = Environment.TickCount64;
     volatile CanalLinhas? canal;
 
-    public Servidor(string nome, Motor motor, string dados)
+    public Servidor(string nome, Motor motor, string? dados)
     {
         this.nome = nome;
         this.motor = motor;
