@@ -9,6 +9,8 @@ public enum DxvTextureFormat
     Bc3Premultiplied,  // DXT5 pré-multiplicado
     HqYCoCg,           // HQ YCoCg
     HqYCoCgAlpha,      // HQ YCoCg + alfa
+    Bc3 = Bc3Premultiplied,        // mesmo formato: BC3 (DXT5)
+    HqYcg6Yg10 = HqYCoCgAlpha,     // mesmo formato: tag 'YG10'
 }
 
 public enum DxvCompression { Lz = 0, Lzf = 1, Raw = 2 }
