@@ -217,7 +217,7 @@ public static class CofreArquivo
         return ord;
     }
 
-    private static IEnumerable<(long Pos, int Tam)> Blocos(CofreInfo info)
+    internal static IEnumerable<(long Pos, int Tam)> Blocos(CofreInfo info)
     {
         foreach (var r in info.Regioes)
             for (long p = r[0]; p < r[0] + r[1]; p += info.Bloco)
@@ -225,7 +225,7 @@ public static class CofreArquivo
     }
 
     /// <summary>A máquina de contar: IV + posição do bloco dão os 16 bytes que viram máscara por cima do arquivo.</summary>
-    private sealed class Mat : IDisposable
+    internal sealed class Mat : IDisposable
     {
         public readonly Aes Aes;
         public readonly byte[] Mac, Iv;
@@ -243,7 +243,7 @@ public static class CofreArquivo
         public void Dispose() { Aes.Dispose(); CryptographicOperations.ZeroMemory(Mac); }
     }
 
-    private static void Xor(Mat m, long pos, Span<byte> buf)
+    internal static void Xor(Mat m, long pos, Span<byte> buf)
     {
         // The counter is Iv plus the big-endian pos/16, so the mask depends only on the file
         // position, and the same call locks and unlocks. For pos 100 and 10 bytes: blk 6, off 4, n
@@ -261,7 +261,7 @@ public static class CofreArquivo
         for (int i = 0; i < buf.Length; i++) buf[i] ^= ks[off + i];
     }
 
-    private static byte[] Selo(Mat m, long pos, ReadOnlySpan<byte> claro)
+    internal static byte[] Selo(Mat m, long pos, ReadOnlySpan<byte> claro)
     {
         using var h = IncrementalHash.CreateHMAC(HashAlgorithmName.SHA256, m.Mac);
         Span<byte> p = stackalloc byte[8];

@@ -10,9 +10,13 @@ public static class QuickTime
 {
     public readonly record struct Atomo(string Tipo, long Pos, long Tam);
 
-    public static List<Atomo>? Atomos(Stream s)
+    /// <summary>
+    /// Os átomos entre <paramref name="pos"/> e <paramref name="fim"/> (-1 = fim do fluxo): o arquivo todo, ou o
+    /// conteúdo de um átomo contêiner.
+    /// </summary>
+    public static List<Atomo>? Atomos(Stream s, long pos = 0, long fim = -1)
     {
-        long pos = 0, fim = s.Length;
+        if (fim < 0) fim = s.Length;
         var r = new List<Atomo>();
         var h = new byte[16];
         while (pos < fim)
@@ -41,7 +45,7 @@ public static class QuickTime
             r.Add(new Atomo(tipo, pos, tam));
             pos += tam;
         }
-        // Only top-level atoms are listed. An empty stream gives null.
+        // Only the atoms of this level are listed (not their children). An empty range gives null.
         return r.Count > 0 ? r : null;
     }
 
