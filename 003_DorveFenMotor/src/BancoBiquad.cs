@@ -6,7 +6,7 @@ using System.Runtime.Intrinsics.X86;
 
 namespace DorveFen.Motor;
 
-public sealed class BancoBiquad
+public sealed partial class BancoBiquad
 {
     double[] x = Array.Empty<double>();
     Vector256<double>[] cf = Array.Empty<Vector256<double>>();

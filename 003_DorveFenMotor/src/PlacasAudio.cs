@@ -364,7 +364,7 @@ public sealed class FluxoPlaca : Fluxo
         List<Formato> cand = new();
         // 48 kHz is tried first and the mix rate second. Distinct drops repeats, so a 48 kHz mix
         // yields three rates and 12 candidates.
-        foreach (var taxa in (int[])[48000, fonte.Taxa, 44100, 96000].Distinct())
+        foreach (var taxa in ((int[])[48000, fonte.Taxa, 44100, 96000]).Distinct())
         {
             cand.Add(new(fonte.Canais, taxa, 32, 32, true, fonte.Mascara));
             cand.Add(new(fonte.Canais, taxa, 32, 24, false, fonte.Mascara));
