@@ -28,7 +28,7 @@ abstract class ProgramaEmbutido
     public abstract string Nome { get; }
 
     /// <summary>Caminho do .exe — ou <c>null</c> se o programa não está instalado.</summary>
-    public abstract string Caminho();
+    public abstract string? Caminho();
 
     /// <summary>Os processos que são ESTE programa, para mostrar "rodando" e para achar a janela.</summary>
     protected abstract Process[] ProcessosDoPrograma();
@@ -42,7 +42,7 @@ abstract class ProgramaEmbutido
     /// Abre o programa SEM rodar como administrador.
     /// Lança exceção com mensagem humana se não der para abrir.
     /// </summary>
-    protected abstract Process IniciarSemAdmin(string cam);
+    protected abstract Process? IniciarSemAdmin(string cam);
 
     /// <summary>Texto quando o alvo está elevado e não dá para encaixar.</summary>
     protected abstract string MsgElevado { get; }
@@ -231,7 +231,7 @@ abstract class ProgramaEmbutido
     public bool Elevada(IntPtr h) => h != IntPtr.Zero && AcimaDeMim(PidDa(h));
 
     /// <summary>Janelas VISÍVEIS dos processos dados, com suas classes e títulos, em ordem de cima para baixo.</summary>
-    public static List<(IntPtr h, string classe, string titulo)> JanelasDe(IEnumerable<int> pids)
+    public static List<(IntPtr Hwnd, string ClasseJanela, string Titulo)> JanelasDe(IEnumerable<int> pids)
     {
         var set = new HashSet<uint>(pids.Select(x => (uint)x));
         var lista = new List<(IntPtr, string, string)>();

@@ -50,7 +50,7 @@ public static partial class Rotas
         // o portador passa devolver=false.
         if (devolver && DorveFen.Nova.Classic.DevolverUsb.Pendente)
             await Task.Run(() => DorveFen.Nova.Classic.DevolverUsb.Devolver(
-                avisar: false, motivo: p != null ? "ao desconectar" : "sem conexão"));
+                comAdmin: false, motivo: p != null ? "ao desconectar" : "sem conexão"));
     }
 
     private static async Task Soltar(IProcessador p)

@@ -21,8 +21,8 @@ public static class CapturaUsb
         string Formato, int Pacotes, int TransferenciasBulk,
         List<Transacao> Transacoes, List<string> Avisos)
     {
-        public IEnumerable<Transacao> Escritas => Transacoes.Where(t => t.Pedido.Operacao == Operacao.Escrita);
-        public IEnumerable<Transacao> Leituras => Transacoes.Where(t => t.Pedido.Operacao == Operacao.Leitura);
+        public IEnumerable<Transacao> Escritas => Transacoes.Where(t => t.Pedido.Operacao == Pacote55AA.OpEscrever);
+        public IEnumerable<Transacao> Leituras => Transacoes.Where(t => t.Pedido.Operacao == Pacote55AA.OpLer);
     }
 
     public sealed class ErroCaptura : Exception { public ErroCaptura(string m) : base(m) { } }
@@ -284,7 +284,7 @@ public static class CapturaUsb
                 // make this loop stall.
                 buf.RemoveRange(0, Math.Max(1, usados));
                 if (leitura == Pacote55AA.Leitura.ChecksumErrado) { checksumRuins++; continue; }
-                if (leitura != Pacote55AA.Leitura.Ok) continue;
+                if (leitura != Pacote55AA.Leitura.Completo) continue;
 
                 if (!q.EhResposta)
                 {

@@ -36,7 +36,7 @@ public sealed partial class ProcessadorClassico : IProcessador, IAsyncDisposable
                     // reading. A DorveFen write anywhere in the watch is named for every later
                     // change. No such write means the processor is reported as having switched the
                     // input by itself.
-                    var escritasNoPeriodo = Escritas13().Where(e => e.Hora >= desde).ToList();
+                    var escritasNoPeriodo = Escritas13().Where(e => e.Quando >= desde).ToList();
                     var quemMudou = escritasNoPeriodo.Count > 0
                         ? string.Join(", ", escritasNoPeriodo.Select(e => e.Quem).Distinct())
                         : null;
@@ -48,8 +48,8 @@ public sealed partial class ProcessadorClassico : IProcessador, IAsyncDisposable
                         : $"A processadora voltou a entrada sozinha (de {de} para {para} às {quando}); use Gravar na processadora para fixar.";
                     entradaVoltou = new { de = atual, deNome = de, para = (int)f, paraNome = para, em = quando, porDorveFen = quemMudou != null, quem = quemMudou, mensagem = linha };
                     Registrar("VIGIA: " + linha
-                        + (quemMudou != null ? " Escritas: " + string.Join("; ", escritasNoPeriodo.Select(e => $"{e.Hora:HH:mm:ss.fff} 0x{e.Endereco:X8} por {e.Quem}"
-                            + (e.Byte20 is int b20 ? $" byte 20 = {b20:X2}" : ""))) : ""));
+                        + (quemMudou != null ? " Escritas: " + string.Join("; ", escritasNoPeriodo.Select(e => $"{e.Quando:HH:mm:ss.fff} 0x{e.Endereco:X8} por {e.Quem}"
+                            + (e.Fonte is int b20 ? $" byte 20 = {b20:X2}" : ""))) : ""));
                     // The new input becomes the baseline, so each change is reported once.
                     atual = f;
                 }

@@ -129,7 +129,7 @@ namespace DorveFen.Nova.Classic
             {
                 // Port 0xFF and rx 0xFFFF reach every receiver at once. 0x05 turns mapping on and
                 // 0x01 turns it off.
-                await cli.Escrever(TipoDestino.Receptora, 0xFF, 0xFFFF, 0x01000108, new byte[] { (byte)(on ? 0x05 : 0x01) }, ctFim: 0xFF);
+                await cli.Escrever(TipoDestino.Receptora, 0xFF, 0xFFFF, 0x01000108, new byte[] { (byte)(on ? 0x05 : 0x01) }, destino: 0xFF);
                 // The state is set only after the write returns without throwing, so an error
                 // leaves the previous known state.
                 mappingLigado = on;

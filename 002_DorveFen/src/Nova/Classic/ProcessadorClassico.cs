@@ -284,7 +284,7 @@ public sealed partial class ProcessadorClassico : IProcessador, IAsyncDisposable
             // Otherwise the earlier value is kept, possibly null.
             var novo = new ConfirmacaoCamadas.Registro(
                 Em: agora.ToString("s"), Modelo: modelo.Nome, Serie: Info.Serie, Endereco: Info.Endereco,
-                ModoEscalaConfirmado: b.ModoEscala,
+                ModoEscalaVisto: b.ModoEscala,
                 ModoEscalaCustom: painelCustom ? b.ModoEscala : anterior?.ModoEscalaCustom,
                 FontePrincipal: b.FontePrincipal, FonteNome: Fontes.Nome(b.FontePrincipal),
                 W: b.Principal.W, H: b.Principal.H, X: b.Principal.X, Y: b.Principal.Y, FontesConfirmadas: fontes);
@@ -324,7 +324,7 @@ public sealed partial class ProcessadorClassico : IProcessador, IAsyncDisposable
         if (!EscritaPermitida.Contains(end))
             throw new InvalidOperationException($"Escrita em 0x{end:X8} não é permitida pelas camadas.");
         Cru($"escreve 0x{end:X8}: {Convert.ToHexString(dados)}");
-        await cli.Escrever(TipoDestino.EntradaDeVideo, 0, 0, end, dados, opcao: 0x100);
+        await cli.Escrever(TipoDestino.EntradaDeVideo, 0, 0, end, dados, maxDados: 0x100);
         var dep = Array.Empty<byte>();
         // At least one readback always happens, even if Releituras0220 is zero or negative.
         var t = Math.Max(1, Releituras0220);

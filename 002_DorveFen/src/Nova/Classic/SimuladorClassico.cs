@@ -418,7 +418,7 @@ public sealed partial class SimuladorClassico : IAsyncDisposable
                     qtd -= usados;
                     // Bad frames and frames flagged as responses are consumed but never recorded
                     // or answered.
-                    if (leitura != Pacote55AA.Leitura.Ok || q.EhResposta) continue;
+                    if (leitura != Pacote55AA.Leitura.Completo || q.EhResposta) continue;
 
                     // Recorded before the reply is built, so requests that get no reply still
                     // appear.
@@ -673,7 +673,7 @@ public sealed partial class SimuladorClassico : IAsyncDisposable
 
         if (q.Endereco == 0x01000012 && q.Dados.Length == 1 && q.Dados[0] == 0xAA) Aplicacoes++;
         if (q.Endereco == 0x01000012 && q.Dados.Length == 1 && q.Dados[0] == 0) AplicacoesGiro++;
-        if (q.Endereco == 0x01000088 && q.Dados.Length == 1) UltimoMapping = q.Dados[0];
+        if (q.Endereco == 0x01000108 && q.Dados.Length == 1) UltimoMapping = q.Dados[0];
 
         return Pacote55AA.MontarResposta(q, 0, ReadOnlySpan<byte>.Empty);
     }

@@ -100,7 +100,7 @@ public sealed partial class ProDriver : IDriver
             var id = "pro:" + (sn != "" ? sn : "ip-" + x.Key);
             var modeloNome = modelo > 0 ? NomeModelo(modelo) : "VX Pro / VC Pro (anúncio na rede)";
             return new Aparelho(id, LinhaIds.Pro, modeloNome, "anunciou na rede, mas a API ainda não respondeu",
-                $"{x.Key}:{(porta > 0 ? porta : 8088)}", sn);
+                $"{x.Key}:{(porta > 0 ? porta : 8088)}", sn, "");
         }));
         // An empty serial matches nothing here, so two serial-less devices are both kept as long
         // as their Ids differ.
