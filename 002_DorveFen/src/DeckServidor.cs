@@ -365,9 +365,9 @@ public sealed class DeckServidor : IDisposable
             // The private-address check runs before the request is read, so outside clients are
             // never parsed.
             if (!PalcoServidor.Privado(ip))
-            { await MiniHttp.Responder(s, 403, "text/plain; charset=utf-8", Encoding.UTF8.GetBytes("Só na rede local.")); return; }
+            { await MiniHttp.Responder(s, 403, "text/plain; charset=utf-8", Encoding.UTF8.GetBytes("Só na rede local."), false); return; }
             var p = await MiniHttp.Ler(s);
-            if (p == null) { await MiniHttp.Responder(s, 400, "text/plain; charset=utf-8", Encoding.UTF8.GetBytes("Pedido inválido.")); return; }
+            if (p == null) { await MiniHttp.Responder(s, 400, "text/plain; charset=utf-8", Encoding.UTF8.GetBytes("Pedido inválido."), false); return; }
             // HEAD is routed as GET, and the body is then left out of the response.
             bool so = p.Metodo == "HEAD";
             if (p.Metodo != "GET" && p.Metodo != "POST" && !so)

@@ -1,5 +1,11 @@
 namespace DorveFen;
 
+/// <summary>
+/// Um quadro DMX recebido: protocolo ("artnet" ou "sacn"), universo, os canais a partir do 1,
+/// quem mandou (o CID no sACN; "" no Art-Net), prioridade e sequência (-1 = sem sequência).
+/// </summary>
+public sealed record DmxQuadro(string Protocolo, int Universo, byte[] Dados, string Fonte, int Prioridade, int Sequencia);
+
 /// <summary>Um intervalo de valores do canal que vale uma coisa.</summary>
 public sealed record DmxZona(int De, int Ate, string Acao, string ArgJson, bool Perigo, string Nome, bool Confirma = false)
 {

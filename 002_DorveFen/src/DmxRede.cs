@@ -14,7 +14,7 @@ internal static class DmxRede
         () => Deck.EstadoPublicado,
         (acao, arg, de) => Deck.EnfileirarExterno(acao, arg, de),
         MainForm.Log,
-        podeOuvir: () => Canal.Motor && RecursosTeste.Ligado);
+        podeLigar: () => Canal.Motor && RecursosTeste.Ligado);
 
     /// <summary>
     /// Status answers both GET and POST; any other pair returns ok=false with erro "rota".

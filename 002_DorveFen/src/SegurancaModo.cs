@@ -1,5 +1,8 @@
 namespace DorveFen;
 
+/// <summary>Modo de segurança da saída: desligada, ou ligada mostrando o Logo ou o Preto.</summary>
+public enum ModoSeg { Desligada, Logo, Preto }
+
 /// <summary>Decisões puras do modo de segurança: desligada, ou ligada mostrando Preto ou Logo.</summary>
 public static class SegurancaModo
 {

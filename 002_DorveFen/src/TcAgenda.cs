@@ -70,7 +70,7 @@ public static class AgTempo
 }
 
 /// <summary>Resultado da validação de uma linha do CSV: Ok, Aviso (válida mas notável) ou Erro.</summary>
-public sealed record AgLinhaCsv(int Numero, string Texto, TcSituacaoLinha Situacao, string Motivo, AgEntrada? Entrada);
+public sealed record AgLinhaCsv(int Numero, string Texto, TcSituacaoLinha Situacao, string Motivo, AgEntrada? Entrada = null);
 
 public sealed record AgImportacao(IReadOnlyList<AgLinhaCsv> Linhas, string Separador, bool TemCabecalho)
 {

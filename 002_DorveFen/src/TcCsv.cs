@@ -26,6 +26,9 @@ public sealed record Deixa(int Linha, TcTempo Tempo, string Endereco, string Val
             System.Globalization.CultureInfo.InvariantCulture, out var d) ? d : v;
 }
 
+/// <summary>Situação de uma linha de CSV (deixas e agenda): passa, passa com aviso, ou não entra.</summary>
+public enum TcSituacaoLinha { Ok, Aviso, Erro }
+
 /// <summary>O que uma linha do CSV virou: deixa, aviso (passa) ou erro (não entra).</summary>
 public sealed record TcLinhaCsv(int Numero, string Texto, TcSituacaoLinha Situacao, string Motivo, Deixa? Deixa);
 
@@ -167,7 +170,7 @@ public static class TcCsv
         string aviso = avisoTempo;
         if (mesaFechada)
             aviso = (aviso.Length > 0 ? aviso + "; " : "") + "a Mesa está fechada: não deu para conferir se a ação existe";
-        return new TcLinhaCsv(num, texto, aviso.Length > 0 ? TcSituacaoLinha.Aviso : TcSituacaoLinha.OK, aviso, deixa);
+        return new TcLinhaCsv(num, texto, aviso.Length > 0 ? TcSituacaoLinha.Aviso : TcSituacaoLinha.Ok, aviso, deixa);
     }
 
     /// <summary>

@@ -1,5 +1,15 @@
 namespace DorveFen;
 
+/// <summary>Resumo da janela de jitter, em ms: amostras, média, desvio, p99 e máximo do resíduo, e
+/// a deriva da média contra o nominal em ppm.</summary>
+public readonly record struct TcMedida(int Amostras, double MediaMs, double DesvioMs, double P99Ms, double MaxMs, double DerivaPpm)
+{
+    public static TcMedida Vazia => default;
+}
+
+/// <summary>Semáforo do jitter; Indefinido enquanto há poucas amostras.</summary>
+public enum TcSemaforo { Indefinido, Verde, Amarelo, Vermelho }
+
 /// <summary>Janela de jitter de resíduo por pulso (tempo entre pulsos consecutivos menos o nominal).
 /// Resíduo do primeiro pulso após uma interrupção descartado: entrada que sai da reconexão não conta
 /// como "jitter do relógio".</summary>
