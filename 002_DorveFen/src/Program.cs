@@ -9,6 +9,9 @@ static class Program
     [STAThread]
     static void Main()
     {
+        var dadosMotorSolo = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "DorveFen", "motor");
+        // Without a live motor, solo state comes from what was saved in the motor data folder.
+        Config.SoloAtivo = () => MotorPonte.Atual?.SoloAtivo ?? MotorPonte.SoloGuardado(dadosMotorSolo);
         // Helper modes return before the single-instance mutex, so these child processes are never
         // refused because a copy is already open.
         if (Environment.GetCommandLineArgs().Contains("--banco-vigia"))
@@ -87,9 +90,6 @@ static class Program
 
         if (!Verificacao.Ativo) Shortcut.OfferOnce();
 
-        var dadosMotorSolo = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "DorveFen", "motor");
-        // Without a live motor, solo state comes from what was saved in the motor data folder.
-        Config.SoloAtivo = () => MotorPonte.Atual?.SoloAtivo ?? MotorPonte.SoloGuardado(dadosMotorSolo);
         if (!Verificacao.Ativo) Rotas.Iniciar();
         Application.ApplicationExit += (_, _) => Rotas.AoFechar();
         Application.Run(new MainForm());

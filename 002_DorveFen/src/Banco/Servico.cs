@@ -284,14 +284,14 @@ public static class Servico
         try { File.Move(parte, final, true); }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException) { throw new ErroFinal("em_uso"); }
         // The hash is stored lowercased and the entry starts as aberto. It becomes trancado only
-        // if Aplicar reports Trocado or JaEsta.
+        // if Aplicar reports Ok or Ja.
         Local.Mudar(d => d.Videos[t.Id] = new() { Arquivo = Local.NomeArquivo(t.Id), Nome = t.Nome, Sha256 = t.Sha256.ToLowerInvariant(),
                                                   Tamanho = t.Tamanho, BaixadoEm = Config.Agora, Estado = "aberto", Cofre = info });
         // sem sessao que permita destrancar, o arquivo fica trancado
         if (!Chaves.PodeDestrancar().Item1)
         {
             var r = CofreArquivo.Aplicar(final, chave, info, true);
-            if (r is CofreArquivo.Res.Trocado or CofreArquivo.Res.JaEsta)
+            if (r is CofreArquivo.Res.Ok or CofreArquivo.Res.Ja)
                 Local.Mudar(d => d.Videos[t.Id].Estado = "trancado");
         }
     }
