@@ -153,10 +153,10 @@ public static class IdentificarTelas
             {
                 ativa = saude["saidaAtiva"] is JsonValue va && va.TryGetValue(out bool v) && v;
                 monitor = saude["monitor"] is JsonValue vm && vm.TryGetValue(out string? m) && !string.IsNullOrWhiteSpace(m) ? m : null;
-                if (saude["janela"] is JsonObject jo
-                    && jo["w"] is JsonValue vw && vw.TryGetValue(out int w) && w > 0
-                    && jo["h"] is JsonValue vh && vh.TryGetValue(out int h) && h > 0)
-                    janela = new Ret(jo["x"]?.GetValue<int>() ?? 0, jo["y"]?.GetValue<int>() ?? 0, w, h);
+                // a saúde do motor publica a janela em saidaX/saidaY/saidaW/saidaH
+                if (saude["saidaW"] is JsonValue vw && vw.TryGetValue(out int w) && w > 0
+                    && saude["saidaH"] is JsonValue vh && vh.TryGetValue(out int h) && h > 0)
+                    janela = new Ret(saude["saidaX"]?.GetValue<int>() ?? 0, saude["saidaY"]?.GetValue<int>() ?? 0, w, h);
             }
         }
         catch

@@ -294,7 +294,7 @@ public class MainForm : Form {
                 using var doc = JsonDocument.Parse(a.WebMessageAsJson);
                 var root = doc.RootElement;
                 // Quadro do motion: vai direto ao SpoutSender, sem resposta.
-                if (root.ValueKind == JsonValueKind.Object && root.TryGetProperty("motionFrame", out _)) { MotionSpout.Frame(); return; }
+                if (root.ValueKind == JsonValueKind.Object && root.TryGetProperty("motionFrame", out JsonElement _)) { MotionSpout.Frame(); return; }
                 // A message that is not an object or has no "ajudante" field is ignored without a
                 // reply.
                 if (root.ValueKind != JsonValueKind.Object || !root.TryGetProperty("ajudante", out var ajESP)) return;

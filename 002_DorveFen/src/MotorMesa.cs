@@ -203,7 +203,7 @@ public static class MotorMesa
             var m = MotorPonte.MonitorDaMesa?.Invoke();
             // The invisible 1x1 owner is placed at the centre of the Mesa monitor, so the dialog
             // opens on that screen.
-            if (m is { } mm) dono.Location = new Point(mm.x + mm.w / 2, mm.y + mm.h / 2);
+            if (m is { } mm) dono.Location = new Point(mm.X + mm.W / 2, mm.Y + mm.H / 2);
             dono.Show();   // janela mínima para o diálogo nascer focado e trazer para frente
             using var dlg = new WIN.OpenFileDialog
             {
@@ -366,12 +366,14 @@ public static class MotorMesa
             int* cab = (int*)dst;
             // a página lê o número do lance no cabeçalho (int 48)
             int k = n + 1;
-            if (mm.Ler((ptr, tam, w, h) =>
+            if (mm.Ler((ptr, w, h, st) =>
             {
+                int tam = w * h * 4;
                 // A frame larger than the fixed pixel area is dropped whole rather than truncated.
                 // The header then keeps its previous values.
                 if (tam > MiniMax) return;   // o motor não deveria mandar mais que 640x360
-                System.Buffer.MemoryCopy((void*)ptr, dst + MiniCab, MiniMax, tam);
+                // linha a linha: o passo da memória pode ser maior que w*4; na página as linhas vão juntas
+                for (var y = 0; y < h; y++) System.Buffer.MemoryCopy((void*)(ptr + y * st), dst + MiniCab + y * w * 4, w * 4, w * 4);
                 cab[0] = w; cab[1] = h; cab[2] = tam; cab[12] = k;
             }, out long lida))
             {
@@ -533,7 +535,7 @@ public static class MotorMesa
                             if (arq is null || !File.Exists(arq)) continue;
                             var bmp = Png.LerBmp32(arq);
                             if (bmp is null) continue;
-                            byte[] png = Png.Codificar(bmp.Value.bytes, bmp.Value.w, bmp.Value.h, true);
+                            byte[] png = Png.Codificar(bmp.Value.px, bmp.Value.w, bmp.Value.h, true);
                             if (png.Length <= 3 * 1024 * 1024)
                                 imagens.Add(new MotorRelatorio.Imagem(
                                     $"divergencia-{dv!["n"]}.png", "image/png", png));
@@ -752,7 +754,7 @@ public static class MotorMesa
         // 3,000,000 ticks is 300 ms. The value is -1 when this instance did not turn black on, so
         // the rule sees no pending pair.
         long msDoPar = pretoLigou ? (qpc - pretoLigouQpc) * 1000L / Stopwatch.Frequency : -1;
-        bool ligar = AtalhoPretoRegra.AoApertar(estado, msDoPar, pretoSolta2).Ligar;
+        bool ligar = AtalhoPretoRegra.AoApertar(estado, msDoPar, pretoSolta2).disparar;
         // The press time is recorded only on the transition into black. A repeat press while
         // already black does not restart the pair window.
         if (ligar) { if (estado != ModoSeg.Preto) { pretoLigou = true; pretoLigouQpc = qpc; } }

@@ -1510,7 +1510,7 @@ public sealed class MotorPonte : IDisposable
     }
 
     /// <summary>Cópia da miniatura da sombra (pixels, largura, altura).</summary>
-    public (byte[], int, int)? SombraMiniaturas()
+    public (byte[] Solicitada, int W, int H)? SombraMiniaturas()
     {
         var m = sombraMini;
         if (m == null) return null;
