@@ -53,7 +53,8 @@ public sealed class AudioMotor : IDisposable
         while (!parar)
         {
             long agora = Stopwatch.GetTimestamp();
-            while (!parar && m.Qpc0 + m.NProx * f / Mixer.Taxa < agora + LeadMs * f / 1000) m.Processar();
+            try { while (!parar && m.Qpc0 + m.NProx * f / Mixer.Taxa < agora + LeadMs * f / 1000) m.Processar(); }
+            catch (Exception e) { Log.E("áudio: mix: " + e); Thread.Sleep(200); }
             if (agora - t0 >= m.Freq)
             {
                 CpuPct = Math.Round((m.MsSoma - ms0) * 100 / ((agora - t0) * 1000.0 / f), 2);
