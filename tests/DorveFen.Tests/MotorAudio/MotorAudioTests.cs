@@ -40,7 +40,7 @@ public class MotorAudioTests
         Assert.Equal("ok", pa["placa"]!["estado"]!.GetValue<string>());
         Assert.Equal("nulo", pa["placa"]!["dispositivo"]!.GetValue<string>());
         Assert.Equal(-120, N(e["saidas"]!["fone"]!["vu"]!["picoL"]));
-        pa["faltas"]!.GetValue<long>();
+        pa["faltas"]!.GetValue<long>();   // o soak soma as faltas como long
         Assert.False(a.Pedido("audioTeste", J("""{"saida":"nenhuma"}"""))["ok"]!.GetValue<bool>());
     }
 
