@@ -1,6 +1,7 @@
 extern alias dxvlib;
 using System.Buffers.Binary;
 using dxvlib::DorveFen.Dxv;
+using Xunit;
 
 namespace DorveFen.Tests.Dxv;
 

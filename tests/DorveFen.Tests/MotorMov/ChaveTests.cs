@@ -4,6 +4,7 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using DorveFen.Motor;
+using Xunit;
 
 namespace DorveFen.Tests.MotorMov;
 

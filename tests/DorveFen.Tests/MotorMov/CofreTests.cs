@@ -2,6 +2,7 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using DorveFen.Motor;
+using Xunit;
 
 namespace DorveFen.Tests.MotorMov;
 

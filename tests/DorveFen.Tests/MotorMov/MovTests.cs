@@ -1,4 +1,5 @@
 using DorveFen.Motor;
+using Xunit;
 using static DorveFen.Tests.MotorMov.Mov;
 
 namespace DorveFen.Tests.MotorMov;
