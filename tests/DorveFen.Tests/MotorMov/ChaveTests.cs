@@ -1,5 +1,4 @@
 using System.Reflection;
-using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
@@ -16,9 +15,7 @@ public sealed class ChaveTests
     /// <summary>Entrega a linha ao Servidor e devolve a resposta que ele escreveu no canal.</summary>
     static (bool tratou, JsonElement r) Linha(string id, byte[] chave)
     {
-        // Chave does not use the motor: an instance without its constructor is enough for the Servidor.
-        var motor = (global::DorveFen.Motor.Motor)RuntimeHelpers.GetUninitializedObject(typeof(global::DorveFen.Motor.Motor));
-        var srv = new Servidor("DorveFen.Motor.teste", motor, "");
+        var srv = new Servidor("DorveFen.Motor.teste", new global::DorveFen.Motor.Motor(), "");
         var saida = new MemoryStream();
         // CanalLinhas is compiled into both exes; the motor's is the one Chave takes.
         var canal = Activator.CreateInstance(Chave.GetParameters()[0].ParameterType, saida)!;
