@@ -131,6 +131,9 @@ public sealed class TimecodeControle
         }
         else
         {
+            // The port stamps each message from when it was opened; adding the clock read just
+            // before opening puts the stamps on relogio()'s base, which Status compares them with.
+            double abertura = relogio();
             var (fonteMidi, msg) = midi.Abrir(c.Dispositivo);
             if (fonteMidi == null)
             {
@@ -148,7 +151,7 @@ public sealed class TimecodeControle
                 fonteNome = "mtc";
                 ligado = true;
             }
-            fonteMidi.Iniciar(AoMidi);
+            fonteMidi.Iniciar((m, t) => AoMidi(m, abertura + t));
         }
         log("timecode: ligado (" + fonte.ToUpperInvariant() + "), deixas desarmadas");
         Anotar("sistema", "ligado (" + fonte.ToUpperInvariant() + "); as deixas começam DESARMADAS");
@@ -355,8 +358,9 @@ public sealed class TimecodeControle
 
     private long OffsetEmQuadros(TcTaxa tx)
     {
-        // At a nominal 25 fps, 00:00:01:05 is 1*25+5 = 30 frames, or -30 if negative.
-        long q = ((offsetTempo.H * 60L + offsetTempo.M) * 60L + offsetTempo.S) * Timecode.Nominal(tx) + offsetTempo.F;
+        // Counted like the cue and frame indices it is added to: at 25 fps, 00:00:01:05 is 1*25+5
+        // = 30 frames (-30 if negative); in drop frame the skipped labels are left out too.
+        long q = Timecode.Quadros(offsetTempo, tx);
         return offsetNegativo ? -q : q;
     }
 
