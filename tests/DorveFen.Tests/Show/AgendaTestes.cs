@@ -1,3 +1,4 @@
+using Xunit;
 namespace DorveFen.Tests.Show;
 
 [Collection("Show")]

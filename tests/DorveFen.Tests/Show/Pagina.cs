@@ -1,3 +1,4 @@
+using Xunit;
 using System.Net;
 using System.Net.Sockets;
 using System.Text.Json;
@@ -17,9 +18,11 @@ static class Pagina
 
     public static JsonElement J(string json) => JsonDocument.Parse(json).RootElement.Clone();
 
-    /// <summary>Publica o estado da página e devolve os comandos que estavam na fila.</summary>
+    /// <summary>Publica o estado da página e recolhe os comandos da fila: os que a resposta traz
+    /// (com o deck ligado) e os de deck/comandos, que a página pede quando a mesa a acorda.</summary>
     public static List<JsonElement> Publicar() =>
-        J(Deck.Rota("POST", "deck/estado", J(Estado))!).GetProperty("cmds").EnumerateArray().ToList();
+        new[] { Deck.Rota("POST", "deck/estado", J(Estado)), Deck.Rota("POST", "deck/comandos", default) }
+            .SelectMany(r => J(r!).GetProperty("cmds").EnumerateArray()).ToList();
 
     /// <summary>Publica de novo até chegar um comando com essa ação (no máximo 5 s).</summary>
     public static JsonElement Esperar(string acao, Action? entre = null)

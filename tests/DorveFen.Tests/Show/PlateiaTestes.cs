@@ -1,3 +1,4 @@
+using Xunit;
 using System.Text;
 
 namespace DorveFen.Tests.Show;
