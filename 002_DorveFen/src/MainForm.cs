@@ -316,7 +316,7 @@ public class MainForm : Form {
                 if (route == "motionspout" && method == "POST") result = MotionSpout.Set(data);
                 else if (MotorMesa.NaThreadDaInterface(route) && method == "POST") result = MotorMesa.Rota(method, route, data);
                 // Rotas que abrem diálogo ou reiniciam o app rodam na thread da janela.
-                else if (route == "logout" || route == "open-download" || route == "apres/pick" || route.StartsWith("arquivo/")) result = Helper(method, route, data);
+                else if (route == "logout" || route == "open-download" || route == "apres/pick" || route == "rzpick" || route.StartsWith("arquivo/")) result = Helper(method, route, data);
                 else result = await Task.Run(() => Helper(method, route, data));
                 // ok is false whenever Helper returns null, which is what an unknown route or
                 // method gives.
@@ -474,6 +474,9 @@ public class MainForm : Form {
             case "rzrestart" when method == "POST": return ResolumeFiles.Restart(data);
             case "rzprefs" when method == "GET":
                 return ResolumeFiles.ReadPrefs();
+            case "rzinfo" when method == "GET": return ResolumeOpen.Info();
+            case "rzopen" when method == "POST": return ResolumeOpen.Open(data);
+            case "rzpick" when method == "POST": return ResolumeOpen.PickComp(_ui);
             case "midias/procurar" when method == "POST": return RelinkMidias.Procurar(data);
             case "prefs/recursos-teste": return RecursosTeste.Rota(method, data);
             case "prefs/pdf-motor": return DorveFen.Apresentacao.PdfSource.RotaPref(method, data);
