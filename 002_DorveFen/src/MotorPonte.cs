@@ -367,7 +367,8 @@ public sealed class MotorPonte : IDisposable
         MainForm.Log($"motor: iniciado pid {proc.Id}");
         // The motor gets 10 s to accept the pipe. On failure it is killed and proc is cleared, so
         // the vigia sees no process and retries with backoff.
-        if (!Conectar(pipeName, 10000)) { Erro = "o motor não respondeu"; try { proc.Kill(); } catch { } proc = null; return; }
+        // Conectar may already have said why (a motor of another protocol version).
+        if (!Conectar(pipeName, 10000)) { if (Erro == "") Erro = "o motor não respondeu"; try { proc.Kill(); } catch { } proc = null; return; }
         adotado = false;
         Reaplicar();
     }
