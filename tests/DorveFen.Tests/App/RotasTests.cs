@@ -11,7 +11,14 @@ public class RotasTests
     public void MesaRegistroEstadoEnsaioEModelos()
     {
         using var t = new Pasta();
+        var antes = EventoMesa.Pasta;
         EventoMesa.Pasta = t.Caminho;
+        try { Mesa(); }
+        finally { EventoMesa.Pasta = antes; EventoMesa.Ensaio = false; }
+    }
+
+    static void Mesa()
+    {
         object? R(string m, string r, string corpo = "{}") => EventoMesa.Rota(m, r, Corpo(corpo));
 
         Assert.Equal(2, Json(R("POST", "mesa/registro", "{\"id\":\"ev1\",\"dia\":\"2024-05-01\",\"linhas\":[{\"a\":1},\"x\",{\"b\":2}]}")).GetProperty("gravadas").GetInt32());
@@ -25,15 +32,11 @@ public class RotasTests
         R("POST", "mesa/estado/limpar");
         Assert.Equal(JsonValueKind.Null, Json(R("GET", "mesa/estado")).GetProperty("estado").ValueKind);
 
-        try
-        {
-            Assert.True(Json(R("POST", "mesa/ensaio", "{\"on\":true}")).GetProperty("on").GetBoolean());
-            Assert.True(EventoMesa.BloqueiaNova("POST", "nova/brilho"));
-            Assert.False(EventoMesa.BloqueiaNova("GET", "nova/brilho"));
-            R("POST", "mesa/ensaio", "{\"on\":\"true\"}");
-            Assert.False(EventoMesa.BloqueiaNova("POST", "nova/brilho"));
-        }
-        finally { EventoMesa.Ensaio = false; }
+        Assert.True(Json(R("POST", "mesa/ensaio", "{\"on\":true}")).GetProperty("on").GetBoolean());
+        Assert.True(EventoMesa.BloqueiaNova("POST", "nova/brilho"));
+        Assert.False(EventoMesa.BloqueiaNova("GET", "nova/brilho"));
+        R("POST", "mesa/ensaio", "{\"on\":\"true\"}");
+        Assert.False(EventoMesa.BloqueiaNova("POST", "nova/brilho"));
 
         var salvo = Json(R("POST", "mesa/modelo/salvar", "{\"nome\":\"Show: A/B\",\"conteudo\":\"{\\\"tipo\\\":\\\"modelo\\\",\\\"nome\\\":\\\"Show A\\\"}\"}"));
         var arq = salvo.GetProperty("arquivo").GetString();
@@ -56,7 +59,7 @@ public class RotasTests
         var path = fim.GetProperty("path").GetString()!;
         Assert.Equal(Path.Combine(casa, "DorveFen", "Efeitos", "Show 1", "clip.mp4"), path);
         Assert.Equal(new byte[] { 0, 1, 2, 3, 4 }, File.ReadAllBytes(path));
-        Assert.Equal("nome", Json(FxFiles.Save(Corpo("{\"name\":\"../x.mp4\",\"b64\":\"AA==\"}"))).GetProperty("erro").GetString());
+        Assert.Equal("nome", Json(FxFiles.Save(Corpo("{\"name\":\"a..b.mp4\",\"b64\":\"AA==\"}"))).GetProperty("erro").GetString());
         Assert.Equal("tipo", Json(FxFiles.Save(Corpo("{\"name\":\"x.exe\",\"b64\":\"AA==\"}"))).GetProperty("erro").GetString());
 
         var wire = Json(FxFiles.InstallWire());
@@ -105,21 +108,29 @@ public class RotasTests
     public void PreferenciasLigamEFicamGuardadas()
     {
         using var t = new Pasta();
-        RecursosTeste.Configurar(t["rt.txt"], true);
-        Assert.True(Json(RecursosTeste.Rota("GET", default)).GetProperty("on").GetBoolean());
-        Assert.False(Json(RecursosTeste.Rota("POST", Corpo("{\"on\":false}"))).GetProperty("on").GetBoolean());
-        RecursosTeste.Configurar(t["rt.txt"], true);
-        Assert.False(RecursosTeste.Ligado);
-        Assert.False(Json(RecursosTeste.Rota("POST", Corpo("{}"))).GetProperty("ok").GetBoolean());
-        RecursosTeste.Configurar(t["rt.txt"], false);
-        RecursosTeste.Definir(true);
+        var local = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "DorveFen");
+        try
+        {
+            RecursosTeste.Configurar(t["rt.txt"], true);
+            Assert.True(Json(RecursosTeste.Rota("GET", default)).GetProperty("on").GetBoolean());
+            Assert.False(Json(RecursosTeste.Rota("POST", Corpo("{\"on\":false}"))).GetProperty("on").GetBoolean());
+            RecursosTeste.Configurar(t["rt.txt"], true);
+            Assert.False(RecursosTeste.Ligado);
+            Assert.False(Json(RecursosTeste.Rota("POST", Corpo("{}"))).GetProperty("ok").GetBoolean());
 
-        AjusteCamadaSempre.Configurar(t["cs.txt"]);
-        Assert.True(Json(AjusteCamadaSempre.Rota("GET", default)).GetProperty("on").GetBoolean());
-        AjusteCamadaSempre.Rota("POST", Corpo("{\"on\":false}"));
-        AjusteCamadaSempre.Configurar(t["cs.txt"]);
-        Assert.False(AjusteCamadaSempre.Ligado);
-        Assert.Equal("0", File.ReadAllText(t["cs.txt"]));
+            AjusteCamadaSempre.Configurar(t["cs.txt"]);
+            Assert.True(Json(AjusteCamadaSempre.Rota("GET", default)).GetProperty("on").GetBoolean());
+            AjusteCamadaSempre.Rota("POST", Corpo("{\"on\":false}"));
+            AjusteCamadaSempre.Configurar(t["cs.txt"]);
+            Assert.False(AjusteCamadaSempre.Ligado);
+            Assert.Equal("0", File.ReadAllText(t["cs.txt"]));
+        }
+        finally
+        {
+            // Os outros testes do processo voltam a ler os marcadores de sempre.
+            RecursosTeste.Configurar(Path.Combine(local, RecursosTeste.NomeArquivo(Canal.Motor)), Canal.Motor);
+            AjusteCamadaSempre.Configurar(Path.Combine(local, "camada-sempre.txt"));
+        }
     }
 
     [Fact]
