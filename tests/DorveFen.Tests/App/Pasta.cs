@@ -24,6 +24,8 @@ sealed class Pasta : IDisposable
         Environment.SetEnvironmentVariable("HOME", c);
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(c, ".local", "share"));
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(c, ".config"));
+        // Os Documentos só existem para o .NET se a pasta existe.
+        Directory.CreateDirectory(Path.Combine(c, "Documents"));
         return c;
     });
 }

@@ -1,3 +1,4 @@
+using Xunit;
 using System.Diagnostics;
 using System.Text.Json;
 using static DorveFen.Tests.App.Pasta;
@@ -70,7 +71,10 @@ public class RotasTests
     [Fact]
     public void ResolumeLePrefsEAplicaComBackup()
     {
-        var prefs = Path.Combine(Pasta.Casa, "Resolume Arena", "Preferences");
+        _ = Pasta.Casa;
+        var docs = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
+        Assert.StartsWith(Pasta.Casa, docs);
+        var prefs = Path.Combine(docs, "Resolume Arena", "Preferences");
         Directory.CreateDirectory(prefs);
         const string antigo = "<?xml version=\"1.0\"?><ScreenSetup name=\"antigo\"/>";
         File.WriteAllText(Path.Combine(prefs, "AdvancedOutput.xml"), antigo);
