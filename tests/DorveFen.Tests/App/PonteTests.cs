@@ -11,11 +11,14 @@ namespace DorveFen.Tests.App;
 /// <summary>A ponte do app com o motor, como a MainForm a cria, com o motor jogado pelo teste.</summary>
 public class PonteTests
 {
+    /// <summary>As rotas "motor/..." como o MainForm.Helper as despacha.</summary>
+    static object? Rota(string m, string r, JsonElement d) => MotorMesa.Rota(m, r, d) ?? MotorPonte.Rota(m, r, d);
+
     static async Task<(MotorPonte Ponte, MotorFalso? Motor, JsonElement Iniciar)> Subir(Pasta t, int protocolo = 5)
     {
         var ponte = new MotorPonte(MotorFalso.Instalar(t.Caminho), t["dados"]);
         MotorPonte.Atual = ponte;
-        var iniciar = Task.Run(() => MotorPonte.Rota("POST", "motor/iniciar", default));
+        var iniciar = Task.Run(() => Rota("POST", "motor/iniciar", default));
         var motor = await MotorFalso.Aceitar(t.Caminho, protocolo);
         return (ponte, motor, Json(await iniciar));
     }
@@ -43,15 +46,15 @@ public class PonteTests
             Assert.Equal(t["dados"], a[Array.IndexOf(a, "--dados") + 1]);
             Assert.Equal(Environment.ProcessId.ToString(), a[Array.IndexOf(a, "--pai") + 1]);
 
-            var estado = Json(MotorPonte.Rota("GET", "motor/estado", default));
+            var estado = Json(Rota("GET", "motor/estado", default));
             Assert.Equal("0.2.teste", estado.GetProperty("ponte").GetProperty("versao").GetString());
 
-            var res = Json(MotorPonte.Rota("POST", "motor/resolucao", Corpo("{\"w\":1280,\"h\":720}")));
+            var res = Json(Rota("POST", "motor/resolucao", Corpo("{\"w\":1280,\"h\":720}")));
             Assert.Equal(1280, res.GetProperty("pedido").GetProperty("res").GetProperty("w").GetInt32());
             var ultima = motor.Pedidos.Last(x => x["t"]!.GetValue<string>() == "resolucao");
             Assert.Equal(720, ultima["h"]!.GetValue<int>());
 
-            var fora = Json(MotorPonte.Rota("POST", "motor/resolucao", Corpo("{\"w\":8,\"h\":720}")));
+            var fora = Json(Rota("POST", "motor/resolucao", Corpo("{\"w\":8,\"h\":720}")));
             Assert.Equal("resolucao", fora.GetProperty("erro").GetString());
         }
         finally { Descer(ponte, motor); }
@@ -65,7 +68,7 @@ public class PonteTests
         MotorFalso? novo = null;
         try
         {
-            MotorPonte.Rota("POST", "motor/resolucao", Corpo("{\"w\":1024,\"h\":768}"));
+            Rota("POST", "motor/resolucao", Corpo("{\"w\":1024,\"h\":768}"));
             Process.GetProcessById(ponte.Pid!.Value).Kill();
             novo = await MotorFalso.Aceitar(t.Caminho);
             var res = novo.Esperar("resolucao");
