@@ -2,6 +2,7 @@ using Xunit;
 using System.Diagnostics;
 using System.Text.Json;
 using static DorveFen.Tests.App.Pasta;
+using DxvApp = DorveFen.Dxv;
 
 namespace DorveFen.Tests.App;
 
@@ -149,20 +150,20 @@ public class RotasTests
         try
         {
             FfmpegLocal.Forcar = ff;
-            Assert.True(Json(Dxv.Rota("GET", "dxv/estado", default)).GetProperty("ffmpeg").GetBoolean());
-            Assert.Equal("nada", Json(Dxv.Rota("POST", "dxv/converter", Corpo($"{{\"arquivos\":[\"{t["falta.mp4"]}\"]}}"))).GetProperty("erro").GetString());
-            var c = Json(Dxv.Rota("POST", "dxv/converter", JsonSerializer.SerializeToElement(new { arquivos = new[] { t.Caminho } })));
+            Assert.True(Json(DxvApp.Rota("GET", "dxv/estado", default)).GetProperty("ffmpeg").GetBoolean());
+            Assert.Equal("nada", Json(DxvApp.Rota("POST", "dxv/converter", Corpo($"{{\"arquivos\":[\"{t["falta.mp4"]}\"]}}"))).GetProperty("erro").GetString());
+            var c = Json(DxvApp.Rota("POST", "dxv/converter", JsonSerializer.SerializeToElement(new { arquivos = new[] { t.Caminho } })));
             Assert.Equal(1, c.GetProperty("total").GetInt32());
             JsonElement job;
             var limite = DateTime.UtcNow.AddSeconds(30);
-            do { Thread.Sleep(50); job = Json(Dxv.Rota("GET", "dxv/job", default)); }
+            do { Thread.Sleep(50); job = Json(DxvApp.Rota("GET", "dxv/job", default)); }
             while (job.GetProperty("rodando").GetBoolean() && DateTime.UtcNow < limite);
             Assert.True(job.GetProperty("fim").GetBoolean());
             var f = Assert.Single(job.GetProperty("feitos").EnumerateArray());
             Assert.Equal(clip, f.GetProperty("origem").GetString());
             // Sem o codificador DXV no ffmpeg da máquina, o resultado do arquivo é o erro.
-            if (f.GetProperty("ok").GetBoolean()) Assert.True(File.Exists(Dxv.Destino(clip)));
-            else { Assert.Equal("falhou", f.GetProperty("erro").GetString()); Assert.False(File.Exists(Dxv.Destino(clip) + ".parcial.mov")); }
+            if (f.GetProperty("ok").GetBoolean()) Assert.True(File.Exists(DxvApp.Destino(clip)));
+            else { Assert.Equal("falhou", f.GetProperty("erro").GetString()); Assert.False(File.Exists(DxvApp.Destino(clip) + ".parcial.mov")); }
         }
         finally { FfmpegLocal.Forcar = null; }
     }
