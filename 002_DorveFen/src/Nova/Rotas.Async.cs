@@ -101,6 +101,12 @@ public static partial class Rotas
         return new { ok = true, ocupada = RedeOcupada.Ultima is { } o ? RedeOcupada.Tela(o) : null };
     }
 
+    private static object UsarPlano(ProcessadorClassico p, byte[] scr)
+    {
+        try { p.UsarPlanoGiro(scr); return Resultado.Ok(); }
+        catch (ArgumentException e) { return Resultado.Erro("Arquivo de tela inválido para o giro: " + e.Message); }
+    }
+
     /// <summary>As rotas da processadora aberta.</summary>
     private static async Task<object?> Operacao(IProcessador p, string method, string rota, JsonElement d)
     {
@@ -162,6 +168,8 @@ public static partial class Rotas
                 {
                     "soltar" => await cla.SoltarPlaca((int)Num(d, "porta") - 1, (int)Num(d, "ordem") - 1),
                     "restaurar" => await cla.RestaurarGiro(Str(d, "arquivo")),
+                    // O plano de uma tela que não foi enviada por esta conexão (ex.: pelo NovaLCT).
+                    "plano" => ScrOpcional(d) is { Length: > 0 } plano ? UsarPlano(cla, plano) : Resultado.Erro("Arquivo de tela inválido."),
                     _ => await cla.Girar(PedidosGiro(d), Str(d, "confirmacao"), (int)Num(d, "caminho", 1), ScrOpcional(d)),
                 };
             case "nova/rcfg" when post:

@@ -118,8 +118,8 @@ public sealed class TransporteUsb : ITransporteClassico
 
     private static string UltimoErro() => Marshal.PtrToStringAnsi(usb_strerror()) ?? "erro do libusb0";
 
-    /// <summary>Há, nesta sessão, um programa da NovaStar que segura o USB (o servidor do NovaLCT)?</summary>
-    public static bool NovaLctAberto() => DevolverUsb.Segurando().Any(p => p.MinhaSessao);
+    /// <summary>Há um programa da NovaStar que segura o USB (o servidor do NovaLCT) aberto?</summary>
+    public static bool NovaLctAberto() => DevolverUsb.Segurando().Count > 0;
 
     /// <summary>O nome de um programa da NovaStar como o técnico conhece.</summary>
     public static string NomeBonito(string nome) => nome switch
