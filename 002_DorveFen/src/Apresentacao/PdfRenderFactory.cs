@@ -17,8 +17,8 @@ public sealed class PdfMotorFalhou : Exception
 //   auto     — PROVA os dois na abertura, escolhe o mais rápido e GUARDA a escolha para a próxima vez.
 public static class PdfRenderFactory
 {
-    public static string? PrefPath;
-    public static string? EscolhasPath;
+    public static string? PrefPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "DorveFen", "pdf-motor-pref.txt");
+    public static string? EscolhasPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "DorveFen", "pdf-motor.json");
 
     // "pdfium" pedido mas DLL ausente cai em windows.
     public static string Modo
@@ -209,7 +209,7 @@ public sealed class WinRtPdfRender : IPdfRender
             if (cy < 0 || cy >= h) continue;
             // This clamps each row so the copy never runs past the canvas width.
             int n = Math.Min(rw, w - Math.Max(left, 0));
-            Buffer.BlockCopy(bgra, row * rw * 4, canvas, (cy * w + Math.Max(left, 0)) * 4, n * 4);
+            System.Buffer.BlockCopy(bgra, row * rw * 4, canvas, (cy * w + Math.Max(left, 0)) * 4, n * 4);
         }
     }
     public byte[] ThumbJpeg(int index, int width)
