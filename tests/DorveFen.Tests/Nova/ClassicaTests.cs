@@ -1,6 +1,7 @@
 using System.Buffers.Binary;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Text.Json;
 using DorveFen.Nova;
 using DorveFen.Nova.Classic;
@@ -209,5 +210,27 @@ public sealed class ClassicaTests(SimuladorAchado achado) : IClassFixture<Simula
         Assert.Contains(CaminhoDuplo.MsgSemCaminho, Erro(r));
         Assert.NotEqual(26, sim.LerRx(0, 0, 0x02000001, 1)[0]);
 
+    }
+
+    [Fact]
+    public void EnsaioDaMesa_RecusaAEscritaNaProcessadora()
+    {
+        // Pelo despachante da janela, como a página chama.
+        var helper = typeof(MainForm).GetMethod("Helper", BindingFlags.NonPublic | BindingFlags.Static)!;
+        JsonElement Janela(string method, string rota, object corpo) =>
+            JsonSerializer.SerializeToElement(helper.Invoke(null, [method, rota, JsonSerializer.SerializeToElement(corpo)]));
+        AbrirSimulador();
+        Assert.True(Ok(Janela("POST", "nova/brilho", new { valor = 20 })));
+        Janela("POST", "mesa/ensaio", new { on = true });
+        try
+        {
+            var r = Janela("POST", "nova/brilho", new { valor = 90 });
+            Assert.False(Ok(r));
+            Assert.True(r.GetProperty("ensaio").GetBoolean());
+            Assert.Equal(51, sim.LerRx(0, 0, 0x02000001, 1)[0]);
+            // Ler a processadora continua valendo no ensaio.
+            Assert.True(Ok(Janela("GET", "nova/estado", new { })));
+        }
+        finally { Janela("POST", "mesa/ensaio", new { on = false }); }
     }
 }
