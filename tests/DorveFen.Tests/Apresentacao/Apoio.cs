@@ -1,5 +1,4 @@
 using System.IO.Compression;
-using System.Runtime.CompilerServices;
 using System.Text.Json;
 
 namespace DorveFen.Tests.Apresentacao;
@@ -7,14 +6,6 @@ namespace DorveFen.Tests.Apresentacao;
 /// <summary>Pasta temporária, JSON e PPTX montado à mão para os testes das apresentações.</summary>
 static class Apoio
 {
-    /// <summary>
-    /// LocalApplicationData vira uma pasta temporária antes de qualquer teste: as apresentações
-    /// guardam ali apresentacao.json, pdf-motor-pref.txt e pptx-pref.txt.
-    /// </summary>
-    [ModuleInitializer]
-    internal static void DadosTemporarios()
-        => Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateTempSubdirectory("dorvefen-dados-").FullName);
-
     public static string Dados => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "DorveFen");
 
     public static JsonElement J(string json) => JsonDocument.Parse(json).RootElement.Clone();
