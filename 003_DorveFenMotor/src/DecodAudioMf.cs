@@ -18,7 +18,7 @@ internal sealed class DecodAudioMf : IDecodAudio, IDisposable
     public int Canais { get; }
     public int Taxa { get; }
 
-    public DecodAudioMf(string caminho, IFonteMov fonte, double inicio = 0)
+    public DecodAudioMf(string caminho, IFonteMov? fonte, double inicio = 0)
     {
         this.inicio = Math.Max(0, inicio);
         l = new LeitorMf(caminho, fonte, false, null);

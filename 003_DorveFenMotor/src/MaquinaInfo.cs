@@ -115,7 +115,7 @@ internal static class MaquinaInfo
         {
             using var f = DXGI.CreateDXGIFactory1<IDXGIFactory2>();
             using var a = Dxgi.Adaptador(f, indice);
-            if (a == null || a.CheckInterfaceSupport(typeof(IDXGIDevice).GUID, out long v).Failure) return "";
+            if (a == null || !a.CheckInterfaceSupport<IDXGIDevice>(out long v)) return "";
             return $"{(v >> 48) & 0xFFFF}.{(v >> 32) & 0xFFFF}.{(v >> 16) & 0xFFFF}.{v & 0xFFFF}";
         }
         catch { return ""; }

@@ -13,7 +13,7 @@ internal sealed class SondaMf
     /// This never throws. Every failure ends up in Erro, the reader is always disposed, and Abre is
     /// true only if a frame actually decoded.
     /// </summary>
-    public static unsafe SondaMf Sondar(string caminho, IFonteMov fonte)
+    public static unsafe SondaMf Sondar(string caminho, IFonteMov? fonte)
     {
         var s = new SondaMf();
         LeitorMf? lm = null;
