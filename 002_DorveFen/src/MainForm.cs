@@ -294,7 +294,7 @@ public class MainForm : Form {
                 using var doc = JsonDocument.Parse(a.WebMessageAsJson);
                 var root = doc.RootElement;
                 // Quadro do motion: vai direto ao SpoutSender, sem resposta.
-                if (root.ValueKind == JsonValueKind.Object && root.TryGetProperty("motionFrame", out _)) { MotionSpout.Frame(); return; }
+                if (root.ValueKind == JsonValueKind.Object && root.TryGetProperty("motionFrame", out JsonElement _)) { MotionSpout.Frame(); return; }
                 // A message that is not an object or has no "ajudante" field is ignored without a
                 // reply.
                 if (root.ValueKind != JsonValueKind.Object || !root.TryGetProperty("ajudante", out var ajESP)) return;
@@ -316,7 +316,7 @@ public class MainForm : Form {
                 if (route == "motionspout" && method == "POST") result = MotionSpout.Set(data);
                 else if (MotorMesa.NaThreadDaInterface(route) && method == "POST") result = MotorMesa.Rota(method, route, data);
                 // Rotas que abrem diálogo ou reiniciam o app rodam na thread da janela.
-                else if (route == "logout" || route == "open-download" || route == "apres/pick" || route.StartsWith("arquivo/")) result = Helper(method, route, data);
+                else if (route == "logout" || route == "open-download" || route == "apres/pick" || route == "rzpick" || route.StartsWith("arquivo/")) result = Helper(method, route, data);
                 else result = await Task.Run(() => Helper(method, route, data));
                 // ok is false whenever Helper returns null, which is what an unknown route or
                 // method gives.
@@ -474,6 +474,9 @@ public class MainForm : Form {
             case "rzrestart" when method == "POST": return ResolumeFiles.Restart(data);
             case "rzprefs" when method == "GET":
                 return ResolumeFiles.ReadPrefs();
+            case "rzinfo" when method == "GET": return ResolumeOpen.Info();
+            case "rzopen" when method == "POST": return ResolumeOpen.Open(data);
+            case "rzpick" when method == "POST": return ResolumeOpen.PickComp(_ui);
             case "midias/procurar" when method == "POST": return RelinkMidias.Procurar(data);
             case "prefs/recursos-teste": return RecursosTeste.Rota(method, data);
             case "prefs/pdf-motor": return DorveFen.Apresentacao.PdfSource.RotaPref(method, data);
