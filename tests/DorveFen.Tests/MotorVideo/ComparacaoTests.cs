@@ -1,3 +1,4 @@
+using Xunit;
 using DorveFen.Motor;
 
 namespace DorveFen.Tests.MotorVideo;
