@@ -1,0 +1,69 @@
+using Xunit;
+using System.Text;
+using System.Text.Json;
+
+namespace DorveFen.Tests.Banco;
+
+/// <summary>Licença, atualizações e o pacote de conteúdo, sem servidor nenhum: tudo recusa ou fica offline.</summary>
+public class LicencaTests
+{
+    static string B64u(byte[] b) => Convert.ToBase64String(b).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+
+    [Fact]
+    public void Verify_RecusaTokenForjadoEMalformado()
+    {
+        var payload = B64u(Encoding.UTF8.GetBytes("""{"email":"a@b.c","mid":"m","iat":1,"exp":99999999999999}"""));
+        Assert.Null(License.Verify(payload + "." + B64u(new byte[64])));           // assinatura que não é do servidor
+        Assert.Null(License.Verify(payload));                                      // sem assinatura
+        Assert.Null(License.Verify(payload + "." + B64u(new byte[64]) + ".x"));    // partes demais
+        Assert.Null(License.Verify("%%%." + B64u(new byte[64])));                  // base64 inválido
+    }
+
+    [Fact]
+    public void Atualizacoes_Offline()
+    {
+        var r = JsonSerializer.SerializeToElement(ContentUpdate.Check().GetAwaiter().GetResult());
+        Assert.False(r.GetProperty("available").GetBoolean());
+        Assert.True(r.GetProperty("offline").GetBoolean());
+        Assert.Equal(0, r.GetProperty("current").GetInt32());
+        var v = JsonSerializer.SerializeToElement(Versions.Check().GetAwaiter().GetResult());
+        Assert.True(v.GetProperty("offline").GetBoolean());
+        Assert.Null(Versions.LastUrl);
+    }
+
+    [Fact]
+    public void ExeDownload_OfflineMandaPraPagina()
+    {
+        ExeDownload.Iniciar();
+        var fim = Environment.TickCount64 + 10_000;
+        JsonElement s;
+        while ((s = JsonSerializer.SerializeToElement(ExeDownload.Status())).GetProperty("fase").GetString() == "verificando")
+        {
+            Assert.True(Environment.TickCount64 < fim, "tempo esgotado");
+            Thread.Sleep(20);
+        }
+        Assert.Equal("pagina", s.GetProperty("fase").GetString());
+        Assert.Equal("", s.GetProperty("caminho").GetString());
+        Assert.False(JsonSerializer.SerializeToElement(ExeDownload.AbrirPasta()).GetProperty("ok").GetBoolean());
+    }
+
+    [Fact]
+    public void Pack_FechadoSemLeitor()
+    {
+        var chave = new byte[32];
+        Assert.False(Pack.Load(chave));
+        Assert.Throws<NotSupportedException>(() => Pack.Open(new byte[64], chave));
+        Assert.Throws<NotSupportedException>(() => Pack.BuildOf(new byte[64]));
+        Assert.Equal(0, Pack.Build);
+        Assert.Null(Pack.Files);
+    }
+
+    [Theory]
+    [InlineData("index.html", "text/html; charset=utf-8")]
+    [InlineData("js/palco-tela.js", "text/javascript; charset=utf-8")]
+    [InlineData("js/lang/palco-keys.JSON", "application/json; charset=utf-8")]
+    [InlineData("img/logo.svg", "image/svg+xml")]
+    [InlineData("fonts/a.woff2", "font/woff2")]
+    [InlineData("sem-extensao", "application/octet-stream")]
+    public void Pack_Mime(string caminho, string tipo) => Assert.Equal(tipo, Pack.Mime(caminho));
+}
