@@ -1,3 +1,4 @@
+extern alias app;
 using Xunit;
 using System.Text.Json;
 using DorveFen.Banco;
@@ -55,7 +56,7 @@ public sealed class BancoTests : IDisposable
     {
         Directory.CreateDirectory(Local.Pasta);
         File.WriteAllBytes(Local.Caminho(id), new byte[1000]);
-        Local.Mudar(d => d.Videos[id] = new ItemLocal { Arquivo = Local.NomeArquivo(id), Nome = id, Tamanho = 1000, Sha256 = "00", Cofre = new CofreInfo() });
+        Local.Mudar(d => d.Videos[id] = new ItemLocal { Arquivo = Local.NomeArquivo(id), Nome = id, Tamanho = 1000, Sha256 = "00", Cofre = new app::DorveFen.Banco.CofreInfo() });
     }
 
     [Fact]
