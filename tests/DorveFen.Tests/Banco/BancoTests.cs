@@ -22,7 +22,7 @@ public sealed class BancoTests : IDisposable
         Config.DirDados = Path.Combine(raiz, "dados");
         Config.ChaveCatalogo = ContentUpdate.ReleasePub;
         Config.ChaveCofre = License.ChavePublica;
-        Config.Servidor = () => "http://127.0.0.1:" + ServidorLocal.PortaLivre();   // ninguém ouvindo
+        Config.Servidor = () => "http://127.0.0.1:" + Show.Pagina.PortaTcp();   // ninguém ouvindo
         Servico.RenovarLicenca = () => Task.FromResult(false);
         Local.Recarregar();
         Catalogo.Limpar();
@@ -149,7 +149,7 @@ public sealed class BancoTests : IDisposable
         Assert.Equal(3, srv.Pedidos.Count(p => p == "GET /api/banco/catalogo"));
         Assert.False(File.Exists(Path.Combine(Config.DirDados, "catalogo.json")));
 
-        Config.Servidor = () => "http://127.0.0.1:" + ServidorLocal.PortaLivre();
+        Config.Servidor = () => "http://127.0.0.1:" + Show.Pagina.PortaTcp();
         var off = Rota("GET", "banco/catalogo");
         Assert.Equal("sem_conexao", S(off, "erro"));
         Assert.True(off.GetProperty("offline").GetBoolean());

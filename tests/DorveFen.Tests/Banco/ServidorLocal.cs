@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 
 namespace DorveFen.Tests.Banco;
@@ -14,19 +13,10 @@ sealed class ServidorLocal : IDisposable
 
     public ServidorLocal()
     {
-        Url = "http://127.0.0.1:" + PortaLivre();
+        Url = "http://127.0.0.1:" + Show.Pagina.PortaTcp();
         http.Prefixes.Add(Url + "/");
         http.Start();
         _ = Task.Run(Atender);
-    }
-
-    public static int PortaLivre()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        int p = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return p;
     }
 
     async Task Atender()
