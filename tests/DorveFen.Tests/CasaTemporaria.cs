@@ -1,5 +1,9 @@
 using System.Runtime.CompilerServices;
 
+// The areas share the process's global state (RecursosTeste, the Deck queue, the home folder):
+// test classes run one after another.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace DorveFen.Tests;
 
 static class CasaTemporaria
