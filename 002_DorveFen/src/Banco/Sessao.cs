@@ -29,7 +29,8 @@ public static class Sessao
         iniciada = true;
         dono = new Mutex(false, Config.NomeTrava);
         // o vigia da vez anterior pode estar no meio de uma volta: ele solta ao ver o app aberto
-        try { temDono = dono.WaitOne(3 * Intervalo); } catch (AbandonedMutexException) { temDono = true; }
+        try { dono.WaitOne(); } catch (AbandonedMutexException) { }
+        temDono = true;
         if (Config.LancarVigia) LancarVigia();
         relogio = new System.Threading.Timer(_ => Conferir(), null, 0, Intervalo);
     }
