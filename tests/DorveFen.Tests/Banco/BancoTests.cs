@@ -170,12 +170,13 @@ public sealed class BancoTests : IDisposable
     [Fact]
     public void Fila_PausaCancelaETentaDeNovo_SemChaveNadaBaixa()
     {
-        // o servidor recusa a concessão do cofre e teria o link e o arquivo; sem a chave nada disso é pedido
+        // O servidor recusa tudo, como um real sem concessão para esta máquina. O download começa pela chave do
+        // cofre (GarantirChave, antes do link e do arquivo); aqui o pedido da chave nem sai, porque o par da
+        // máquina (Chaves.PubMaquina) precisa do DPAPI: a falta da chave conta como falha de conexão, e o item
+        // espera para tentar de novo sem nunca pedir o link nem o arquivo.
         using var srv = new ServidorLocal();
         Config.Servidor = () => srv.Url;
-        srv.Responder = rota => rota == "POST /api/banco/cofre"
-            ? (403, "application/json", """{"erro":"sem_permissao","pedidoPendente":false}""")
-            : (200, "application/json", JsonSerializer.Serialize(new { url = srv.Url + "/v/arquivo.mov" }));
+        srv.Responder = _ => (403, "application/json", """{"erro":"sem_permissao","pedidoPendente":false}""");
         var espera = Baixador.Espera;
         try
         {
@@ -204,7 +205,8 @@ public sealed class BancoTests : IDisposable
             Assert.Equal(Baixador.MaxFalhasSemAvanco, T("a").Tentativas);
         }
         finally { Baixador.Espera = espera; }
-        Assert.DoesNotContain(srv.Pedidos, p => p is "POST /api/banco/link" || p.StartsWith("GET /v/"));
+        Assert.Equal("sem_conexao", Baixador.Achar("a")!.Erro);
+        Assert.DoesNotContain(srv.Pedidos, p => p is "POST /api/banco/link" || p.StartsWith("GET "));
         Assert.False(File.Exists(Local.Caminho("a")));
         Assert.Null(Local.Item("a"));
     }

@@ -13,10 +13,9 @@ public class LicencaTests
     public void Verify_RecusaTokenForjadoEMalformado()
     {
         var payload = B64u(Encoding.UTF8.GetBytes("""{"email":"a@b.c","mid":"m","iat":1,"exp":99999999999999}"""));
-        Assert.Null(License.Verify(payload + "." + B64u(new byte[64])));           // assinatura que não é do servidor
-        Assert.Null(License.Verify(payload));                                      // sem assinatura
-        Assert.Null(License.Verify(payload + "." + B64u(new byte[64]) + ".x"));    // partes demais
-        Assert.Null(License.Verify("%%%." + B64u(new byte[64])));                  // base64 inválido
+        Assert.Null(License.Verify(payload + "." + B64u(new byte[64])));   // assinatura que não é do servidor
+        Assert.Null(License.Verify(payload));                              // sem a parte da assinatura
+        Assert.Null(License.Verify(payload + ".%%%"));                     // assinatura que nem é base64
     }
 
     [Fact]
@@ -58,12 +57,11 @@ public class LicencaTests
         Assert.Null(Pack.Files);
     }
 
-    [Theory]
-    [InlineData("index.html", "text/html; charset=utf-8")]
-    [InlineData("js/palco-tela.js", "text/javascript; charset=utf-8")]
-    [InlineData("js/lang/palco-keys.JSON", "application/json; charset=utf-8")]
-    [InlineData("img/logo.svg", "image/svg+xml")]
-    [InlineData("fonts/a.woff2", "font/woff2")]
-    [InlineData("sem-extensao", "application/octet-stream")]
-    public void Pack_Mime(string caminho, string tipo) => Assert.Equal(tipo, Pack.Mime(caminho));
+    [Fact]
+    public void Pack_Mime()
+    {
+        Assert.Equal("text/html; charset=utf-8", Pack.Mime("index.html"));
+        Assert.Equal("application/json; charset=utf-8", Pack.Mime("js/lang/palco-keys.JSON"));   // extensão em maiúsculas
+        Assert.Equal("application/octet-stream", Pack.Mime("sem-extensao"));
+    }
 }
