@@ -22,8 +22,8 @@ public static partial class Rotas
                     return await DiagnosticoRede.Rota(rota, d);
                 case "nova/procurar":
                     return await Procurar(d);
-                case "nova/rede-ocupada":
-                    return RedeOcupadaRota(method, d);
+                case "nova/rede-ocupada" when method == "POST":
+                    return FecharProgramas(d);
             }
             await trava.WaitAsync();
             try
@@ -32,7 +32,6 @@ public static partial class Rotas
                 {
                     case "nova/abrir": return await Abrir(Str(d, "id"), Str(d, "senha"));
                     case "nova/fechar": await Fechar(); return Resultado.Ok();
-                    case "nova/conexao": return new { ok = true, conectado = atual?.Info, cap = atual?.Cap, ultimo = Ultimo };
                 }
                 if (atual is not { } p) return Resultado.Erro("Nenhuma processadora conectada: procure e abra uma antes.");
                 var r = await Operacao(p, method, rota, d);
@@ -50,20 +49,20 @@ public static partial class Rotas
     /// <summary>Procura em todas as linhas, ou só no endereço dado (IP[:porta] ou "USB").</summary>
     private static async Task<object> Procurar(JsonElement d)
     {
-        using var prazo = new CancellationTokenSource(TimeSpan.FromSeconds(30));
         var endereco = Str(d, "endereco").Trim();
         if (endereco.Length == 0)
         {
-            var (achados, avisos) = await Descoberta.ProcurarTodos(prazo.Token);
+            var (achados, avisos) = await Descoberta.ProcurarTodos(CancellationToken.None);
             return new { ok = true, aparelhos = achados, avisos };
         }
-        if (await Descoberta.PorEndereco(endereco, prazo.Token) is { } a)
+        var t0 = DateTime.UtcNow;
+        if (await Descoberta.PorEndereco(endereco, CancellationToken.None) is { } a)
             return new { ok = true, aparelhos = new[] { a }, avisos = Array.Empty<string>() };
         var usb = endereco.StartsWith("usb", StringComparison.OrdinalIgnoreCase);
         return new
         {
             ok = false, aparelhos = Array.Empty<Aparelho>(), avisos = ProcessadorClassico.UltimosAvisos,
-            ocupada = RedeOcupada.Ultima is { } o && !usb && endereco.StartsWith(o.Ip, StringComparison.Ordinal) ? RedeOcupada.Tela(o) : null,
+            ocupada = RedeOcupada.Desde(t0) is { } o ? RedeOcupada.Tela(o) : null,
             erro = usb ? "Nenhuma processadora respondeu pelo USB." : await Diagnostico(endereco),
         };
     }
@@ -88,17 +87,12 @@ public static partial class Rotas
         }
     }
 
-    /// <summary>GET: quem estava com a porta da VX na última falha; POST {pids, endereco}: fecha esses programas.</summary>
-    private static object RedeOcupadaRota(string method, JsonElement d)
+    /// <summary>{pids, endereco}: fecha os programas que a resposta "ocupada" listou.</summary>
+    private static object FecharProgramas(JsonElement d)
     {
-        if (method == "POST")
-        {
-            var pids = d.ValueKind == JsonValueKind.Object && d.TryGetProperty("pids", out var l) && l.ValueKind == JsonValueKind.Array
-                ? l.EnumerateArray().Where(x => x.TryGetInt32(out _)).Select(x => x.GetInt32()).ToList() : [];
-            return RedeOcupada.FecharProgramas(pids, Str(d, "endereco"));
-        }
-        if (Bool(d, "esquecer")) RedeOcupada.Esquecer();
-        return new { ok = true, ocupada = RedeOcupada.Ultima is { } o ? RedeOcupada.Tela(o) : null };
+        var pids = d.ValueKind == JsonValueKind.Object && d.TryGetProperty("pids", out var l) && l.ValueKind == JsonValueKind.Array
+            ? l.EnumerateArray().Where(x => x.TryGetInt32(out _)).Select(x => x.GetInt32()).ToList() : [];
+        return RedeOcupada.FecharProgramas(pids, Str(d, "endereco"));
     }
 
     private static object UsarPlano(ProcessadorClassico p, byte[] scr)
@@ -117,7 +111,7 @@ public static partial class Rotas
         switch (rota)
         {
             case "nova/estado":
-                return cla != null ? await cla.Estado(PlanoPortas(d)) : pro != null ? await pro.Estado() : SoClassica();
+                return cla != null ? await cla.Estado(PlanoPortas(d)) : SoClassica();
             case "nova/monitor":
                 return cla != null ? await cla.Monitorar(Bool(d, "forcar"), Bool(d, "receptoras"), PlanoPortas(d)) : SoClassica();
             case "nova/topologia":
@@ -177,7 +171,7 @@ public static partial class Rotas
             case "nova/mapping":
             case "nova/mapping-teste":
                 if (!p.Cap.Mapping) return Resultado.NaoSuporta(SemMapping(p));
-                if (!post) return cla != null ? await cla.LerMapping() : new { ok = true, on = pro!.MappingLigado, lido = false };
+                if (!post) return cla != null ? await cla.LerMapping() : new { ok = true, on = mappingLigado, lido = false };
                 var on = rota == "nova/mapping-teste" && !(d.ValueKind == JsonValueKind.Object && d.TryGetProperty("on", out _)) || Bool(d, "on");
                 var m = Lembrar(on, cla != null ? await cla.Mapping(on) : await pro!.Mapping(on));
                 return rota == "nova/mapping-teste" && pro != null

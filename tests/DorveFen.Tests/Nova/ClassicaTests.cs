@@ -99,7 +99,7 @@ public sealed class ClassicaTests(SimuladorAchado achado) : IClassFixture<Simula
     public void AbrirEstadoComandosEFechar()
     {
         AbrirSimulador();
-        Assert.Equal(Endereco, Rota("GET", "nova/conexao").GetProperty("conectado").GetProperty("Endereco").GetString());
+        Assert.Equal(Endereco, Rotas.Conectado?.Endereco);
 
         var estado = Rota("GET", "nova/estado");
         Assert.True(Ok(estado), Erro(estado));
@@ -112,7 +112,7 @@ public sealed class ClassicaTests(SimuladorAchado achado) : IClassFixture<Simula
         Assert.Equal(0xFF, sim.LerRx(0, 0, 0x02000100, 1)[0]);
 
         Assert.True(Ok(Rota("POST", "nova/fechar")));
-        Assert.Equal(JsonValueKind.Null, Rota("GET", "nova/conexao").GetProperty("conectado").ValueKind);
+        Assert.Null(Rotas.Conectado);
     }
 
     [Fact]

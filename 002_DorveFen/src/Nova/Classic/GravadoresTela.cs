@@ -30,20 +30,9 @@ public static class GravadoresTela
     public static string MotivoSem(string modelo) =>
         $"O envio direto da tela ainda não existe para a {modelo}: use o NovaLCT (Screen Configuration › Send to HW).";
 
-    /// <summary>O que nenhum gravador escreve, ou null: a gravação em flash (só pela gravação da
-    /// VX1000), renumerar a cascata e a identificação da processadora (modelo, pacote, série, nome).</summary>
-    public static string? Proibido(PassoEscrita p)
-    {
-        if (p.Endereco is 0x01000001 or 0x01000011) return "gravação em flash (só pela gravação da VX1000)";
-        if (p.Tipo == TipoDestino.Processadora)
-        {
-            if (p.Endereco == 0x01000000) return "renumerar a cascata";
-            ulong ini = p.Endereco, fim = ini + (ulong)p.Dados.Length;
-            foreach (var (e, n) in new[] { (Reg.Modelo, 2), (Reg.TamanhoPacoteFlag, 3), (Reg.Serie, 8), (Reg.Nome, 88) })
-                if (ini < e + (ulong)n && e < fim) return $"a identificação da processadora (0x{e:X8})";
-        }
-        return null;
-    }
+    /// <summary>O que nenhum gravador escreve, ou null: a gravação em flash é só da gravação da VX1000.</summary>
+    public static string? Proibido(PassoEscrita p) =>
+        p.Endereco is 0x01000001 or 0x01000011 ? "gravação em flash (só pela gravação da VX1000)" : null;
 
     /// <summary>Lê de uma placa que pode estar ocupada com a escrita de agora há pouco: se ela
     /// não respondeu (ack 1), espera <see cref="EsperaReleituraMs"/> e lê mais uma vez.</summary>

@@ -9,7 +9,6 @@ namespace DorveFen.Nova.Pro;
 public sealed class ProProcessador : IProcessador
 {
     private readonly ProCliente c;
-    private bool mappingLigado;
 
     public Aparelho Info { get; }
     public Capacidades Cap { get; } = new(true, true, true, true, true, true, true, true,
@@ -35,20 +34,6 @@ public sealed class ProProcessador : IProcessador
             return Resultado.Ok(new { ok = true, dados = extra, resposta = d });
         }
         catch (ProCliente.ErroApi e) { return Resultado.Erro($"{oque}: {e.Message}"); }
-    }
-
-    public async Task<object> Estado()
-    {
-        try
-        {
-            var s = await c.Get("node/summary?nodeId=1", 3);
-            return Resultado.Ok(new
-            {
-                ok = true, linha = Info.Linha, modelo = Info.Modelo, nome = Info.Nome, serie = Info.Serie,
-                firmware = s?["version"]?.ToString() ?? Info.Firmware, conexao = c.Rota.ToString(), resumo = s,
-            });
-        }
-        catch (ProCliente.ErroApi e) { return Resultado.Erro(e.Message); }
     }
 
     public Task<object> Brilho(double pct)
@@ -100,7 +85,6 @@ public sealed class ProProcessador : IProcessador
         try
         {
             var d = await c.Put("screen/mapping", new { enable = on });
-            mappingLigado = on;
             linhas.Add("respondeu ok" + (d is null ? "" : ": " + d.ToJsonString()));
             return new { ok = true, on };
         }
@@ -111,8 +95,6 @@ public sealed class ProProcessador : IProcessador
         }
         finally { UltimoTesteMapping = linhas; }
     }
-
-    public bool MappingLigado => mappingLigado;
 
     public async Task<object> Camadas()
     {
