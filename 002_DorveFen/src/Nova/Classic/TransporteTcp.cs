@@ -57,7 +57,7 @@ public sealed class TransporteTcp : ITransporteClassico
 
     public async Task<Quadro55AA> Trocar(byte[] quadro, int timeoutMs, CancellationToken ct)
     {
-        // A sequência e o endereço do pedido identificam a resposta dele.
+        // A sequência do pedido identifica a resposta dele.
         if (Pacote55AA.TentarLer(quadro, out var pedido, out _) != Pacote55AA.Leitura.Completo || pedido is null)
             throw new ArgumentException("quadro 55 AA inválido", nameof(quadro));
         await vez.WaitAsync(ct);
@@ -78,8 +78,7 @@ public sealed class TransporteTcp : ITransporteClassico
                         if (l == Pacote55AA.Leitura.Incompleto) break;
                         Buffer.BlockCopy(buf, usados, buf, 0, qtd - usados);
                         qtd -= usados;
-                        if (l == Pacote55AA.Leitura.Completo && q!.EhResposta && q.Sequencia == pedido.Sequencia &&
-                            q.Endereco == pedido.Endereco)
+                        if (l == Pacote55AA.Leitura.Completo && q!.EhResposta && q.Sequencia == pedido.Sequencia)
                             return q;
                     }
                     if (qtd == buf.Length) qtd = 0; // lixo que não forma quadro: descarta
