@@ -6,7 +6,7 @@ namespace DorveFen.Motor;
 public sealed class DecodPcmMov : IDecodAudio, IDisposable       // PCM cru (sowt/twos/raw 8-bit): Canais · Taxa · Ler(dst,out t em s) · Buscar(s)
 {
     /// Confere se a trilha PCM cru (sowt/twos/raw 8 bits) é tocável.
-    public static bool Serve(TrilhaMov a)
+    public static bool Serve(TrilhaMov? a)
     {
         // The negated comparison also rejects a NaN rate.
         if (a == null || a.Canais < 1 || a.Canais > 8 || !(a.Taxa >= 8000)) return false;

@@ -16,7 +16,7 @@ public interface IFonteMov
 
 public interface IAbridorPlaca
 {
-    IPlacaDispositivo Dispositivo(string dispId, out int hr);
+    IPlacaDispositivo? Dispositivo(string dispId, out int hr);
     string Padrao();
 }
 
