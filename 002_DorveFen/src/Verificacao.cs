@@ -9,15 +9,13 @@ namespace DorveFen;
 /// Verificação do app instalado ("DorveFen.exe --verificar"): abre com a licença guardada, sem
 /// login, sem rede e sem nenhuma janela que tome o foco ou a tela; quando a página carrega, passa
 /// pelas rotas que não abrem nada, diz cada resposta a quem chamou e sai com o próprio código.
-/// Códigos: 0 tudo respondeu, 1 alguma rota falhou, 2 linha de comando errada, 3 a página não
-/// carregou no prazo (4, 5 e 7 são do Program e da MainForm).
+/// Códigos: 0 tudo respondeu, 1 alguma rota falhou, 2 linha de comando errada (4, 5 e 7 são do
+/// Program e da MainForm).
 /// </summary>
 public static class Verificacao
 {
     public const string Opcao = "--verificar";
-    public const int Ok = 0, Falhou = 1, Argumentos = 2, SemPagina = 3;
-    /// <summary>Prazo para a página carregar depois que a janela abriu.</summary>
-    public const int PrazoPaginaMs = 120000;
+    public const int Ok = 0, Falhou = 1, Argumentos = 2;
 
     public static bool Ativo { get; private set; }
 
@@ -118,14 +116,11 @@ public static class Verificacao
         ("GET", "motor/estado"), ("GET", "motor/atalho"), ("GET", "motor/atalho-blackout"), ("GET", "exedl"),
     };
 
-    static int iniciado;
-
-    /// <summary>Fora da verificação não faz nada. Nela, espera a página carregar (no máximo
-    /// <see cref="PrazoPaginaMs"/>), roda o percurso fora da thread da janela e fecha o app com o
-    /// código do resultado.</summary>
+    /// <summary>Fora da verificação não faz nada. Nela, espera a página carregar, roda o percurso
+    /// fora da thread da janela e fecha o app com o código do resultado.</summary>
     public static void IniciarAutoTeste(MainForm f, CoreWebView2 cw, Func<string, string, JsonElement, object?> helper)
     {
-        if (!Ativo || Interlocked.Exchange(ref iniciado, 1) != 0) return;
+        if (!Ativo) return;
         var carregou = 0;
         cw.NavigationCompleted += (_, a) =>
         {
@@ -133,12 +128,6 @@ public static class Verificacao
             Falar("página carregada" + (a.IsSuccess ? "" : " (" + a.HttpStatusCode + ")"));
             Task.Run(() => Encerrar(f, Percorrer(helper)));
         };
-        _ = Task.Delay(PrazoPaginaMs).ContinueWith(_ =>
-        {
-            if (Interlocked.Exchange(ref carregou, 1) != 0) return;
-            Falar($"a página não carregou em {PrazoPaginaMs / 1000} s");
-            Encerrar(f, SemPagina);
-        });
     }
 
     /// <summary>Passa por cada rota do percurso, diz a resposta e confere o atalho global, a amostra
