@@ -5,7 +5,7 @@ namespace DorveFen;
 
 /// <summary>
 /// Os monitores do Windows para a página: lista (nome GDI "\\.\DISPLAYn", o mesmo id de monitor do
-/// motor; nome do EDID, posição, Hz, principal, tamanho do sinal, HDR) e as trocas da tela de
+/// motor; nome do EDID, posição, Hz, principal, tamanho do sinal) e as trocas da tela de
 /// configurações: estender, modo (resolução e Hz), HDR e monitor principal.
 /// </summary>
 static class Displays
@@ -29,7 +29,6 @@ static class Displays
                 hz = c is { Hz: > 0 } ? Math.Round(c.Hz, 2) : dm.Value.dmDisplayFrequency,
                 primary = (dd.StateFlags & DISPLAY_DEVICE_PRIMARY_DEVICE) != 0,
                 signalW = c?.SinalW ?? 0, signalH = c?.SinalH ?? 0,
-                hdrSupported = c?.HdrSuportado ?? false, hdr = c?.HdrLigado ?? false,
             });
         }
         return new { ok = true, displays = lista };
@@ -43,18 +42,15 @@ static class Displays
         return r == 0 ? new { ok = true } : new { ok = false, erro = "win32_" + r };
     }
 
-    /// <summary>{gdi, w, h, hz}: resolução e frequência de um monitor (testadas antes de aplicar).</summary>
+    /// <summary>{gdi, w, h, hz}: resolução e frequência de um monitor.</summary>
     public static object Mode(JsonElement d)
     {
         var gdi = Str(d, "gdi");
         if (Modo(gdi) is not { } dm) return new { ok = false, erro = "monitor" };
         int w = Int(d, "w"), h = Int(d, "h"), hz = Int(d, "hz");
-        if (w <= 0 || h <= 0) return new { ok = false, erro = "modo" };
         dm.dmPelsWidth = (uint)w; dm.dmPelsHeight = (uint)h;
         dm.dmFields = DM_PELSWIDTH | DM_PELSHEIGHT;
         if (hz > 0) { dm.dmDisplayFrequency = (uint)hz; dm.dmFields |= DM_DISPLAYFREQUENCY; }
-        var t = ChangeDisplaySettingsEx(gdi, ref dm, 0, CDS_TEST, 0);
-        if (t != DISP_CHANGE_SUCCESSFUL) return new { ok = false, erro = "modo", codigo = t };
         var r = ChangeDisplaySettingsEx(gdi, ref dm, 0, CDS_UPDATEREGISTRY, 0);
         MainForm.Log($"displays: {gdi} {w}×{h}@{hz} → {r}");
         return new { ok = r == DISP_CHANGE_SUCCESSFUL || r == DISP_CHANGE_RESTART, reiniciar = r == DISP_CHANGE_RESTART, codigo = r };
@@ -65,7 +61,6 @@ static class Displays
     {
         var gdi = Str(d, "gdi");
         if (!Caminhos().TryGetValue(gdi, out var c)) return new { ok = false, erro = "monitor" };
-        if (!c.HdrSuportado) return new { ok = false, erro = "sem_hdr" };
         var on = d.ValueKind == JsonValueKind.Object && d.TryGetProperty("on", out var o) && o.ValueKind == JsonValueKind.True;
         var buf = Marshal.AllocHGlobal(24);
         try
@@ -119,10 +114,10 @@ static class Displays
         return EnumDisplayDevices(gdi, 0, ref m, 0) ? m.DeviceString : "";
     }
 
-    sealed record Caminho(uint AdaptadorBaixo, int AdaptadorAlto, uint Alvo, string Nome, double Hz, int SinalW, int SinalH, bool HdrSuportado, bool HdrLigado);
+    sealed record Caminho(uint AdaptadorBaixo, int AdaptadorAlto, uint Alvo, string Nome, double Hz, int SinalW, int SinalH);
 
-    /// <summary>Os caminhos ativos do Windows (QueryDisplayConfig), pelo nome GDI da origem: nome do
-    /// EDID, Hz exato e tamanho do sinal, e o HDR do alvo.</summary>
+    /// <summary>Os caminhos ativos do Windows (QueryDisplayConfig), pelo nome GDI da origem: o alvo,
+    /// nome do EDID, Hz exato e tamanho do sinal.</summary>
     static Dictionary<string, Caminho> Caminhos()
     {
         var r = new Dictionary<string, Caminho>(StringComparer.OrdinalIgnoreCase);
@@ -141,8 +136,6 @@ static class Displays
                 var gdi = Marshal.PtrToStringUni(buf + 20) ?? "";
                 Cabecalho(buf, DISPLAYCONFIG_DEVICE_INFO_GET_TARGET_NAME, 420, p.AlvoAdaptadorBaixo, p.AlvoAdaptadorAlto, p.AlvoId);
                 var nome = DisplayConfigGetDeviceInfo(buf) == 0 ? Marshal.PtrToStringUni(buf + 36) ?? "" : "";
-                Cabecalho(buf, DISPLAYCONFIG_DEVICE_INFO_GET_ADVANCED_COLOR_INFO, 32, p.AlvoAdaptadorBaixo, p.AlvoAdaptadorAlto, p.AlvoId);
-                var cor = DisplayConfigGetDeviceInfo(buf) == 0 ? (uint)Marshal.ReadInt32(buf, 20) : 0u;
                 double hz = 0; int sw = 0, sh = 0;
                 if (p.AlvoModo < nm && modos[p.AlvoModo].Tipo == DISPLAYCONFIG_MODE_INFO_TYPE_TARGET)
                 {
@@ -150,7 +143,7 @@ static class Displays
                     if (m.VSyncDen != 0) hz = (double)m.VSyncNum / m.VSyncDen;
                     sw = (int)m.AtivoCx; sh = (int)m.AtivoCy;
                 }
-                r[gdi] = new Caminho(p.AlvoAdaptadorBaixo, p.AlvoAdaptadorAlto, p.AlvoId, nome, hz, sw, sh, (cor & 1) != 0, (cor & 2) != 0);
+                r[gdi] = new Caminho(p.AlvoAdaptadorBaixo, p.AlvoAdaptadorAlto, p.AlvoId, nome, hz, sw, sh);
             }
         }
         finally { Marshal.FreeHGlobal(buf); }
@@ -168,12 +161,12 @@ static class Displays
     const uint DISPLAY_DEVICE_ATTACHED_TO_DESKTOP = 0x1, DISPLAY_DEVICE_PRIMARY_DEVICE = 0x4;
     const int ENUM_CURRENT_SETTINGS = -1;
     const uint DM_POSITION = 0x20, DM_PELSWIDTH = 0x80000, DM_PELSHEIGHT = 0x100000, DM_DISPLAYFREQUENCY = 0x400000;
-    const uint CDS_UPDATEREGISTRY = 0x1, CDS_TEST = 0x2, CDS_SET_PRIMARY = 0x10, CDS_NORESET = 0x10000000;
+    const uint CDS_UPDATEREGISTRY = 0x1, CDS_SET_PRIMARY = 0x10, CDS_NORESET = 0x10000000;
     const int DISP_CHANGE_SUCCESSFUL = 0, DISP_CHANGE_RESTART = 1;
     const uint QDC_ONLY_ACTIVE_PATHS = 0x2, SDC_TOPOLOGY_EXTEND = 0x4, SDC_APPLY = 0x80;
     const int DISPLAYCONFIG_MODE_INFO_TYPE_TARGET = 2;
     const int DISPLAYCONFIG_DEVICE_INFO_GET_SOURCE_NAME = 1, DISPLAYCONFIG_DEVICE_INFO_GET_TARGET_NAME = 2,
-              DISPLAYCONFIG_DEVICE_INFO_GET_ADVANCED_COLOR_INFO = 9, DISPLAYCONFIG_DEVICE_INFO_SET_ADVANCED_COLOR_STATE = 10;
+              DISPLAYCONFIG_DEVICE_INFO_SET_ADVANCED_COLOR_STATE = 10;
 
     [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
     struct DISPLAY_DEVICE
