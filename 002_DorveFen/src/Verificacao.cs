@@ -88,7 +88,7 @@ public static class Verificacao
     /// <summary>Rotas que abrem janela ou diálogo, reiniciam ou saem da conta.</summary>
     static readonly HashSet<string> Proibidas = new(StringComparer.Ordinal)
     {
-        "apres/pick", "apres/open", "apres/focus", "apres/audio-mixer",
+        "apres/pick", "apres/open", "apres/focus", "apres/audio-mixer", "apres/midias/escolher", "apres/midias/loja",
         "evento/pickimg", "evento/pickdir", "evento/relatorio", "evento/abrirpasta", "mesa/registro/exportar",
         "midias/procurar", "dxv/escolher", "dxv/alley", "fxopen",
         "motor/video-escolher", "motor/relatorio", "motor/relatorio-abrir", "motor/audio-mixer-windows",
@@ -96,7 +96,7 @@ public static class Verificacao
         "exedl/open", "open-settings", "open-download", "logout",
         "displays/identificar", "mapping/mostrar", "rzrestart", "rzopen", "rzpick",
         "palco/janela", "palco/firewall", "banco/pasta",
-        "nova/usb/pasta-drivers", "nova/usb/referencia", "nova/usb/devolver", "nova/usb/devolver-a",
+        "nova/rcfg", "nova/usb/pasta-drivers", "nova/usb/referencia", "nova/usb/devolver", "nova/usb/devolver-a", "nova/usb/parar-servico",
     };
     static readonly string[] ProibidasPrefixo = { "arquivo/", "unico/", "novalct/" };
 
