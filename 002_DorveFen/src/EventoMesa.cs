@@ -182,7 +182,7 @@ public static class EventoMesa {
     /// O que o modo ensaio recusa fazer na PROCESSADORA: os POST de escrita da nova.
     private static readonly HashSet<string> NovaEscreve = new(StringComparer.Ordinal) {
         "nova/brilho", "nova/padrao", "nova/preto", "nova/congelar", "nova/entrada", "nova/edid", "nova/preset",
-        "nova/enviar-tela", "nova/camada", "nova/mapping", "nova/mapping-teste",
+        "nova/enviar-tela", "nova/gravar-tela", "nova/giro", "nova/camada", "nova/mapping", "nova/mapping-teste",
     };
 
     /// O funil do ensaio: nega o que escreve na processadora.

@@ -1,3 +1,4 @@
+using System.Reflection;
 using System.Text.Json;
 
 namespace DorveFen.Tests.App;
@@ -12,6 +13,11 @@ sealed class Pasta : IDisposable
     /// <summary>A resposta de uma rota (objeto anônimo) como JSON para conferir.</summary>
     public static JsonElement Json(object? o) => JsonSerializer.SerializeToElement(o);
     public static JsonElement Corpo(string json) => JsonDocument.Parse(json).RootElement.Clone();
+
+    /// <summary>Uma rota pelo despachante da janela (MainForm.Helper), como a página a chama.</summary>
+    public static JsonElement Janela(string method, string rota, object? corpo = null) =>
+        Json(typeof(MainForm).GetMethod("Helper", BindingFlags.NonPublic | BindingFlags.Static)!
+            .Invoke(null, [method, rota, JsonSerializer.SerializeToElement(corpo ?? new { })]));
 
     public static string Casa => CasaTemporaria.Caminho;
 }

@@ -1,11 +1,11 @@
 using System.Buffers.Binary;
 using System.Net;
 using System.Net.Sockets;
-using System.Reflection;
 using System.Text.Json;
 using DorveFen.Nova;
 using DorveFen.Nova.Classic;
 using Xunit;
+using static DorveFen.Tests.App.Pasta;
 using static DorveFen.Tests.Nova.Ambiente;
 
 namespace DorveFen.Tests.Nova;
@@ -216,9 +216,6 @@ public sealed class ClassicaTests(SimuladorAchado achado) : IClassFixture<Simula
     public void EnsaioDaMesa_RecusaAEscritaNaProcessadora()
     {
         // Pelo despachante da janela, como a página chama.
-        var helper = typeof(MainForm).GetMethod("Helper", BindingFlags.NonPublic | BindingFlags.Static)!;
-        JsonElement Janela(string method, string rota, object corpo) =>
-            JsonSerializer.SerializeToElement(helper.Invoke(null, [method, rota, JsonSerializer.SerializeToElement(corpo)]));
         AbrirSimulador();
         Assert.True(Ok(Janela("POST", "nova/brilho", new { valor = 20 })));
         Janela("POST", "mesa/ensaio", new { on = true });
@@ -228,6 +225,9 @@ public sealed class ClassicaTests(SimuladorAchado achado) : IClassFixture<Simula
             Assert.False(Ok(r));
             Assert.True(r.GetProperty("ensaio").GetBoolean());
             Assert.Equal(51, sim.LerRx(0, 0, 0x02000001, 1)[0]);
+            var gravacoes = sim.GravacoesProc;
+            Assert.True(Janela("POST", "nova/gravar-tela", new { }).GetProperty("ensaio").GetBoolean());
+            Assert.Equal(gravacoes, sim.GravacoesProc);
             // Ler a processadora continua valendo no ensaio.
             Assert.True(Ok(Janela("GET", "nova/estado", new { })));
         }
