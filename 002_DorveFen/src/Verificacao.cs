@@ -28,11 +28,11 @@ public static class Verificacao
         var outra = args.FirstOrDefault(a => a != Opcao);
         if (outra != null)
         {
-            Falar("verificação: argumento desconhecido: " + outra + " (uso: DorveFen.exe " + Opcao + ")");
+            Falar("argumento desconhecido: " + outra + " (uso: DorveFen.exe " + Opcao + ")");
             Ativo = false;
             return Argumentos;
         }
-        Falar("verificação: abrindo o DorveFen sem janela");
+        Falar("abrindo o DorveFen sem janela");
         return -1;
     }
 
@@ -155,7 +155,7 @@ public static class Verificacao
         falhas += Conferir("uso da máquina", () => Maquina.AmostraUnica() is { } u ? JsonSerializer.Serialize(u) : null);
         falhas += Conferir("relatório do motor", () =>
             MotorMesa.MontarRelatorio(MotorPonte.Atual, JsonDocument.Parse("{}").RootElement, out _)["resumo"]?.GetValue<string>());
-        Falar(falhas == 0 ? "verificação: tudo respondeu" : $"verificação: {falhas} falha(s)");
+        Falar(falhas == 0 ? "tudo respondeu" : $"{falhas} falha(s)");
         return falhas == 0 ? Ok : Falhou;
     }
 

@@ -15,8 +15,12 @@ public class VerificacaoTests
             Assert.False(Verificacao.Ativo);
             Assert.Equal(-1, Verificacao.Preparar(["--verificar"]));
             Assert.True(Verificacao.Ativo);
-            Assert.Equal(Verificacao.Argumentos, Verificacao.Preparar(["--verificar", "--outra"]));
+            var outra = "--outra-" + Guid.NewGuid().ToString("N");
+            Assert.Equal(Verificacao.Argumentos, Verificacao.Preparar(["--verificar", outra]));
             Assert.False(Verificacao.Ativo);
+            // a linha do log leva o prefixo da verificação uma vez só
+            var linha = File.ReadLines(Path.Combine(Path.GetTempPath(), "dorvefen-desktop.log")).Last(l => l.Contains(outra));
+            Assert.Equal($"verificação: argumento desconhecido: {outra} (uso: DorveFen.exe --verificar)", linha[9..]);
         }
         finally { Verificacao.Preparar([]); }
     }
