@@ -13,14 +13,17 @@ public static class Versions
     {
         var r = await ContentUpdate.Check().ConfigureAwait(false);
         // sem manifesto assinado (offline ou assinatura ruim): a resposta do ContentUpdate diz o porquê
-        if (ContentUpdate.Latest is not { } m || !m.TryGetProperty("exe", out var exe) || exe.ValueKind != System.Text.Json.JsonValueKind.Object)
-            return r;
+        if (ContentUpdate.Latest is not { } m) return r;
+        var current = Application.ProductVersion.Split('+')[0];
+        // manifesto assinado sem a parte exe: não há programa novo
+        if (!m.TryGetProperty("exe", out var exe) || exe.ValueKind != System.Text.Json.JsonValueKind.Object)
+            return new { available = false, current };
         LastUrl = "https://dorvefen.example" + Canal.Download;
         int build = exe.GetProperty("build").GetInt32();
         return new
         {
             available = build > ContentUpdate.ExeBuildAtual,
-            current = Application.ProductVersion.Split('+')[0],
+            current,
             build,
             version = exe.GetProperty("version").GetString(),
             url = LastUrl,

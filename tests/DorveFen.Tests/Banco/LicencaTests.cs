@@ -1,6 +1,8 @@
 using Xunit;
+using System.Reflection;
 using System.Text;
 using System.Text.Json;
+using static DorveFen.Tests.App.Pasta;
 
 namespace DorveFen.Tests.Banco;
 
@@ -28,6 +30,22 @@ public class LicencaTests
         var v = JsonSerializer.SerializeToElement(Versions.Check().GetAwaiter().GetResult());
         Assert.True(v.GetProperty("offline").GetBoolean());
         Assert.Null(Versions.LastUrl);
+    }
+
+    /// <summary>Um manifesto assinado sem a parte exe fala do pacote de conteúdo: "update" diz que não há programa novo.</summary>
+    [Fact]
+    public void Update_ManifestoSemExe()
+    {
+        // o que o ContentUpdate guarda depois de um manifesto de assinatura válida (a chave privada não está aqui)
+        var latest = typeof(ContentUpdate).GetField("latest", BindingFlags.NonPublic | BindingFlags.Static)!;
+        latest.SetValue(null, JsonDocument.Parse("""{"build":999,"version":"9.9","file":"app-999.lhpk","sha256":"00"}""").RootElement.Clone());
+        try
+        {
+            var v = Janela("GET", "update");
+            Assert.False(v.GetProperty("available").GetBoolean());
+            Assert.Equal(System.Windows.Forms.Application.ProductVersion.Split('+')[0], v.GetProperty("current").GetString());
+        }
+        finally { latest.SetValue(null, null); }
     }
 
     [Fact]
