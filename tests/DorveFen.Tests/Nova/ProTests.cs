@@ -55,6 +55,7 @@ public sealed class ProTests : IDisposable
         Assert.True(Ok(camada), camada.ToString());
         var put = aparelho.Pedidos.Single(p => p.Caminho == "/unico/v1/layer/window");
         Assert.Equal(("PUT", "t1"), (put.Metodo, put.Cabecalhos["token"]));
+        Assert.Equal(put.Corpo.Length.ToString(), put.Cabecalhos["Content-Length"]);
         var corpo = JsonDocument.Parse(put.Corpo).RootElement;
         Assert.Equal((2, 10, 20, 640, 360), (corpo.GetProperty("layerId").GetInt32(), corpo.GetProperty("x").GetInt32(),
             corpo.GetProperty("y").GetInt32(), corpo.GetProperty("width").GetInt32(), corpo.GetProperty("height").GetInt32()));

@@ -1,7 +1,8 @@
 using System.Net;
-using System.Net.Http.Json;
 using System.Net.Sockets;
 using System.Security.Authentication;
+using System.Text;
+using System.Text.Json;
 using System.Text.Json.Nodes;
 
 namespace DorveFen.Nova.Pro;
@@ -91,7 +92,7 @@ public sealed class ProCliente : IDisposable
             req.Headers.TryAddWithoutValidation("port", Rota.Porta.ToString());
             req.Headers.TryAddWithoutValidation("protocol", Rota.Proto);
         }
-        if (corpo != null) req.Content = JsonContent.Create(corpo);
+        if (corpo != null) req.Content = new StringContent(JsonSerializer.Serialize(corpo), Encoding.UTF8, "application/json");
         var oque = $"{metodo} {Rota.Endereco} {caminho}";
         using var prazo = new CancellationTokenSource(TimeSpan.FromSeconds(timeoutS));
         string txt;
