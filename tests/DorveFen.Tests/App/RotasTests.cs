@@ -52,6 +52,30 @@ public class RotasTests
     }
 
     [Fact]
+    public void ArquivoSalvaEAbreOEvento()
+    {
+        using var t = new Pasta();
+        const string evento = "{\"nome\":\"Festa de São João\",\"local\":\"Praça da Sé\"}";
+        var salvo = Janela("POST", "arquivo/salvar", new { conteudo = evento, caminho = t["festa.dorvefen"] });
+        Assert.True(salvo.GetProperty("ok").GetBoolean());
+        var aberto = Janela("POST", "arquivo/abrir", new { caminho = salvo.GetProperty("caminho").GetString() });
+        Assert.Equal(evento, aberto.GetProperty("conteudo").GetString());
+        Assert.Equal("vazio", Janela("POST", "arquivo/salvar", new { conteudo = "", caminho = t["festa.dorvefen"] }).GetProperty("erro").GetString());
+    }
+
+    [Fact]
+    public void EventoGuardaOPngUmaVez()
+    {
+        var png = Convert.ToBase64String(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G', 13, 10, 26, 10 });
+        var r = Janela("POST", "evento/save", new { name = "palco-1.png", pasta = "show-a", b64 = png });
+        var path = r.GetProperty("path").GetString()!;
+        Assert.Equal(Path.Combine(Casa, "DorveFen", "Efeitos", "Evento", "Exemplos", "show-a", "palco-1.png"), path);
+        Assert.Equal(Convert.FromBase64String(png), File.ReadAllBytes(path));
+        Assert.True(Janela("POST", "evento/save", new { name = "palco-1.png", pasta = "show-a", b64 = png }).GetProperty("existed").GetBoolean());
+        Assert.Equal("nome", Janela("POST", "evento/save", new { name = "../palco.png", b64 = png }).GetProperty("erro").GetString());
+    }
+
+    [Fact]
     public void FxsaveEmDuasPartesEWireSemPatch()
     {
         var casa = Pasta.Casa;

@@ -1,6 +1,10 @@
+using System.Diagnostics;
+using System.IO.Compression;
 using System.Runtime.InteropServices;
+using System.Text.Json;
 using DorveFen.Apresentacao;
 using Xunit;
+using static DorveFen.Tests.App.Pasta;
 using static DorveFen.Tests.Apresentacao.Apoio;
 
 namespace DorveFen.Tests.Apresentacao;
@@ -71,14 +75,49 @@ public class ArquivosTests
         var ppt = Path.Combine(Pasta(), "antigo.ppt");
         File.WriteAllBytes(ppt, new byte[] { 0xD0, 0xCF, 0x11, 0xE0 });
         Assert.True(J(Midias.Rota("POST", "apres/midias/converter", J(new { path = ppt }))).GetProperty("ok").GetBoolean());
-        System.Text.Json.JsonElement job = default;
-        for (int i = 0; i < 100; i++)
+        Assert.Equal("nada", FimDoJob().GetProperty("erro").GetString());
+    }
+
+    /// <summary>Um .pptx com um vídeo H.264 embutido em .mov: pela janela, o ffmpeg converte e a cópia
+    /// leva o .mp4 no lugar, com o slide apontando para ele.</summary>
+    [Fact]
+    public void ConverterVideoEmbutidoComFfmpeg()
+    {
+        var ff = (Environment.GetEnvironmentVariable("PATH") ?? "").Split(':').Select(p => Path.Combine(p, "ffmpeg")).FirstOrDefault(File.Exists);
+        Assert.True(ff != null, "falta o ffmpeg (apt-get install ffmpeg)");
+        var pasta = Pasta();
+        var mov = Path.Combine(pasta, "clip.mov");
+        using (var p = Process.Start(new ProcessStartInfo(ff!, $"-hide_banner -nostdin -y -f lavfi -i testsrc=size=64x64:rate=10 -t 1 -c:v libx264 -pix_fmt yuv420p \"{mov}\"") { RedirectStandardError = true }))
+        { p!.StandardError.ReadToEnd(); p.WaitForExit(); }
+        var pptx = Pptx(pasta, "show.pptx", ("ppt/slides/_rels/slide1.xml.rels",
+            "<Relationships xmlns=\"http://schemas.openxmlformats.org/package/2006/relationships\"><Relationship Id=\"rId2\" Type=\"http://schemas.openxmlformats.org/officeDocument/2006/relationships/video\" Target=\"../media/media1.mov\"/></Relationships>"));
+        using (var z = ZipFile.Open(pptx, ZipArchiveMode.Update)) z.CreateEntryFromFile(mov, "ppt/media/media1.mov");
+        try
+        {
+            FfmpegLocal.Forcar = ff;
+            Assert.True(Janela("POST", "apres/midias/converter", new { path = pptx, ffmpeg = true }).GetProperty("ok").GetBoolean());
+            var job = FimDoJob();
+            Assert.True(job.GetProperty("fim").GetBoolean(), job.ToString());
+            Assert.Equal("ffmpeg", job.GetProperty("itens")[0].GetProperty("motor").GetString());
+            using var copia = ZipFile.OpenRead(job.GetProperty("copia").GetString()!);
+            Assert.Null(copia.GetEntry("ppt/media/media1.mov"));
+            Assert.True(copia.GetEntry("ppt/media/media1.mp4")!.Length > 0);
+            using var rels = copia.GetEntry("ppt/slides/_rels/slide1.xml.rels")!.Open();
+            Assert.Contains("Target=\"../media/media1.mp4\"", new StreamReader(rels).ReadToEnd());
+        }
+        finally { FfmpegLocal.Forcar = null; }
+    }
+
+    static JsonElement FimDoJob()
+    {
+        JsonElement job = default;
+        for (int i = 0; i < 600; i++)
         {
             job = J(Midias.Rota("GET", "apres/midias/job", Vazio));
             if (!job.GetProperty("rodando").GetBoolean()) break;
             Thread.Sleep(50);
         }
         Assert.False(job.GetProperty("rodando").GetBoolean());
-        Assert.Equal("nada", job.GetProperty("erro").GetString());
+        return job;
     }
 }

@@ -1,9 +1,11 @@
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Text;
 using System.Text.Json;
 using DorveFen.Apresentacao;
 using Xunit;
+using static DorveFen.Tests.App.Pasta;
 using static DorveFen.Tests.Apresentacao.Apoio;
 
 namespace DorveFen.Tests.Apresentacao;
@@ -83,6 +85,22 @@ public class ServicoTests
         Assert.Equal("estatico", File.ReadAllText(Path.Combine(Dados, "pptx-pref.txt")));
         s = J(Servico.Rota("POST", "apres/cmd", J("""{"cmd":"pptxConversor","arg":"pref:powerpoint"}""")));
         Assert.Equal("powerpoint", s.GetProperty("pref").GetString());
+    }
+
+    /// <summary>O passador pela janela: o que se liga fica no passador.json e volta ao reler; esquecer volta ao padrão.</summary>
+    [Fact]
+    public void PassadorGuardaEEsquece()
+    {
+        var cfg = typeof(Clicker).GetField("_cfg", BindingFlags.NonPublic | BindingFlags.Static)!;
+        void Reler() => cfg.SetValue(null, typeof(Clicker).GetMethod("Load", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, null));
+        // ligar sem aparelho escolhido não liga
+        var s = Janela("POST", "apres/clicker", new { block = true, enabled = true });
+        Assert.Equal((true, false), (s.GetProperty("block").GetBoolean(), s.GetProperty("enabled").GetBoolean()));
+        Reler();
+        Assert.True(Janela("GET", "apres/clicker").GetProperty("block").GetBoolean());
+        Assert.False(Janela("POST", "apres/clicker/forget").GetProperty("block").GetBoolean());
+        Reler();
+        Assert.False(Janela("GET", "apres/clicker").GetProperty("block").GetBoolean());
     }
 
     static byte[] Osc(string addr, string? tags, byte[]? arg)

@@ -122,6 +122,19 @@ public sealed class BancoTests : IDisposable
         Assert.Null(Local.Item("v1"));
     }
 
+    /// <summary>O vigia (--banco-vigia, como o Program.Main o chama) espera enquanto a trava do app aberto existe.</summary>
+    [Fact]
+    public void Vigia_EsperaOAppFechar()
+    {
+        var app = new Mutex(true, "StudioApp.DorveFen.Instance", out var criado);
+        Assert.True(criado);
+        var vigia = Task.Run(Rotas.Vigia);
+        Assert.False(vigia.Wait(1000));
+        app.ReleaseMutex();
+        app.Dispose();
+        Assert.True(vigia.Wait(15_000));
+    }
+
     [Fact]
     public void Catalogo_RecusadoOuOffline()
     {
