@@ -100,7 +100,7 @@ internal sealed class Slot
                 _ocupado = cmd.Cmd;
                 // The Cache is refreshed before the open itself, so the file name shows while a
                 // slow open is still running.
-                if (cmd.Cmd == "open") Cache = Info();   // nome do arquivo aparece já para o operador
+                if (cmd.Cmd == "open") { try { Cache = Info(); } catch { } }   // nome do arquivo aparece já para o operador
                 object? r;
                 try { r = Exec(cmd.Cmd, cmd.Arg); }
                 catch (Exception e)
@@ -419,6 +419,7 @@ internal sealed class Slot
         // Reabrindo tells the nested open to keep _aviso and _ultimoSlide. The finally block
         // clears it even when the open throws.
         Reabrindo = true;
+        _forcarPowerPoint = true;
         _ocupado = "open";
         Cache = Info();   // o operador vê "reabrindo" em vez de a queda sumir do nada
         try
@@ -436,7 +437,7 @@ internal sealed class Slot
             _aviso = new { codigo = "reabrirFalhou", hora = DateTime.Now.ToString("HH:mm:ss"), slide = onde };
             MainForm.Log($"apresentacao {N}: reabrir falhou: {e}");
         }
-        finally { Reabrindo = false; _ocupado = ""; Cache = Info(); }
+        finally { Reabrindo = false; _forcarPowerPoint = false; _ocupado = ""; Cache = Info(); }
     }
     private bool Reabrindo;
 
