@@ -330,7 +330,7 @@ namespace DorveFen.Apresentacao
         {
             // Unmapped keys do nothing. "ignore" sets the last action but posts nothing.
             if (!_cfg.Map.TryGetValue(vk.ToString(), out var acao)) return;
-            if (acao == "next" || acao == "prev")
+            if (_hook == IntPtr.Zero && (acao == "next" || acao == "prev"))
             {
                 int slot = Servico.SlotEmFoco();
                 // When the focused slot is the active one, that slideshow already took the key, so
@@ -487,6 +487,7 @@ namespace DorveFen.Apresentacao
                 {
                     // The loop uses the count this call returns, not the one asked for.
                     n = GetRawInputDeviceList(buf, ref n, (uint)stride);
+                    if (n == uint.MaxValue) return outok;
                     for (int i = 0; i < n; i++)
                     {
                         var d = Marshal.PtrToStructure<RAWINPUTDEVICELIST>(buf + i * stride);
