@@ -531,7 +531,8 @@ public static class Midias
             if (fonte == null || !File.Exists(fonte)) { itensMid.Add(new { nome = it.Nome, ok = false, erro = "sem arquivo" }); continue; }
             var so = Sonda.Ler(fonte);
             var sab = MidiasMF.Abrir(fonte);
-            var pr = sab.ok ? MidiasMF.TestarDecodificacao(fonte) : new();
+            var tpr = sab.ok ? Task.Run(() => MidiasMF.TestarDecodificacao(fonte)) : null;
+            var pr = tpr != null && tpr.Wait(TimeSpan.FromSeconds(15)) ? tpr.Result : new();
             bool decOk = pr.Count > 0 && pr.All(r => r.ok);
             // A replacement file already plays when MF opens it, every track has a decoder, the
             // decode test passes, no codec needs a store extension and the container is neither
