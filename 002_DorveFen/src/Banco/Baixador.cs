@@ -233,6 +233,8 @@ public static class Baixador
         {
             foreach (Tarefa t in fila)
             {
+                if (t.Estado == "fila")
+                    t.Estado = "pausado";
                 t.Pausar = true;
                 t.Cts?.Cancel();
             }

@@ -222,5 +222,22 @@ public sealed class BancoTests : IDisposable
         Assert.DoesNotContain(srv.Pedidos, p => p is "POST /api/banco/link" || p.StartsWith("GET "));
         Assert.False(File.Exists(Local.Caminho("a")));
         Assert.Null(Local.Item("a"));
+
+        // Parar tudo (o app fechando) com mais itens que vagas: o que esperava na fila também fica pausado.
+        var paralelos = Baixador.Paralelos;
+        try
+        {
+            Baixador.Paralelos = 1;
+            Baixador.Espera = _ => TimeSpan.FromSeconds(30);
+            Baixador.Enfileirar([new Catalogo.Video("c", "C", 100, new string('0', 64), []),
+                                 new Catalogo.Video("d", "D", 100, new string('0', 64), [])]);
+            Esperar(() => Baixador.Achar("c")!.Estado == "aguardando");
+            Assert.Equal("fila", Baixador.Achar("d")!.Estado);
+            Servico.PararTudo();
+            Esperar(() => Baixador.Achar("c")!.Estado == "pausado");
+            Thread.Sleep(200);
+            Assert.Equal("pausado", Baixador.Achar("d")!.Estado);
+        }
+        finally { Baixador.Paralelos = paralelos; Baixador.Espera = espera; }
     }
 }
