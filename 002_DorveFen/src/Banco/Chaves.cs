@@ -78,6 +78,7 @@ public static class Chaves
         if (json == null) return "assinatura";
         var c = Abrir(json);
         if (c == null) return "concessao_invalida";
+        Carregar();
         lock (trava)
         {
             //Chave que saiu da concessão atual vira só-pra-trancar.
