@@ -339,6 +339,7 @@ public static class Servico
             foreach (var id in ids)
             {
                 var nome = Local.NomeArquivo(id);
+                if (!File.Exists(Path.Combine(de, nome))) continue;     // arquivo ja apagado: nada a mover
                 // Does not overwrite: an existing file at the destination throws and triggers the
                 // rollback.
                 File.Move(Path.Combine(de, nome), Path.Combine(para, nome));

@@ -99,6 +99,9 @@ public sealed class BancoTests : IDisposable
         Assert.Equal(a, Local.Pasta);
 
         NoDisco("v1");
+        // Um vídeo registrado cujo arquivo já foi apagado não impede a mudança.
+        NoDisco("v2");
+        File.Delete(Local.Caminho("v2"));
         var b = Path.Combine(raiz, "b");
         r = Rota("POST", "banco/pasta", new { caminho = b });
         Assert.Equal("tem_videos", S(r, "erro"));
