@@ -84,9 +84,9 @@ public static class ContentUpdate {
             // Written to .part and then moved, so the final name never holds a partial file.
             await File.WriteAllBytesAsync(dest + ".part", bytes).ConfigureAwait(false);
             File.Move(dest + ".part", dest, true);
-            // Files past the first three in descending name order are deleted. Delete failures are
+            // Files past the first three in descending build number order are deleted. Delete failures are
             // ignored.
-            foreach (var old in Directory.GetFiles(Pack.Dir, "app-*.lhpk").OrderByDescending(f => f).Skip(3))
+            foreach (var old in Directory.GetFiles(Pack.Dir, "app-*.lhpk").OrderByDescending(f => int.TryParse(Path.GetFileNameWithoutExtension(f).Substring(4), out var b) ? b : -1).Skip(3))
                 try { File.Delete(old); } catch { }
             if (!Pack.Load(License.ContentKey)) return new { ok = false, error = "abrir" };
             return new { ok = true, build = Pack.Build };
