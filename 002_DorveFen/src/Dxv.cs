@@ -103,6 +103,8 @@ public static class Dxv
         if (_rodando) return new { ok = false, erro = "ocupado" };
         _rodando = true;
         var feitos = new List<object>();
+        // Destinations already taken in this queue, so two sources never share one output.
+        var usados = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         // Every snapshot gets its own copy of feitos through ToArray, so readers never share the
         // list the worker keeps adding to.
         Job(new { ok = true, rodando = true, atual = "", n = 0, total = arqs.Count, pct = 0, feitos = feitos.ToArray() });
@@ -114,6 +116,8 @@ public static class Dxv
                 {
                     var origem = arqs[i];
                     var dest = Destino(origem);
+                    // Same base name with another extension earlier in this queue: the source extension stays in the name.
+                    if (!usados.Add(dest)) usados.Add(dest = Path.Combine(Path.GetDirectoryName(dest) ?? "", Path.GetFileName(origem) + ".mov"));
                     var nome = Path.GetFileName(origem);
                     Job(new { ok = true, rodando = true, atual = nome, n = i + 1, total = arqs.Count, pct = 0, feitos = feitos.ToArray() });
                     try
