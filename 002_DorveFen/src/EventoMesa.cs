@@ -209,12 +209,12 @@ public static class EventoMesa {
         var sb = new StringBuilder();
         foreach (var ch in (nome ?? "").Trim())
             sb.Append(char.IsControl(ch) || @"\/:*?""<>|".IndexOf(ch) >= 0 ? '-' : ch);
-        // Collapses runs of whitespace and trims dots at both ends. For example, "  Show: A/B  "
+        // Collapses runs of whitespace and of dots and trims dots at both ends. For example, "  Show: A/B  "
         // becomes "Show- A-B.dorvefen".
-        var baseN = System.Text.RegularExpressions.Regex.Replace(sb.ToString(), @"\s+", " ").Trim().Trim('.');
+        var baseN = System.Text.RegularExpressions.Regex.Replace(System.Text.RegularExpressions.Regex.Replace(sb.ToString(), @"\s+", " "), @"\.{2,}", ".").Trim().Trim('.');
         // With the 80-char cap the full name stays within the 120 chars ArqModelo accepts, so a
         // saved model can be read back.
-        if (baseN.Length > 80) baseN = baseN[..80].Trim();
+        if (baseN.Length > 80) baseN = baseN[..80].Trim().Trim('.');
         if (baseN.Length == 0) baseN = "modelo";
         return baseN + ".dorvefen";
     }

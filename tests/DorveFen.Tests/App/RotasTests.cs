@@ -47,6 +47,10 @@ public class RotasTests
         Assert.Contains("modelo", Json(R("POST", "mesa/modelo/ler", $"{{\"arquivo\":\"{arq}\"}}")).GetProperty("conteudo").GetString());
         Assert.Equal("tipo", Json(R("POST", "mesa/modelo/salvar", "{\"nome\":\"x\",\"conteudo\":\"{\\\"tipo\\\":\\\"outro\\\"}\"}")).GetProperty("erro").GetString());
         Assert.Equal("nome", Json(R("POST", "mesa/modelo/ler", "{\"arquivo\":\"../x.dorvefen\"}")).GetProperty("erro").GetString());
+        // Pontos seguidos no nome: o arquivo gravado ainda se lê e se exclui.
+        var pontos = Json(R("POST", "mesa/modelo/salvar", "{\"nome\":\"Ato 1..2\",\"conteudo\":\"{\\\"tipo\\\":\\\"modelo\\\"}\"}")).GetProperty("arquivo").GetString();
+        Assert.True(Json(R("POST", "mesa/modelo/ler", $"{{\"arquivo\":\"{pontos}\"}}")).GetProperty("ok").GetBoolean());
+        R("POST", "mesa/modelo/excluir", $"{{\"arquivo\":\"{pontos}\"}}");
         R("POST", "mesa/modelo/excluir", $"{{\"arquivo\":\"{arq}\"}}");
         Assert.Equal(0, Json(R("GET", "mesa/modelos")).GetProperty("modelos").GetArrayLength());
     }
