@@ -222,9 +222,9 @@ public static class ExeDownload
             // 4. guarda o novo onde dá para TROCAR depois: na pasta do programa atual (que o usuário
             //    escolheu) se dá, senão em Documentos\DorveFen (que é gravável)
             var aqui = Path.GetDirectoryName(Environment.ProcessPath) ?? "";
-            // When running from inside the temp folder, or with no known path, the file is saved
-            // to Documents\DorveFen instead.
-            if (aqui.StartsWith(Path.GetTempPath().TrimEnd('\\'), StringComparison.OrdinalIgnoreCase) || aqui == "")
+            // When running from inside the temp folder, with no known path, or from a folder it can't
+            // write to, the file is saved to Documents\DorveFen instead.
+            if (aqui.StartsWith(Path.GetTempPath().TrimEnd('\\'), StringComparison.OrdinalIgnoreCase) || aqui == "" || !Apresentacao.Baixar.PodeEscrever(aqui))
                 aqui = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "DorveFen");
             Directory.CreateDirectory(aqui);
             var dest = Path.Combine(aqui, "DorveFen-" + versao + ".exe");
