@@ -131,7 +131,7 @@ public sealed class LtcDecodificador
         if (pp < PisoPicoAPico)
         {
             // Sinal morto ou abaixo do mínimo decodificável: descarta o lado e a borda.
-            lado = 0; temBorda = false; return;
+            lado = 0; temBorda = false; curto = false; bitsValidos = 0; return;
         }
 
         double meio = (hi + lo) * 0.5;
