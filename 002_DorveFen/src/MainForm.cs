@@ -101,7 +101,8 @@ public class MainForm : Form {
         var cw = web.CoreWebView2;
         // Setup registers the resource filter and the message handler before the first navigation.
         // Without that order, the first request to Host would find nothing to answer it.
-        Setup(cw);
+        // A janela aberta pela própria página (sem "inicial") recebe o Setup de quem a abriu.
+        if (!popup || inicial != null) Setup(cw);
 
         // A página pede "sair de tela cheia" ao apertar F11. Se ela não responder, a
         // saída é forçada aqui.
