@@ -155,7 +155,12 @@ public sealed class ClassicaTests(SimuladorAchado achado) : IClassFixture<Simula
         // Sem a confirmação, a camada pelo bloco 0x0220 fica travada; confirmada, escreve e confere.
         var travada = Rota("POST", "nova/camada", new { acao = "janela", layerId = 1, x = 10, y = 20, w = 320, h = 180 });
         Assert.True(travada.GetProperty("travado").GetBoolean());
+        // Com o arquivo das confirmações preso por outro, a confirmação falha e não apaga as das outras placas.
+        File.WriteAllText(ConfirmacaoCamadas.Arquivo, "{\"outra:AB1\":{\"Em\":\"x\"}}");
+        using (new FileStream(ConfirmacaoCamadas.Arquivo, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+            Assert.False(Ok(Rota("POST", "nova/camada", new { acao = "confirmar", sim = true })));
         Assert.True(Ok(Rota("POST", "nova/camada", new { acao = "confirmar", sim = true })));
+        Assert.NotNull(ConfirmacaoCamadas.Ler("outra:AB1"));
         var camada = Rota("POST", "nova/camada", new { acao = "janela", layerId = 1, x = 10, y = 20, w = 320, h = 180 });
         Assert.True(Ok(camada), camada.ToString());
         Assert.Equal(new byte[] { 0x40, 0x01, 0xB4, 0x00, 10, 0, 20, 0 }, sim.LerProc(0x02200033, 8));

@@ -33,10 +33,18 @@ public static class ConfirmacaoCamadas
         }
         catch (Exception ex) when (ex is IOException or JsonException or UnauthorizedAccessException)
         {
-            // A missing, unreadable or malformed file reads as empty, so a later Salvar rewrites
-            // it with only the new record.
+            // A missing, unreadable or malformed file reads as empty here; Salvar and Apagar only
+            // rewrite over a missing or malformed file.
             return new();
         }
+    }
+
+    private static Dictionary<string, Registro> TudoParaGravar()
+    {
+        if (!File.Exists(Arquivo)) return new();
+        var texto = File.ReadAllText(Arquivo);
+        try { return JsonSerializer.Deserialize<Dictionary<string, Registro>>(texto) ?? new(); }
+        catch (JsonException) { return new(); }
     }
 
     public static Registro? Ler(string chave)
@@ -49,7 +57,7 @@ public static class ConfirmacaoCamadas
         // The lock serializes read-modify-write only within this process.
         lock (trava)
         {
-            var tudo = Tudo();
+            var tudo = TudoParaGravar();
             tudo[chave] = r;
             Directory.CreateDirectory(Path.GetDirectoryName(Arquivo)!);
             // Write to a temp file first, so a failed write leaves the previous file intact.
@@ -63,7 +71,7 @@ public static class ConfirmacaoCamadas
     {
         lock (trava)
         {
-            var tudo = Tudo();
+            var tudo = TudoParaGravar();
             if (!tudo.Remove(chave)) return false;
             Directory.CreateDirectory(Path.GetDirectoryName(Arquivo)!);
             File.WriteAllText(Arquivo, JsonSerializer.Serialize(tudo, opc));
