@@ -28,8 +28,8 @@ public static class LzmaMini
         bool conhecido = tam != -1;
         if (conhecido && (tam < 0 || tam > max))
             throw new ErroLzma($"tamanho LZMA fora do limite ({tam} B)");
-        // The dictionary is raised to at least 4096. For an unknown size, max becomes the stop
-        // length, so output never exceeds it.
+        // The dictionary is raised to at least 4096. For an unknown size, max is the limit: a
+        // stream that runs past it fails.
         return new Dec(src[13..].ToArray(), lc, lp, pb, Math.Max(dic, 4096), conhecido ? tam : max, conhecido).Rodar();
     }
 
@@ -109,9 +109,10 @@ public static class LzmaMini
         public byte[] Rodar()
         {
             uint rep0 = 0, rep1 = 0, rep2 = 0, rep3 = 0; int estado = 0;
-            // With an unknown size tam equals max, so the loop ends at max or at the end marker.
-            while (saida.Count < tam)
+            // With an unknown size tam equals max, so the loop ends at the end marker and fails past max.
+            while (!conhecido || saida.Count < tam)
             {
+                if (saida.Count > tam) throw new ErroLzma($"tamanho LZMA fora do limite (> {tam} B)");
                 // is_match decide token (0, literal) ou casamento (1, tamanho+distancia);
                 // is_rep e, dentro do rep, is_rep_G0/G1/G2/Long decidem qual distancia usar.
                 int ps = saida.Count & ((1 << pb) - 1);
@@ -185,7 +186,7 @@ public static class LzmaMini
                 }
                 l += MatchMinLen;
                 // Stops at tam even mid-match, cutting a match that would run past the known size.
-                for (int k = 0; k < l && saida.Count < tam; k++) saida.Add(Atras(d + 1));
+                for (int k = 0; k < l && (!conhecido || saida.Count < tam); k++) saida.Add(Atras(d + 1));
             }
             if (conhecido && saida.Count != tam) throw new ErroLzma("fluxo LZMA terminou antes do tamanho");
             return saida.ToArray();
