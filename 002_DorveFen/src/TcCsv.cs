@@ -227,10 +227,11 @@ public static class TcCsv
             string l = braw.Trim();
             if (l.Length == 0 || l.StartsWith('#')) continue;
             int pv = l.Count(c => c == ';');
+            if (Regex.IsMatch(l, @"^\d{1,2}:\d{2}:\d{2};\d{1,3}")) pv--;
             int v = l.Count(c => c == ',');
             int tab = l.Count(c => c == '\t');
             // Tab wins ties. Example: "00:00:01:00;take;;Abre" has 3 ';' and no ',', so ';' is
-            // chosen. A drop-frame ';' inside the time also counts toward ';'.
+            // chosen. A drop-frame ';' inside a leading time does not count toward ';'.
             return tab > 0 && tab >= pv && tab >= v
                 ? "\t"
                 : v > pv ? "," : ";";

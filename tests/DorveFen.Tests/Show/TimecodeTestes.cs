@@ -116,6 +116,9 @@ public class TimecodeTestes
         var linha = previa.GetProperty("linhas")[1];
         Assert.Equal((2, "erro"), (linha.GetProperty("n").GetInt32(), linha.GetProperty("situacao").GetString()));
         Assert.Contains("drop frame", linha.GetProperty("motivo").GetString());
+        // Sem cabeçalho, só tempo e ação, e o ";" do drop frame no tempo: o separador ainda é a vírgula.
+        r = Pagina.J(TimecodeRede.Rota("POST", "tc/deixas", Pagina.J(new { csv = "00:01:00;02,take\n", taxa = "30df" }))!);
+        Assert.Equal(1, r.GetProperty("previa").GetProperty("validas").GetInt32());
     }
 
     [Fact]
