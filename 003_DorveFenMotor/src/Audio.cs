@@ -19,7 +19,7 @@ public sealed class AudioTrilha : IAmostras, IDisposable {
     volatile bool pedido = true;
     long pedidoK;
     double lido, entradaS;
-    double lenS = double.PositiveInfinity; bool loop = true;
+    double lenS = double.PositiveInfinity, lenPlano = double.PositiveInfinity; bool loop = true;
     public volatile bool NoAr;
     readonly Func<IDecodAudio> criar;
     readonly AutoResetEvent acorda = new(false);
@@ -38,8 +38,9 @@ public sealed class AudioTrilha : IAmostras, IDisposable {
     public void Plano(double entrada, double len, bool repetir) {
         lock (lk) {
             // The same plan does not reseek, so repeated calls cost nothing.
-            if (entrada == entradaS && len == lenS && repetir == loop) return;
-            entradaS = entrada; lenS = len > 0 ? len : double.PositiveInfinity; loop = repetir;
+            double lenN = len > 0 ? len : double.PositiveInfinity;
+            if (entrada == entradaS && lenN == lenPlano && repetir == loop) return;
+            entradaS = entrada; lenS = lenPlano = lenN; loop = repetir;
             // The new plan starts at the reader's current frame. Bumping geracao discards any
             // block that is still being decoded.
             pedidoK = Math.Max(0, (long)lido); pedido = true; geracao++;
