@@ -140,6 +140,20 @@ internal sealed class DecodVideoMf : IDisposable
                     // A negative stride means rows are stored bottom-up, so the top row starts
                     // |stride| × (H − 1) bytes in.
                     if (stride < 0) ptr = (IntPtr)((byte*)p + (long)(-stride) * (f.H - 1));
+                    if (stride < 0)
+                    {
+                        int a = -stride;
+                        var tmp = new byte[(long)a * f.H];
+                        fixed (byte* t = tmp)
+                        {
+                            for (int y = 0; y < f.H; y++)
+                                Buffer.MemoryCopy((byte*)ptr - (long)a * y, t + (long)a * y, a, a);
+                            lock (g.LkCtx)
+                                g.Ctx.UpdateSubresource(slot.TexMf, 0, null, (IntPtr)t,
+                                    (uint)a, (uint)(a * f.H));
+                        }
+                        return;
+                    }
                     lock (g.LkCtx)
                         g.Ctx.UpdateSubresource(slot.TexMf, 0, null, ptr,
                             (uint)stride, (uint)(Math.Abs(stride) * f.H));
