@@ -56,6 +56,7 @@ internal sealed class Sombra : IDisposable
     private volatile bool sair;
     private volatile CapturaDda? cap;
     private readonly object capLk = new(); // a DDA só se abre/fecha aqui; não cabe dentro do lock do estado
+    private string capMonitor = "";        // o monitor em que a DDA aberta foi criada
     public readonly ControleCaptura Ctl = new();  // o que a sombra decide e os números das métricas
     private int okSeguidos;
     private readonly object lk = new();
@@ -204,8 +205,8 @@ internal sealed class Sombra : IDisposable
         {
             // The capture is created and swapped inside capLk, but disposed after it is released
             // (see below), so a slow close blocks neither Dispose nor the state lock.
-            if (quer && cap == null) { cap = new CapturaDda(Monitor) { Intermitente = Captura != "continua" }; ddaAberturas++; Log.E("sombra: DDA aberta em " + Monitor); }
-            else if (!quer && cap != null) { velha = cap; cap = null; ddaFechamentos++; }
+            if (quer && cap == null) { cap = new CapturaDda(Monitor) { Intermitente = Captura != "continua" }; capMonitor = Monitor; ddaAberturas++; Log.E("sombra: DDA aberta em " + Monitor); }
+            else if (cap != null && (!quer || capMonitor != Monitor)) { velha = cap; cap = null; ddaFechamentos++; }
         }
         if (velha != null) { Fase("DDA: fechar"); velha.Dispose(); Log.E("sombra: DDA fechada"); Fase(""); }
     }
