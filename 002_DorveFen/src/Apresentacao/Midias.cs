@@ -546,6 +546,8 @@ public static class Midias
             // tracks goes to MP4.
             bool soAudio = so.Faixas.Count > 0 && so.Faixas.All(f => f.Tipo == "audio");
             string saida = Path.Combine(pasta, Path.GetFileNameWithoutExtension(it.Nome) + (soAudio ? ".m4a" : ".mp4"));
+            // Same base name with another extension earlier in this queue: the source extension stays in the name.
+            if (File.Exists(saida)) saida = Path.Combine(pasta, Path.GetFileName(it.Nome) + (soAudio ? ".m4a" : ".mp4"));
             string motor = null, falha = null;
             void BeatStep(double p) => Job(new { ok = true, rodando = true, etapa = "convertendo", atual = it.Nome, n, total = fila.Count, pct = Math.Round(p, 1), motor });
             bool podeMF = sab.ok && so.Faixas.All(f => { var su = MidiasMF.Subtypes(f); return su != null && (su.Length == 0 || su.Any(g => MidiasMF.Decoder(f.Tipo == "video", g) != null)); }) && decOk;
