@@ -138,11 +138,12 @@ internal sealed class DecodVideoMf : IDisposable
                     int stride = strideSw != 0 ? strideSw : f.W * 4;
                     var ptr = (IntPtr)p;
                     // A negative stride means rows are stored bottom-up, so the top row starts
-                    // |stride| × (H − 1) bytes in.
-                    if (stride < 0) ptr = (IntPtr)((byte*)p + (long)(-stride) * (f.H - 1));
+                    // |stride| × (H − 1) bytes in; the rows are copied top-down for the upload,
+                    // which takes no negative pitch.
                     if (stride < 0)
                     {
                         int a = -stride;
+                        ptr = (IntPtr)((byte*)p + (long)a * (f.H - 1));
                         var tmp = new byte[(long)a * f.H];
                         fixed (byte* t = tmp)
                         {
