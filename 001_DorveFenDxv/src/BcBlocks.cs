@@ -145,18 +145,18 @@ public static class BcBlocks
         for (int by = 0; by < hb; by++)
         for (int bx = 0; bx < wb; bx++)
         {
-            var bloco16 = blocks.Slice((by * wb + bx) * bloco, bloco);
+            var blocoAtual = blocks.Slice((by * wb + bx) * bloco, bloco);
             // A BC3 block holds 8 alpha bytes first, then 8 colour bytes in BC1 layout.
-            var cor = bc3 ? bloco16[8..] : bloco16;
+            var cor = bc3 ? blocoAtual[8..] : blocoAtual;
             ushort c0 = BinaryPrimitives.ReadUInt16LittleEndian(cor), c1 = BinaryPrimitives.ReadUInt16LittleEndian(cor[2..]);
             uint bits = BinaryPrimitives.ReadUInt32LittleEndian(cor[4..]);
             Palette(c0, c1, bc3, pal);
             ulong aBits = 0;
             if (bc3)
             {
-                AlphaPalette(bloco16[0], bloco16[1], alfa);
-                aBits = bloco16[2] | (ulong)bloco16[3] << 8 | (ulong)bloco16[4] << 16 | (ulong)bloco16[5] << 24
-                        | (ulong)bloco16[6] << 32 | (ulong)bloco16[7] << 40;
+                AlphaPalette(blocoAtual[0], blocoAtual[1], alfa);
+                aBits = blocoAtual[2] | (ulong)blocoAtual[3] << 8 | (ulong)blocoAtual[4] << 16 | (ulong)blocoAtual[5] << 24
+                        | (ulong)blocoAtual[6] << 32 | (ulong)blocoAtual[7] << 40;
             }
             for (int row = 0; row < 4; row++)
             {

@@ -71,8 +71,8 @@ public static unsafe class DxvApi
         // Must give the same sizes as DxvFrameBuffer.Prepare, since callers size plano0 and plano1
         // from this.
         int bloco = largCod / 4, linhas = altCod / 4, blocos = bloco * linhas;
-        bool yv12 = formato is (int)DxvTextureFormat.Bc1 or (int)DxvTextureFormat.HqYCoCg;
-        plano0 = blocos * (yv12 ? 8 : 16);
+        bool blocoDe8 = formato is (int)DxvTextureFormat.Bc1 or (int)DxvTextureFormat.HqYCoCg;
+        plano0 = blocos * (blocoDe8 ? 8 : 16);
         plano1 = formato is (int)DxvTextureFormat.HqYCoCg or (int)DxvTextureFormat.HqYcg6Yg10
             ? (largCod / 2 / 4) * (altCod / 2 / 4) * 16
             : 0;

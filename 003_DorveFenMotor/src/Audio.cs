@@ -63,7 +63,7 @@ public sealed class AudioTrilha : IAmostras, IDisposable {
             long k0 = (long)Math.Floor(k);
             for (int i = 0; i < n; i++) {
                 long m = k0 + i;
-                if (m >= a && m < b) { int a2 = (int)(m & Mascara); l[i] = al[a2]; r[i] = ar[a2]; bons++; }
+                if (m >= a && m < b) { int idx = (int)(m & Mascara); l[i] = al[idx]; r[i] = ar[idx]; bons++; }
                 else { l[i] = r[i] = 0; if (m >= 0 && m < kFimPlano) longe = 1; }
             }
         } else for (int i = 0; i < n; i++) {
@@ -180,7 +180,7 @@ public sealed class AudioTrilha : IAmostras, IDisposable {
                     // The plan changed while decoding, so this block is dropped. The continue also
                     // releases the lock.
                     if (geracao != geracaoFeita) continue; // o plano mudou: descarta o que acabou de decodificar
-                    for (int i = 0; i < fazer; i++) { int a2 = (int)((kFim + i) & Mascara); al[a2] = se[i]; ar[a2] = sd[i]; }
+                    for (int i = 0; i < fazer; i++) { int idx = (int)((kFim + i) & Mascara); al[idx] = se[i]; ar[idx] = sd[i]; }
                     kFim += fazer;
                     // The ring holds at most Tam - 24000 frames. Ler copies from a kIni/kFim
                     // snapshot without the lock, so the writer can add 24000 frames (0.5 s) before

@@ -72,8 +72,8 @@ public sealed partial class BancoBiquad
             {
                 var q = sec[s];
                 int e = (s * G + k / 2) * 2, j = (k & 1) * 2;
-                q.l1 = ek(z[e].GetElement(j)); q.r1 = ek(z[e].GetElement(j + 1));
-                q.l2 = ek(z[e + 1].GetElement(j)); q.r2 = ek(z[e + 1].GetElement(j + 1));
+                q.l1 = SemDenormal(z[e].GetElement(j)); q.r1 = SemDenormal(z[e].GetElement(j + 1));
+                q.l2 = SemDenormal(z[e + 1].GetElement(j)); q.r2 = SemDenormal(z[e + 1].GetElement(j + 1));
             }
         }
     }

@@ -13,7 +13,7 @@ public sealed partial class BancoBiquad
     Vector256<double>[] z = Array.Empty<Vector256<double>>();
 
     /// Valor minúsculo (denormal) vira zero; o resto passa intacto.
-    internal static double ek(double v) => Math.Abs(v) < 1e-25 ? 0 : v;
+    internal static double SemDenormal(double v) => Math.Abs(v) < 1e-25 ? 0 : v;
 
     public void Limpar() => itens.Clear();
     /// <summary>

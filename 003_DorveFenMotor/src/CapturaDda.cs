@@ -169,7 +169,7 @@ internal sealed class CapturaDda : IDisposable
     bool? Pegar(uint ms, List<(long t, int n)> marcas)
     {
         IDXGIResource? rec = null;
-        bool solto = false;
+        bool pegou = false;
         try
         {
             var r = dup.AcquireNextFrame(ms, out var info, out rec);
@@ -178,7 +178,7 @@ internal sealed class CapturaDda : IDisposable
             if (r.Code == unchecked((int)0x887A0027)) return false;
             if (r.Code == unchecked((int)0x887A0026)) { Perdas++; return null; }
             r.CheckError();
-            solto = true;
+            pegou = true;
             // A zero LastPresentTime means nothing new was presented, so only real presents are
             // counted.
             if (info.LastPresentTime != 0 && info.AccumulatedFrames > 0)
@@ -209,7 +209,7 @@ internal sealed class CapturaDda : IDisposable
             }
             return true;
         }
-        finally { rec?.Dispose(); if (solto) { try { dup?.ReleaseFrame(); } catch { } } }
+        finally { rec?.Dispose(); if (pegou) { try { dup?.ReleaseFrame(); } catch { } } }
     }
 
     bool temCopia;

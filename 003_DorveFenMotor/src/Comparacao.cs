@@ -132,7 +132,7 @@ public static class Comparacao
                     if (cx >= g.X && cy >= g.Y && cx < g.X + g.W && cy < g.Y + g.H) { f = g; break; }
                 if (f is null) continue;
                 var fa = f.Value;
-                double escala = fa.Ow / fa.W * escX, oescala = fa.Oh / fa.H * escY;
+                double escalaX = fa.Ow / fa.W * escX, escalaY = fa.Oh / fa.H * escY;
                 // 9 amostras por pixel (3×3), média linear: absorvem o serrilhado de borda.
                 long xr = 0, xg = 0, xb = 0; int n = 0;
                 for (int sy = 0; sy < 3; sy++)
@@ -140,8 +140,8 @@ public static class Comparacao
                     {
                         // Sub-sample centers fall at 1/6, 1/2 and 5/6 of the pixel on each axis.
                         double tcx = (x + (sx + .5) / 3) * vx, tcy = (y + (sy + .5) / 3) * vy;
-                        int ox = (int)(fa.Ox * escX + (tcx - fa.X) * escala),
-                            oy = (int)(fa.Oy * escY + (tcy - fa.Y) * oescala);
+                        int ox = (int)(fa.Ox * escX + (tcx - fa.X) * escalaX),
+                            oy = (int)(fa.Oy * escY + (tcy - fa.Y) * escalaY);
                         // Samples off the screen are dropped, and the average uses only the rest.
                         if (ox < 0 || oy < 0 || ox >= tw || oy >= th) continue;
                         int p = oy * tst + ox * 4;

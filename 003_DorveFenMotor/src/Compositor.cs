@@ -407,10 +407,10 @@ internal sealed class Compositor : IDisposable
     /// <summary>Estado do vídeo (camada 0); com <paramref name="comHist"/>, o estado da reprodução vem com o histórico.</summary>
     public JsonObject EstadoVideo(long agora, bool comHist = false)
     {
-        var o = Estado(Camadas[0], agora);
+        var o = Estado(Camadas[CamadaVideo], agora);
         if (comHist)
         {
-            var rv = Camadas[0].Atual?.Video;
+            var rv = Camadas[CamadaVideo].Atual?.Video;
             if (rv != null) o["video"] = rv.EstadoJson(agora, true);
         }
         return o;
@@ -598,7 +598,7 @@ internal sealed class Compositor : IDisposable
     }
 
     /// <summary>A prévia do vídeo (camada 0) como está.</summary>
-    public JsonObject EstadoPreviaVideo() => EstadoPrev(Prev[0]);
+    public JsonObject EstadoPreviaVideo() => EstadoPrev(Prev[CamadaVideo]);
 
     // ---- Segurança: preto e o logo (uma camada por cima de tudo) ----
 
@@ -700,7 +700,7 @@ internal sealed class Compositor : IDisposable
     {
         // The library tick runs before the layer's videos are updated.
         Bib.Tique(g.Device, g.Ctx, agora);
-        var L = Camadas[0];
+        var L = Camadas[CamadaVideo];
         foreach (var c in new[] { L.Atual, L.Saindo })
         {
             var v = c?.Video;
@@ -710,7 +710,7 @@ internal sealed class Compositor : IDisposable
             if (!v.NoAr && v.Pronta) v.Iniciar(agora);
             v.Atualizar(g.Device, g.Ctx, agora);
         }
-        Prev[0].Atual?.Video?.Atualizar(g.Device, g.Ctx, agora);
+        Prev[CamadaVideo].Atual?.Video?.Atualizar(g.Device, g.Ctx, agora);
         var atual = L.Atual;
         var rv = atual?.Video;
         // `FimAvisado` makes the end of a video handled only once per playback.
@@ -740,7 +740,7 @@ internal sealed class Compositor : IDisposable
                     L.Ultimo["video"] = new JsonObject { ["id"] = prox.F.Id };
                 }
                 Log.E($"vídeo: fim de {rv.F.Id} → próximo {prox.F.Id} no mesmo quadro");
-                FimVideo?.Invoke(0, rv.F.Id, "proximo:" + prox.F.Id);
+                FimVideo?.Invoke(CamadaVideo, rv.F.Id, "proximo:" + prox.F.Id);
                 return;
             }
             // A next video that is not ready is disposed and handled as "parar", which leaves the
@@ -759,7 +759,7 @@ internal sealed class Compositor : IDisposable
             atual.Dispose();
         }
         Log.E($"vídeo: fim de {rv.F.Id} ({acao})");
-        FimVideo?.Invoke(0, rv.F.Id, acao);
+        FimVideo?.Invoke(CamadaVideo, rv.F.Id, acao);
     }
 
     /// <summary>
@@ -770,13 +770,13 @@ internal sealed class Compositor : IDisposable
     private void Som(long agora)
     {
         if (PublicarAudio == null) return;                     // sem destino para o áudio
-        var L = Camadas[0];
+        var L = Camadas[CamadaVideo];
         var atual = L.Atual?.Video?.Mix;
         var saindo = L.Saindo?.Video?.Mix;
         bool fundindo = L.Saindo != null && L.FusaoS > 0;
         if (atual != null) { atual.FusIni = L.FusaoIni; atual.FusS = L.FusaoS; atual.Papel = fundindo ? 1 : 0; atual.Previa = false; }
         if (saindo != null && !ReferenceEquals(saindo, atual)) { saindo.FusIni = L.FusaoIni; saindo.FusS = L.FusaoS; saindo.Papel = 2; saindo.Previa = false; }
-        var pv = Prev[0].Atual?.Video;
+        var pv = Prev[CamadaVideo].Atual?.Video;
         var previa = pv?.Mix;
         // The preview source is dropped when it is the same object as the live or outgoing one, or
         // when its video is already on air. This keeps one source from being published twice.
@@ -952,8 +952,7 @@ internal sealed class Compositor : IDisposable
             Clipe(saindo, b, rascRtv[k]!, soma, W, H, dia);
             Clipe(atual, a, rascRtv[k]!, soma, W, H, dia);
             // The compose shader reads only the size and `peso` (the layer opacity).
-            var cbAux = new CamadaCb { RX = W, RY = H, Peso = opac };
-            Cb(cbAux);
+            Cb(new CamadaCb { RX = W, RY = H, Peso = opac });
             var ctx = g.Ctx;
             ctx.OMSetRenderTargets(comp);
             ctx.RSSetViewport(0, 0, W, H);
@@ -1072,8 +1071,7 @@ internal sealed class Compositor : IDisposable
     private void Reduzir(ID3D11ShaderResourceView comp, int W, int H, Retrato r)
     {
         var ctx = g.Ctx;
-        var cbAux = new CamadaCb { RX = r.W, RY = r.H, IX = W, IY = H, Peso = 1 };
-        Cb(cbAux);
+        Cb(new CamadaCb { RX = r.W, RY = r.H, IX = W, IY = H, Peso = 1 });
         ctx.OMSetRenderTargets(r.Rtv!);
         ctx.RSSetViewport(0, 0, r.W, r.H);
         ctx.OMSetBlendState(null!);
@@ -1123,15 +1121,15 @@ internal sealed class Compositor : IDisposable
         // A ready video in the library comes first. Otherwise the live layer-0 video with this id
         // is used.
         VideoM? rv = Bib.Prontos.TryGetValue(id, out var por) && por.Pronta ? por
-                   : Camadas[0].Atual?.Video is { } at && at.F.Id == id && at.Pronta ? at : null;
+                   : Camadas[CamadaVideo].Atual?.Video is { } at && at.F.Id == id && at.Pronta ? at : null;
         if (rv == null) return null;
         vmini.Garantir(g.Device, w, h);
         g.Ctx.ClearRenderTargetView(vmini.Rtv!, new Vortice.Mathematics.Color4(0, 0, 0, 1));
-        var P = new ClipeM { Id = "mini" };
-        var dados = P.P; dados.Modo = 9; P.P = dados;
-        P.Video = rv;
-        try { Clipe(P, 1.0f, vmini.Rtv!, over, w, h, 0); }
-        finally { P.Video = null; }                                    // o vídeo não é deste clipe temporário
+        var clipe = new ClipeM { Id = "mini" };
+        var dados = clipe.P; dados.Modo = 9; clipe.P = dados;
+        clipe.Video = rv;
+        try { Clipe(clipe, 1.0f, vmini.Rtv!, over, w, h, 0); }
+        finally { clipe.Video = null; }                                    // o vídeo não é deste clipe temporário
         g.Ctx.OMSetBlendState(null!);
         return vmini.LerJa(g.Ctx);
     }
@@ -1310,7 +1308,7 @@ float4 inteira(float2 uv) {
   float2 d = is2 * s, o = 0.5 * (R - d);
   return amostra((uv * R - o) / d);
 }
-// M2a.1: vídeo DXV (blocos BC na placa): cabe inteiro na composição, sem distorcer; HQ = YCoCg (Y/alfa + Co/Cg ½)
+// vídeo DXV (blocos BC na placa): cabe inteiro na composição, sem distorcer; HQ = YCoCg (Y/alfa + Co/Cg ½)
 float3 ycocg(float y, float2 cc) { float co = cc.x - vbias, cg = cc.y - vbias; return saturate(float3(y + co - cg, y + cg, y - co - cg)); }
 float4 video(float2 uv) {
   if (temImg < 0.5) return 0;

@@ -68,7 +68,7 @@ internal sealed class DecodAudioMf : IDecodAudio, IDisposable
         }
         // Up to 64 reads are tried. Empty samples without the error or end flag are skipped, and 0
         // is returned on failure or end of stream.
-        for (int t2 = 0; t2 < 64; t2++)
+        for (int tentativa = 0; tentativa < 64; tentativa++)
         {
             if (MfApi.ReadSample(l.R, MfApi.STREAM_AUDIO,
                 out uint fl, out long ts, out IntPtr s) < 0) { MfApi.Release(s); return 0; }

@@ -137,10 +137,10 @@ public static class DxvLib
         // blocks, so t0 is 1,036,800 bytes for formats 0 and 2 and 2,073,600 otherwise; t1 for
         // formats 2 and 3 is 240×135×16 = 518,400.
         int dc = lc / 4, da = ac / 4, nb = dc * da;
-        bool planosO = fmt == 0 || fmt == 2;
-        t0 = nb * (planosO ? 8 : 16);
-        bool duploY = fmt == 2 || fmt == 3;
-        t1 = duploY ? (lc / 2 / 4) * (ac / 2 / 4) * 16 : 0;
+        bool blocoDe8 = fmt == 0 || fmt == 2;
+        t0 = nb * (blocoDe8 ? 8 : 16);
+        bool temPlano1 = fmt == 2 || fmt == 3;
+        t1 = temPlano1 ? (lc / 2 / 4) * (ac / 2 / 4) * 16 : 0;
     }
 
     // Resolve as dependências da DLL na pasta dela; o resto, e o CoreLib, ficam

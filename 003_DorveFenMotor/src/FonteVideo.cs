@@ -3,7 +3,7 @@ namespace DorveFen.Motor;
 using System.Diagnostics;
 using System.Text.Json.Nodes;
 
-/// <summary>Camada 3 (pacote 2): uma fonte de vídeo (DXV ou <b>MF</b>), compartilhável.
+/// <summary>Uma fonte de vídeo (DXV ou <b>MF</b>), compartilhável.
 /// Várias camadas podem ler a mesma fonte ao mesmo tempo.</summary>
 internal sealed class FonteVideo : IDisposable
 {

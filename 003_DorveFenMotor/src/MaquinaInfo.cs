@@ -8,7 +8,7 @@ namespace DorveFen.Motor;
 /// <summary>
 /// O inventário da máquina para o relatório e o soak: fabricante, modelo, CPU, a placa de vídeo e o
 /// driver dela, placas e monitores, o Hz da tela da saída e a energia (tomada, plano e modo de
-/// energia do Windows). <see cref="AvisosFazenda"/> diz o que, nesses dados, atrapalha um show.
+/// energia do Windows). <see cref="AvisosShow"/> diz o que, nesses dados, atrapalha um show.
 /// Cada leitura falha sozinha: o campo fica de fora.
 /// </summary>
 internal static class MaquinaInfo
@@ -85,7 +85,7 @@ internal static class MaquinaInfo
     /// <summary>O que, nos dados da máquina ou da saúde, não combina com um show: bateria, plano ou
     /// modo de economia, o eco do Windows ligado no motor, Hz fora de múltiplo de 60 e a saída noutra
     /// placa.</summary>
-    public static JsonArray AvisosFazenda(JsonObject o)
+    public static JsonArray AvisosShow(JsonObject o)
     {
         var a = new JsonArray();
         string S(string k) => o[k] is JsonValue v && v.TryGetValue<string>(out var s) ? s : "";

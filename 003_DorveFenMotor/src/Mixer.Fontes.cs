@@ -52,7 +52,7 @@ public sealed class SinalTeste(string tipo, double db, double hz = 1000) : IAmos
     private uint rng = (uint)(hz * 7919) | 1u;
     public int Ler(double k, double passo, int n, float[] l, float[] r)
     {
-        int exl = 0;
+        int dentro = 0;
         for (int i = 0; i < n; i++)
         {
             double pos = k + i * passo, t = pos / Mixer.Taxa;
@@ -70,9 +70,9 @@ public sealed class SinalTeste(string tipo, double db, double hz = 1000) : IAmos
                 };
                 // For noise the right channel draws its own value, so L and R are uncorrelated.
                 l[i] = s; r[i] = Tipo == "ruido" ? ((rng = rng * 1664525u + 1013904223u) >> 8) / 8388608f * Nivel - Nivel : s;
-                exl++;
+                dentro++;
             }
         }
-        return exl;   // amostras dentro da janela.
+        return dentro;   // amostras dentro da janela.
     }
 }

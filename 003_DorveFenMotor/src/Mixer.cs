@@ -286,8 +286,8 @@ public sealed class Mixer
         }
         if (vista == "master") CopiarRta(progL, progR, "master");
         NProx = N + Bloco;
-        double ms_ = (Stopwatch.GetTimestamp() - t0) * 1000.0 / Freq;
-        Blocos++; MsSoma += ms_; MsUltimo = ms_; if (ms_ > MsMax) MsMax = ms_;
+        double blocoMs = (Stopwatch.GetTimestamp() - t0) * 1000.0 / Freq;
+        Blocos++; MsSoma += blocoMs; MsUltimo = blocoMs; if (blocoMs > MsMax) MsMax = blocoMs;
     }
 
     /// <summary>
@@ -341,9 +341,9 @@ public sealed class Mixer
             float g = falar || ms < alvo.DuckSegura ? Db.Lin(d.QuantoDb) : 1;
             // Attack time applies while gain is going down, return time while it comes back up.
             double tau = (g < alvo.Duck ? d.AtaqueMs : d.RetornoMs) / 1000.0;
-            // 5.0/1000 is one block in seconds. With tau = 50 ms, a = 1 - e^-0.1 ≈ 0.095 of the
+            // Bloco / Taxa is one block in seconds (5 ms). With tau = 50 ms, a = 1 - e^-0.1 ≈ 0.095 of the
             // remaining distance is covered per block.
-            double a = 1 - Math.Exp(-5.0 / 1000 / Math.Max(0.001, tau));
+            double a = 1 - Math.Exp(-((double)Bloco / Taxa) / Math.Max(0.001, tau));
             float alvoN = (float)(alvo.Duck + (g - alvo.Duck) * a);
             alvo.DuckAlvo = Math.Min(alvo.DuckAlvo == 1 ? alvoN : alvo.DuckAlvo, alvoN);   // várias regras; 1 = "sem regra ainda"
         }

@@ -59,7 +59,7 @@ internal sealed class Motor
     public Action<string, JsonObject>? AvisoDados; // avisos com dados para o canal local
     public string BancoAoFechar = "seguir";        // Banco com o app fechando: seguir | seguranca
     public AudioMotor? Audio;  // caminho de áudio do motor: nasce na thread do quadro
-    // ---- Fase federada 3: a sombra ----
+    // ---- a sombra ----
     public bool ModoSombra;
     public Sombra? SombraAtiva; // comparação contínua contra o mestre local (--sombra)
     private readonly System.Collections.Concurrent.ConcurrentQueue<Action> tarefas = new(); // trabalho que precisa da thread do quadro (GPU)
@@ -94,7 +94,7 @@ internal sealed class Motor
 
     /// <summary>Foto da saída para a sombra, W x H: redesenha o quadro, apresenta e lê de volta do compositor.
     /// O segundo valor diz se o compositor está fundindo camadas nesse instante.</summary>
-    public (byte[] bgra, bool deNosso) FotoSombra(int w, int h)
+    public (byte[] bgra, bool fundindo) FotoSombra(int w, int h)
     {
         GarantirGpu();
         var g = gpu!;
@@ -253,8 +253,8 @@ internal sealed class Motor
             // do not sit out the full timeout.
             while (pedidos.TryDequeue(out var mensagem))
                 mensagem.tcs.TrySetResult(Erro("encerrando"));
-            foreach (var (_, atribuido, _) in trocas)
-                atribuido.TrySetResult(Erro("encerrando"));
+            foreach (var (_, tcs, _) in trocas)
+                tcs.TrySetResult(Erro("encerrando"));
             trocas.Clear();
         }
     }
@@ -282,7 +282,7 @@ internal sealed class Motor
         quadro++;
         var g = gpu!;
         g.InicioQuadro();
-        // 1) desenha tudo no sorvete: padrão de teste + Camada de Segurança + camadas 0..5 + atrás + Camada de Cima
+        // 1) desenha tudo na textura de composição: padrão de teste + Camada de Segurança + camadas 0..5 + atrás + Camada de Cima
         g.DesenharPadrao(Dados());
         if (comp != null && g.CompRtv != null) comp.Desenhar(g.CompRtv, g.RtW, g.RtH, t2, Conteudo != "padrao");
         // 2) copia para a saída com o enquadramento (inteira com faixa preta ou esticada), temporizado na GPU
@@ -298,7 +298,7 @@ internal sealed class Motor
         var t3 = Stopwatch.GetTimestamp();
         if (swap != null)
         {
-            // Sincronia por tela: Present(k) papa cada vsync e dita o ritmo dos quadros do sorvete
+            // Sincronia por tela: Present(k) papa cada vsync e dita o ritmo dos quadros da textura de composição
             // (sem buraco entre quadros); picos de desenho viram espera, não perda.
             // Modo do Present: vsync (k) | tearing (0 com ALLOW_TEARING, menor latência) | padrão (0 comum).
             uint syncAgora = vsync ? (uint)Math.Max(1, (int)Math.Round((hzSaida > 0 ? hzSaida : hzPresent) / 60.0)) : 0;
@@ -681,15 +681,15 @@ internal sealed class Motor
             {
                 // Inventário da máquina (GPU atual + placas + monitores).
                 var info = MaquinaInfo.Coletar(gpu?.Placa, Modo == "tela" ? MonitorId : SombraAtiva?.Monitor ?? "");
-                info["avisos"] = MaquinaInfo.AvisosFazenda(info);
+                info["avisos"] = MaquinaInfo.AvisosShow(info);
                 return Ok(info);
             }
             case "videos":
             {
                 GarantirGpu();
                 DxvLib.Garantir();
-                long gora = Stopwatch.GetTimestamp();
-                return Ok(new JsonObject { ["videos"] = Bib.EstadoJson(gora), ["camada"] = comp!.EstadoVideo(gora, B(d, "historico", false)), ["previa"] = comp!.EstadoPreviaVideo(), ["dxv"] = new JsonObject
+                long agora = Stopwatch.GetTimestamp();
+                return Ok(new JsonObject { ["videos"] = Bib.EstadoJson(agora), ["camada"] = comp!.EstadoVideo(agora, B(d, "historico", false)), ["previa"] = comp!.EstadoPreviaVideo(), ["dxv"] = new JsonObject
                 {
                     ["estado"] = DxvLib.Estado, ["descricao"] = DxvLib.Descricao,
                     ["caminho"] = DxvLib.CaminhoCarregado, ["pasta"] = DxvLib.Pasta,
@@ -1042,7 +1042,7 @@ internal sealed class Motor
     }
 
     /// <summary>O monitor da saída pode mudar: sai/volta de posição ou muda o Hz. Ajusta sem piscar a janela;
-    /// Hz diferente só muda o número do Present (o sorvete continua no Hz do monitor).</summary>
+    /// Hz diferente só muda o número do Present (a textura de composição continua no Hz do monitor).</summary>
     private void ConferirMonitor()
     {
         if (Modo != "tela" || janela == null) return;
@@ -1089,7 +1089,7 @@ internal sealed class Motor
 
     public JsonObject Estado()
     {
-        var o = new JsonObject
+        return new JsonObject
         {
             ["modo"] = Modo, ["monitor"] = MonitorId,
             ["janela"] = new JsonObject { ["x"] = JX, ["y"] = JY, ["w"] = JW, ["h"] = JH },
@@ -1110,7 +1110,6 @@ internal sealed class Motor
             ["dxv"] = DxvLib.Estado,
             ["videos"] = Bib.Fontes.Count,
         };
-        return o;
     }
 
     private JsonObject MontarSaude()

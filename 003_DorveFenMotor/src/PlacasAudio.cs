@@ -262,14 +262,14 @@ public sealed class FluxoPlaca : Fluxo
             Log.E($"áudio: placa {Nome} aberta ({Modo}, {FormatoNome}, buffer {BufferMs:0.0} ms, latência {LatenciaMs:0.0} ms)");
 
             var mix = new float[(long)cap * Canais];
-            double tmp = Stopwatch.Frequency;
+            double freq = Stopwatch.Frequency;
             while (!parar)
             {
                 // The 200 ms timeout lets the loop notice parar even if the device stops
                 // signalling.
                 WaitForSingleObject(ev, 200);
                 if (parar) break;
-                var cpu0 = CpuDaThreadMs(); var ok0 = Stopwatch.GetTimestamp(); var cy0 = CiclosThread();
+                var cpu0 = CpuDaThreadMs(); var t0 = Stopwatch.GetTimestamp(); var cy0 = CiclosThread();
                 // Quanto cabe agora: no compartilhado, o que o padding deixa livre; no exclusivo, o buffer inteiro.
                 uint livre;
                 double prazo;
@@ -295,14 +295,14 @@ public sealed class FluxoPlaca : Fluxo
                     // The deadline is in Stopwatch ticks: pfreq is read in 100 ns units, plus the
                     // duration of frames sent but not yet played. With 480 frames pending at 48
                     // kHz, that is 10 ms after the clock reading.
-                    prazo = pfreq / 10_000_000.0 * tmp + (enviado - quadros) / Taxa * tmp;
+                    prazo = pfreq / 10_000_000.0 * freq + (enviado - quadros) / Taxa * freq;
                 }
                 else
                 {
                     // Without a usable clock, the deadline is now plus the queued padding; 960
                     // frames at 48 kHz puts it 20 ms from now.
                     cli.GetCurrentPadding(out var usado);
-                    prazo = Stopwatch.GetTimestamp() + (double)usado / Taxa * tmp;
+                    prazo = Stopwatch.GetTimestamp() + (double)usado / Taxa * freq;
                 }
                 hr = render.GetBuffer(livre, out var ptr);
                 if (hr < 0) { Falhar(hr, "tocando"); break; }
@@ -315,7 +315,7 @@ public sealed class FluxoPlaca : Fluxo
                 Ciclos++;
                 // Underruns is recomputed only once some reader has reported faults.
                 foreach (var l in leitores) if (l.Faltas > 0) { Underruns = leitores.Sum(y => y.Faltas); break; }
-                CpuMs += CpuDaThreadMs() - cpu0; OcupadoMs += (Stopwatch.GetTimestamp() - ok0) * 1000.0 / tmp; CiclosCpu += CiclosThread() - cy0;
+                CpuMs += CpuDaThreadMs() - cpu0; OcupadoMs += (Stopwatch.GetTimestamp() - t0) * 1000.0 / freq; CiclosCpu += CiclosThread() - cy0;
             }
             // Leaving the loop in an error state means playback failed after opening, so Caiu is
             // raised.
@@ -374,12 +374,12 @@ public sealed class FluxoPlaca : Fluxo
         foreach (var c in cand)
         {
             var p = c.Alocar();
-            hr = cli.IsFormatSupported(AUDCLNT_SHAREMODE_EXCLUSIVE, p, out var fechado);
+            hr = cli.IsFormatSupported(AUDCLNT_SHAREMODE_EXCLUSIVE, p, out var maisProximo);
             // Only 0 accepts a candidate; any other result, including 1, moves on to the next one.
             if (hr == 0) { f = c; fmtP = p; return 0; }
             // Both buffers are freed on rejection: the closest match with FreeCoTaskMem and the
             // candidate with FreeHGlobal.
-            if (fechado != IntPtr.Zero) Marshal.FreeCoTaskMem(fechado);
+            if (maisProximo != IntPtr.Zero) Marshal.FreeCoTaskMem(maisProximo);
             Marshal.FreeHGlobal(p);
         }
         return AUDCLNT_E_UNSUPPORTED_FORMAT;

@@ -140,7 +140,7 @@ static class Program
             var m = motor.Pedir("maquina", default).GetAwaiter().GetResult();
             m.Remove("ok");
             m["t"] = "maquina"; m["em"] = DateTimeOffset.Now.ToString("o");
-            m["avisos"] = MaquinaInfo.AvisosFazenda(m);
+            m["avisos"] = MaquinaInfo.AvisosShow(m);
             maquina = m;
             if (log != null) File.AppendAllText(log, m.ToJsonString() + Environment.NewLine);
         }
@@ -199,7 +199,7 @@ static class Program
             ["tomada"] = fim["tomada"]?.DeepClone(),
             ["planoEnergia"] = fim["planoEnergia"]?.DeepClone(),
             ["maquina"] = maquina?.DeepClone(),
-            ["avisos"] = MaquinaInfo.AvisosFazenda(fim),
+            ["avisos"] = MaquinaInfo.AvisosShow(fim),
             ["audioCanais"] = nCargas,                                       // carga de ÁUDIO da bateria
             ["audioCpuPctMedio"] = Math.Round(amostras.Skip(3).Select(x => x["audioCpuPct"]?.GetValue<double>() ?? 0).DefaultIfEmpty(0).Average(), 2),
             ["audioCpuPctMax"] = amostras.Skip(3).Select(x => x["audioCpuPct"]?.GetValue<double>() ?? 0).DefaultIfEmpty(0).Max(),

@@ -35,10 +35,10 @@ public static class MotorProtocolo
         {
             // The clone detaches the node from any parent. Arguments that do not serialize to an
             // object add no fields.
-            var dois = campos is JsonNode jn ? jn.DeepClone()! as JsonObject : JsonSerializer.SerializeToNode(campos) as JsonObject;
+            var copia = campos is JsonNode jn ? jn.DeepClone()! as JsonObject : JsonSerializer.SerializeToNode(campos) as JsonObject;
             // Each entry is removed before it is moved, because a JsonNode can have only one
             // parent. A "t" inside campos is dropped, so the type is always t.
-            if (dois != null) foreach (var kv in dois.ToList()) { dois.Remove(kv.Key); if (kv.Key != "t") o[kv.Key] = kv.Value; }
+            if (copia != null) foreach (var kv in copia.ToList()) { copia.Remove(kv.Key); if (kv.Key != "t") o[kv.Key] = kv.Value; }
         }
         return o.ToJsonString();
     }

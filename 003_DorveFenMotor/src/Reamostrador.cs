@@ -35,16 +35,16 @@ public sealed class Reamostrador
         // Frames pushed more than 8192 ahead of pos overwrite frames still to be read.
         for (int i = 0; i < el.Length; i++)
         {
-            int pos = (int)(escritos & Mascara);
-            al[pos] = el[i]; ar[pos] = er[i];
+            int idx = (int)(escritos & Mascara);
+            al[idx] = el[i]; ar[idx] = er[i];
             escritos++;
         }
         int saida = 0;
         // The rightmost tap is floor(pos) + 8, so output waits until that frame has been written.
         while (saida < sl.Length && pos + (NucleoSinc.Pontos / 2) + 1 < escritos)
         {
-            nuc.Ler(al, ar, Mascara, pos, out float ol, out float oor);
-            sl[saida] = ol; sr[saida] = oor;
+            nuc.Ler(al, ar, Mascara, pos, out float ol, out float @or);
+            sl[saida] = ol; sr[saida] = @or;
             saida++; pos += passo;
         }
         return saida;

@@ -202,16 +202,13 @@ internal sealed class Servidor
                 // "trocar" corre à parte, sem esperar pelos outros pedidos
                 if (t == "trocar")
                 {
-                    // These copies are captured by the background task, which outlives this
-                    // iteration.
-                    var i2 = id; var a2 = d;
                     _ = Task.Run(async () =>
                     {
-                        JsonObject r2;
-                        try { r2 = await motor.Pedir("trocar", a2); }
-                        catch (Exception e) { r2 = new JsonObject { ["ok"] = false, ["erro"] = e is TimeoutException ? "motor ocupado" : e.Message }; }
-                        r2["id"] = i2;
-                        await Enviar(c, MotorProtocolo.Msg("r", r2));
+                        JsonObject resposta;
+                        try { resposta = await motor.Pedir("trocar", d); }
+                        catch (Exception e) { resposta = new JsonObject { ["ok"] = false, ["erro"] = e is TimeoutException ? "motor ocupado" : e.Message }; }
+                        resposta["id"] = id;
+                        await Enviar(c, MotorProtocolo.Msg("r", resposta));
                     });
                     // The counter is incremented when the request is dispatched, not when it is
                     // answered.

@@ -23,7 +23,7 @@ internal sealed class Sombra : IDisposable
     public int QpsPedido = 2;
     public int Tolerancia = 24;
     public int BlocosMin = 1;
-    /// <summary>Em que fonte o OLED olha o Resolume: "dda", "foto" ou "auto".</summary>
+    /// <summary>Em que fonte a sombra olha o Resolume: "dda", "foto" ou "auto".</summary>
     public string FontePedida = "auto";
     // DDA: contínua ou intermitente
     public string Captura = "continua";
@@ -385,7 +385,7 @@ internal sealed class Sombra : IDisposable
             FonteUsada = fonte;
         }
 
-        byte[] resolume; bool[]? lsr = null;
+        byte[] resolume; bool[]? mascara = null;
         if (fonte.StartsWith("dda"))
         {
             Fase("comparação: captura");
@@ -401,9 +401,9 @@ internal sealed class Sombra : IDisposable
             // um pixel de LED (SaidaW/SaidaH).
             double escCW = fonte == "dda-slices" && SaidaW > 0 ? (double)icw / SaidaW : 1;
             double escCH = fonte == "dda-slices" && SaidaH > 0 ? (double)ich / SaidaH : 1;
-            (resolume, lsr) = Comparacao.Reconstruir(px, icw, ich, icw * 4, fts, compW, compH, escCW, escCH, cw, ch);
+            (resolume, mascara) = Comparacao.Reconstruir(px, icw, ich, icw * 4, fts, compW, compH, escCW, escCH, cw, ch);
             // The mask from Reconstruir is only passed on to the comparison for slices.
-            if (fonte != "dda-slices") lsr = null;
+            if (fonte != "dda-slices") mascara = null;
         }
         else
         {
@@ -421,12 +421,12 @@ internal sealed class Sombra : IDisposable
         // também diz se houve transição durante a leitura.
         Fase("comparação: motor");
         // This blocks the sombra thread until the motor thread has run the snapshot.
-        var (motorPx, transatras) = motor.NaThread(() => motor.FotoSombra(cw, ch)).GetAwaiter().GetResult();
+        var (motorPx, emTransicao) = motor.NaThread(() => motor.FotoSombra(cw, ch)).GetAwaiter().GetResult();
         Fase("comparação: conta");
-        if (transatras) { puladasTransicao++; return; }
+        if (emTransicao) { puladasTransicao++; return; }
 
         // Só se guarda imagem no disco quando o usuário pediu.
-        var r = Comparacao.Comparar(resolume, motorPx, cw, ch, Tolerancia, lsr, 16);
+        var r = Comparacao.Comparar(resolume, motorPx, cw, ch, Tolerancia, mascara, 16);
         comparacoes++;
         somaIguaisPct += r.IguaisPct;
         // The result counts as a divergence only with at least BlocosMin differing blocks.
@@ -445,7 +445,7 @@ internal sealed class Sombra : IDisposable
         };
         ultima = resum;
         // as miniaturas saem de toda comparação, divergente ou não
-        var diff = Comparacao.Diferencas(motorPx, cw, ch, r, lsr, 16);
+        var diff = Comparacao.Diferencas(motorPx, cw, ch, r, mascara, 16);
         Miniaturas(resolume, motorPx, diff, cw, ch);
         if (!div) return;
         divergencias++;

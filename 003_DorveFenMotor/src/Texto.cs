@@ -4,7 +4,7 @@ using System.Runtime.InteropServices;
 using Vortice.Direct3D11;
 using Vortice.DXGI;
 
-/// <summary>Camada 3 (pacote 2): desenha a camada de texto com Direct2D/DWrite,
+/// <summary>Desenha a camada de texto com Direct2D/DWrite,
 /// por P/Invoke de COM (índices de vtable). Falhou ou não carregou as fábricas:
 /// texto omitido no quadro, sem derrubar o render.</summary>
 internal static class Texto

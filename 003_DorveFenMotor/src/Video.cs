@@ -175,9 +175,9 @@ internal sealed partial class VideoM : IDisposable
         // Does nothing until the track and mix exist, so the constructor calls it again after
         // creating them.
         if (Trilha is null || Mix is null) return;
-        var (ini, fim) = Trecho();
+        var (ini, len) = Trecho();
         // The second value is the window length in seconds, not its end.
-        Trilha.Plano(ini / F.Qps, fim / F.Qps, Cfg.AoTerminar == "repetir");
+        Trilha.Plano(ini / F.Qps, len / F.Qps, Cfg.AoTerminar == "repetir");
         Mix.Vel = Cfg.Velocidade;
         Mix.Ganho = Cfg.AudioFonte == "nenhum" ? 0 : Cfg.Volume;
         Mix.AtrasoMs = Cfg.AudioAtrasoMs;
