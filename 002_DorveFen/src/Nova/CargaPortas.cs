@@ -53,7 +53,7 @@ public static class CargaPortas
     /// Rounded to one decimal: 585000 px on a 650000 capacity gives 90.0.
     /// </summary>
     public static double Pct(int px, int capacidade)
-        => capacidade > 0 ? Math.Round(px * PctEstouro / capacidade, 1) : 0.0;
+        => capacidade > 0 ? Math.Round(px * 100.0 / capacidade, 1) : 0.0;
 
     /// <summary>
     /// Both limits are exclusive, so exactly 90.0 is "ok" and exactly 100.0 is "atencao".

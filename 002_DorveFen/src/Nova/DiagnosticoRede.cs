@@ -312,7 +312,7 @@ public static class DiagnosticoRede
         var d = new List<string>();
         var cabo = placas.Where(p => p.Tipo == "Ethernet" && p.Status == "Up").ToList();
         var okHttp = sondas.Where(s => s.Http.Any(h => h.Contains("API OK"))).ToList();
-        var liga = sondas.Select(s => s.Ip).ToList();
+        var ipsSondados = sondas.Select(s => s.Ip).ToList();
         if (okHttp.Count > 0)
         {
             d.Add("A API da processadora respondeu em " + string.Join(", ", okHttp.Select(s => s.Ip + " (" + string.Join("/", s.Http.Where(h => h.Contains("API OK")).Select(h => h.Split(' ')[0])) + ")")) + ". A conexão deve funcionar: clique em Procurar e Conectar. Se ainda falhar, envie este relatório para a equipe.");
@@ -353,7 +353,7 @@ public static class DiagnosticoRede
         var uc = ucLista.Select(x => x.ip).ToList();
         // Every probed or UCenter address outside all adapter subnets gets a readdress hint.
         // Loopback and empty entries are skipped.
-        foreach (var u in liga.Concat(uc).Where(x => x != "" && x != "127.0.0.1").Distinct())
+        foreach (var u in ipsSondados.Concat(uc).Where(x => x != "" && x != "127.0.0.1").Distinct())
         {
             if (Faixa(u, placas) == null)
             {
@@ -367,12 +367,12 @@ public static class DiagnosticoRede
         {
             // True when a cabled adapter's Windows network profile is Public; used only for the
             // firewall message below.
-            var cabeada = cabo.Any(p => ps.perfis.Any(x => x.nome == p.Nome && x.categoria == "Public"));
+            var caboPublico = cabo.Any(p => ps.perfis.Any(x => x.nome == p.Nome && x.categoria == "Public"));
             // Only one cause is reported, checked in this order: listen error, blocking rule,
             // Public profile without an allow, then the generic hint.
             if (udpErro != null) d.Add("O DorveFen não conseguiu escutar a porta UDP 4001 (" + udpErro + "). Feche outros programas que usam essa porta e tente de novo.");
             else if (fw.regraBloqueia) d.Add("Nenhum anúncio recebido: o Firewall do Windows tem uma regra BLOQUEANDO o DorveFen. Abra \"Permitir um aplicativo pelo Firewall do Windows\", marque o DorveFen em Privada e Pública (ou apague a regra de bloqueio) e procure de novo.");
-            else if (fw.publicaLigada && cabeada && !fw.publicaPermitida) d.Add("Nenhum anúncio recebido: a rede do cabo está como PÚBLICA e o Firewall do Windows bloqueia a entrada do DorveFen nela. Mude a rede para Privada (Configurações › Rede › Ethernet › Perfil de rede: Privada) ou libere o DorveFen no Firewall, e procure de novo. Se ainda assim nada aparecer, o cabo está na porta errada da processadora.");
+            else if (fw.publicaLigada && caboPublico && !fw.publicaPermitida) d.Add("Nenhum anúncio recebido: a rede do cabo está como PÚBLICA e o Firewall do Windows bloqueia a entrada do DorveFen nela. Mude a rede para Privada (Configurações › Rede › Ethernet › Perfil de rede: Privada) ou libere o DorveFen no Firewall, e procure de novo. Se ainda assim nada aparecer, o cabo está na porta errada da processadora.");
             else d.Add("Nenhum anúncio recebido: o cabo pode estar na porta errada (use a porta ETHERNET de controle, não as saídas dos painéis), a processadora pode estar desligada/iniciando, ou o Firewall/antivírus está bloqueando. Se souber o IP da processadora, digite no campo e rode o diagnóstico de novo.");
         }
         foreach (var s in sondas.Where(s => s.Abertas.Count == 0 && Faixa(s.Ip, placas) != null))

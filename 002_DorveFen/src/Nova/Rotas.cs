@@ -204,7 +204,7 @@ public static partial class Rotas
             iw = (int)Math.Round(Num(d, "w")), ih = (int)Math.Round(Num(d, "h"));
         var acao = Str(d, "acao");
         if (acao != "criar" && layerId < 0) return Resultado.Erro("Camada sem layerId.");
-        var r = acao switch
+        return acao switch
         {
             "janela" => await p.CamadaJanela(layerId, ix, iy, iw, ih),
             "fonte" => await p.CamadaFonte(layerId, (int)Num(d, "fonte", -1)),
@@ -213,7 +213,6 @@ public static partial class Rotas
             "ordem" => await p.CamadaOrdem(layerId, Str(d, "ordem")),
             _ => Resultado.Erro("Ação de camada inválida.")
         };
-        return r;
     }
 
     /// <summary>scrBase64 opcional desta rota: sem ele o preview usa a tela gravada na
@@ -313,7 +312,7 @@ public static partial class Rotas
         int ix = (int)Math.Round(Num(d, "x")), iy = (int)Math.Round(Num(d, "y")),
             iw = (int)Math.Round(Num(d, "w")), ih = (int)Math.Round(Num(d, "h"));
         if (layerId < 0) return Resultado.Erro("Camada sem layerId.");
-        var r = Str(d, "acao") switch
+        return Str(d, "acao") switch
         {
             "janela" => await p.CamadaJanela(layerId, ix, iy, iw, ih, Bool(d, "doEnvio"),
                 d.ValueKind == JsonValueKind.Object && d.TryGetProperty("ligada", out var lg) &&
@@ -330,7 +329,6 @@ public static partial class Rotas
             "apagar" or "criar" or "ordem" => Resultado.NaoSuporta("Na VX clássica as camadas são fixas (principal e PIP): ligue ou desligue o PIP; a ordem fica no painel."),
             _ => Resultado.Erro("Ação de camada inválida.")
         };
-        return r;
     }
 
     /// <summary>Diagnóstico quando nada confirma a receptora: sondas TCP nas

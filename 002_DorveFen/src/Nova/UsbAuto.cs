@@ -102,16 +102,16 @@ public static class UsbAuto
     private static string? Conectar()
     {
         // The reply is turned into a JsonElement so its fields can be read by name.
-        var pro = JsonSerializer.SerializeToElement(Rotas.Executar("POST", "nova/procurar", JsonSerializer.SerializeToElement(new { endereco = "USB" })));
-        if (!pro.TryGetProperty("aparelhos", out var lista) || lista.ValueKind != JsonValueKind.Array)
-            return pro.TryGetProperty("erro", out var er) ? er.GetString() : "a busca não respondeu";
+        var procura = JsonSerializer.SerializeToElement(Rotas.Executar("POST", "nova/procurar", JsonSerializer.SerializeToElement(new { endereco = "USB" })));
+        if (!procura.TryGetProperty("aparelhos", out var lista) || lista.ValueKind != JsonValueKind.Array)
+            return procura.TryGetProperty("erro", out var er) ? er.GetString() : "a busca não respondeu";
         // When no device has a USB Endereco, this yields a default element whose kind is not
         // Object, which the next check catches.
         var usbv = lista.EnumerateArray().FirstOrDefault(a => a.TryGetProperty("Endereco", out var e) && ProcessadorClassico.EhUsb(e.GetString() ?? ""));
         if (usbv.ValueKind != JsonValueKind.Object) return "nenhuma processadora no USB respondeu";
-        var ab = JsonSerializer.SerializeToElement(Rotas.Executar("POST", "nova/abrir", JsonSerializer.SerializeToElement(new { id = usbv.GetProperty("Id").GetString(), senha = "" })));
-        if (!(ab.TryGetProperty("ok", out var okab) && okab.ValueKind == JsonValueKind.True))
-            return ab.TryGetProperty("erro", out var erab) ? erab.GetString() : "?";
+        var abertura = JsonSerializer.SerializeToElement(Rotas.Executar("POST", "nova/abrir", JsonSerializer.SerializeToElement(new { id = usbv.GetProperty("Id").GetString(), senha = "" })));
+        if (!(abertura.TryGetProperty("ok", out var okab) && okab.ValueKind == JsonValueKind.True))
+            return abertura.TryGetProperty("erro", out var erab) ? erab.GetString() : "?";
         // Null means the device opened. Any string is the error to show.
         return null;
     }

@@ -73,7 +73,7 @@ public static class UsbRotas
         try { usb = ProcessadorClassico.ListarUsb(); } catch (ErroClassico e) { listou = false; erroUsb = e.Message; }
 
         bool viuHw         = NovaLctEmbutido.UsbNovaStarPresente();
-        bool nossoAberto   = TransporteUsb.NovaLctAberto();
+        bool novaLctAberto   = TransporteUsb.NovaLctAberto();
         var conectadoAgora = Rotas.Conectado;                                // a conexão aberta pelas rotas /nova
         // A connection is reported only when its address is USB. A network connection yields null
         // here.
@@ -88,7 +88,7 @@ public static class UsbRotas
         if (viuHw && !listou)
             avisos.Add("Driver USB da NovaStar não encontrado (libusb0). Instale o \"NovaLCT Driver\" oficial e plugue a processadora.");
         // The NovaLCT warning appears only when some device is visible, either listed or detected.
-        if (nossoAberto && (usb.Count > 0 || viuHw))
+        if (novaLctAberto && (usb.Count > 0 || viuHw))
             avisos.Add(TransporteUsb.MsgNovaLct);
 
         return new
@@ -98,7 +98,7 @@ public static class UsbRotas
             erroDriver       = erroUsb,
             presente         = viuHw,
             aparelhos        = usb,
-            novaLct          = nossoAberto,
+            novaLct          = novaLctAberto,
             pastaDrivers     = PastaDrivers(),
             conectado        = conectadoUsb,
             emUso            = ProcessadorClassico.UsbAbertos,
@@ -116,7 +116,7 @@ public static class UsbRotas
             },
             servidores       = Servidores(),
             instalados       = Instalados(),
-            programasNova    = Reabridores(DevolverUsb.ProgramasAbertos(nossoAberto)),
+            programasNova    = Reabridores(DevolverUsb.ProgramasAbertos(novaLctAberto)),
             gravador         = new
             {
                 disponivel = gravador != null,
@@ -147,8 +147,8 @@ public static class UsbRotas
     static object Liberar(bool executar)
     {
         var segurando = Segurando();
-        bool desmont  = Aberto("unico");
-        bool manut    = Aberto("ucenter_win");
+        bool unicoAberto  = Aberto("unico");
+        bool ucenterAberto    = Aberto("ucenter_win");
         // Só encerra o que é da sessão deste usuário; o de outra sessão só é listado.
         var meus = segurando.Where(p => p.MinhaSessao).ToList();
         // Processes from other sessions are reported by distinct name only. They are never passed
@@ -157,8 +157,8 @@ public static class UsbRotas
         // Plan mode only reads. Nothing is ended, and the page can show the list before asking to
         // execute.
         if (!executar)
-            return new { ok = true, plano = true, processos = meus.Select(p => new { nome = p.Nome, pid = p.Pid }), deOutro, unico = desmont,
-                         ucenter = manut, segura = TransporteUsb.NovaLctAberto(), devolve = true };
+            return new { ok = true, plano = true, processos = meus.Select(p => new { nome = p.Nome, pid = p.Pid }), deOutro, unico = unicoAberto,
+                         ucenter = ucenterAberto, segura = TransporteUsb.NovaLctAberto(), devolve = true };
 
         // Stop first, then poll every 300 ms for up to 6 s, which is about 20 checks. The answer
         // is returned either way, freed or not.
@@ -200,8 +200,8 @@ public static class UsbRotas
             deOutro      = r.DeOutro,         // servidores de outro usuário
             voltou,                            // o que reabriu sozinho antes desta conferência
             quem         = Reabridores(reabridores),
-            unico        = desmont,
-            ucenter      = manut,
+            unico        = unicoAberto,
+            ucenter      = ucenterAberto,
             livre        = !TransporteUsb.NovaLctAberto(),
             aparelhos    = encontrados,       // quantas processadoras foram achadas agora
             erroUsb,                          // por que não achou, se não achou
@@ -269,12 +269,12 @@ public static class UsbRotas
     static object QuemReabre()
     {
         // Only this session is diagnosed, matching what Liberar is able to end.
-        var hoje = Segurando().Where(p => p.MinhaSessao).ToList();
+        var daSessao = Segurando().Where(p => p.MinhaSessao).ToList();
         return new
         {
             ok        = true,
-            segurando = hoje.Select(p => new { nome = p.Nome, pid = p.Pid, caminho = p.Caminho, pai = p.PaiNome }),
-            quem      = Reabridores(DevolverUsb.QuemReabre(hoje)),
+            segurando = daSessao.Select(p => new { nome = p.Nome, pid = p.Pid, caminho = p.Caminho, pai = p.PaiNome }),
+            quem      = Reabridores(DevolverUsb.QuemReabre(daSessao)),
         };
     }
 

@@ -75,9 +75,9 @@ public static class UsbWindows
                     // When WMI leaves ExecutablePath empty, CaminhoDe is tried, and the result is
                     // empty if that also fails.
                     string exe = o["ExecutablePath"] as string ?? DevolverUsb.CaminhoDe(pid) ?? "";
-                    var (pn, pe) = Processo(pai);
+                    var (paiNome, paiCaminho) = Processo(pai);
                     r.Add(new DevolverUsb.ProcUsb(nome, pid, Convert.ToInt32(o["SessionId"]) == minha, exe,
-                        ArgsDe(o["CommandLine"] as string), DevolverUsb.Elevado(pid), pai, pn, pe));
+                        ArgsDe(o["CommandLine"] as string), DevolverUsb.Elevado(pid), pai, paiNome, paiCaminho));
                 }
             return r;
         }

@@ -23,8 +23,6 @@ public sealed record BlocoVideoClassico(
         // Index 68 (0x44) is the last fixed field, hence 69 bytes minimum; null also throws.
         if (d == null || d.Length < Minimo)
             throw new ErroClassico($"Bloco de vídeo curto ({d?.Length ?? 0} de {249} bytes).");
-        // Cru shares this array rather than copying it.
-        byte[] c = d;
         int ModoEscala = d[O(0x02200000)];
         var Principal = JanelaVideo.De(d, O(0x0220000D));
         int FontePrincipal = d[O(0x0220002D)];
@@ -42,7 +40,8 @@ public sealed record BlocoVideoClassico(
         int PipLayout = d[O(0x02200044)];
         // Index 238 lies past the minimum, so blocks of 238 bytes or fewer give -1.
         int TrocaJanela = d.Length <= O(0x022000EE) ? -1 : d[O(0x022000EE)];
-        return new BlocoVideoClassico(c, ModoEscala, Principal, FontePrincipal, FontePrincipalPro,
+        // Cru shares this array rather than copying it.
+        return new BlocoVideoClassico(d, ModoEscala, Principal, FontePrincipal, FontePrincipalPro,
             EfeitoCanal, AplicarTodos, PipLigado, PipLigadoCru, PipFonte, PipTransparencia, Pip,
             PipRecorteLigado, PipRecorte, PipLayout, TrocaJanela);
     }

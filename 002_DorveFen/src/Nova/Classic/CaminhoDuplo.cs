@@ -579,14 +579,14 @@ public sealed partial class CaminhoDuplo : ITransporteClassico, IAsyncDisposable
     public object Estado()
     {
         string caminho = usandoUsb ? "usb" : "rede";
-        string alvo;
-        if (rede == null) alvo = "caiu";
-        else if (!usandoUsb) alvo = "ok";
-        else alvo = redeOkDesde is DateTime ok && Agora() - ok >= VoltaEstavel ? "ok" : "voltando";
+        string estadoRede;
+        if (rede == null) estadoRede = "caiu";
+        else if (!usandoUsb) estadoRede = "ok";
+        else estadoRede = redeOkDesde is DateTime ok && Agora() - ok >= VoltaEstavel ? "ok" : "voltando";
         return new
         {
             caminho,
-            rede = alvo,                 // ok | caiu | voltando
+            rede = estadoRede,                 // ok | caiu | voltando
             reserva,                     // pronta | abrindo | sem | pendente | outra | semSerie | caiu | solta
             reservaPronta = usb != null,
             reservaMsg,

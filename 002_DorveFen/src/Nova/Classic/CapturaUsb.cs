@@ -253,7 +253,7 @@ public static class CapturaUsb
         foreach (var t in usb)
         {
             // CBW "USBC" (envelope de armazenamento em massa) não é comando 55 AA.
-            if (t.Dados.Length == 31 && t.Dados[0] == 0x55 && t.Dados[1] == 0x53 &&
+            if (t.Dados.Length == EnvelopeUsb.TamanhoCbw && t.Dados[0] == 0x55 && t.Dados[1] == 0x53 &&
                 t.Dados[2] == 0x42 && t.Dados[3] == 0x43)
             {
                 comandosLocais++;
@@ -261,7 +261,7 @@ public static class CapturaUsb
             }
 
             // CSW de 13 bytes (status do envelope) também não é 55 AA.
-            if (EnvelopeUsb.EhCsw(t.Dados) && t.Dados.Length == 13)
+            if (EnvelopeUsb.EhCsw(t.Dados) && t.Dados.Length == EnvelopeUsb.TamanhoCsw)
             {
                 comandosLocais++;
                 continue;

@@ -97,7 +97,7 @@ public sealed class ClienteClassico : IAsyncDisposable
     }
 
     // Leitura de um único pedido (até 256 bytes) que devolve também o byte de sequência usado (`s`).
-    public async Task<(Quadro55AA Resposta, byte Origem)> LerBruto(TipoDestino tipo, byte porta, ushort receptora, uint endereco, int qtd, CancellationToken ct = default, int? timeoutMs = null, int? tentativas = null)
+    public async Task<(Quadro55AA Resposta, byte Sequencia)> LerBruto(TipoDestino tipo, byte porta, ushort receptora, uint endereco, int qtd, CancellationToken ct = default, int? timeoutMs = null, int? tentativas = null)
     {
         if (qtd <= 0 || qtd > 256) throw new ArgumentOutOfRangeException(nameof(qtd));
         byte usada = 0;

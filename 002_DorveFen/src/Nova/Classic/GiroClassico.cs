@@ -87,8 +87,8 @@ public static class GiroClassico
     {
         if (p.Tipo != TipoDestino.Receptora) return "fora da receptora (o giro só escreve nas receptoras)";
         if (p.Endereco == 0x0100_0001 || p.Endereco == 0x0100_0011) return "gravação em flash";
-        var gravadores = GravadoresTela.Proibido(p);
-        if (gravadores != null) return gravadores;
+        var proibido = GravadoresTela.Proibido(p);
+        if (proibido != null) return proibido;
         // Data groups / contadores do gabinete não podem ser tocados pelo giro.
         ulong ini = p.Endereco, fim = ini + (ulong)p.Dados.Length;
         foreach (var (g, tam, nome) in DataGroups)
@@ -96,7 +96,7 @@ public static class GiroClassico
                 return "data group " + nome;
         // Para-todas-as-receptoras só o comando 0x01000012 (RecaculateParameter) com dado 00.
         bool broadcast = p.Porta == 0xFF || p.Receptora == 0xFFFF;
-        if (broadcast && (p.Endereco != 0x01000012 || p.Dados.Length != 1 || p.Dados[0] != 0x00))
+        if (broadcast && (p.Endereco != 0x01000012 || p.Dados.Length != 1 || p.Dados[0] != ValorAplicar))
             return "escrita para todas as receptoras (o giro só escreve endereçado por receptora; broadcast só o aplicar)";
         // Together with the check above, the apply command passes only in the exact form Aplicar
         // builds.
@@ -127,9 +127,9 @@ public static class GiroClassico
                 seq.Add(P(end, d, $"0x{end:X8} ({tam} B lidos da placa)"));
             // Self-test 0x20 is sent right after the 0x060003DE block.
             if (end == 0x0600_03DE)
-                seq.Add(P(SelfTestMode, new byte[] { 0x20 }, "SelfTestMode = 20 (como o NovaLCT)"));
+                seq.Add(P(SelfTestMode, new byte[] { SelfTestInicio }, "SelfTestMode = 20 (como o NovaLCT)"));
             if (end == CabinetBaseInfo)
-                seq.Add(P(CabinetBaseInfoFlag, new byte[] { 0x05 }, "CabinetBaseInfoFlag 0x0100009D = 05"));
+                seq.Add(P(CabinetBaseInfoFlag, new byte[] { ValorFlagCaminho2 }, "CabinetBaseInfoFlag 0x0100009D = 05"));
             // SelfTestMode + 1 is 0x02000102. After that block, self-test is cleared and then
             // restored: a prior 00 or 01 becomes 01, and any other value is kept.
             if (end == SelfTestMode + 1)

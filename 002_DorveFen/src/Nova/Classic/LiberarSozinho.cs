@@ -111,9 +111,9 @@ public static class LiberarSozinho
             var agoraTem = UsbPresente();
             // True only on the absent-to-present edge, or on every step while abrindo.
             var usbVeio = agoraTem && (!viuUsb || abrindo); viuUsb = agoraTem;
-            // Programs are looked for only while the USB is present; progVeio is the
+            // Programs are looked for only while the USB is present; progSaiu is the
             // open-to-closed edge.
-            var agoraP = agoraTem && DevolverUsb.ProgramasAbertos(true).Count > 0; var progVeio = viuPrograma && !agoraP; viuPrograma = agoraP;
+            var agoraP = agoraTem && DevolverUsb.ProgramasAbertos(true).Count > 0; var progSaiu = viuPrograma && !agoraP; viuPrograma = agoraP;
             // Entering reconnect mode needs the USB transport still reported as connected plus a
             // real drop or a USB arrival.
             if (SoDorveFen() && !pedida && tem && ConectadoUsb() && (ConexaoCaiu() || usbVeio))
@@ -143,7 +143,7 @@ public static class LiberarSozinho
             // on the next step.
             if (usbVeio) { var cxa = Depois(Agir(abrindo ? "ao abrir o DorveFen" : "processadora ligada no USB")); viuPrograma = false; return cxa; }
             // A program exit matters only if a session process still holds the USB.
-            if (progVeio && DevolverUsb.Segurando().Any(p => p.MinhaSessao))
+            if (progSaiu && DevolverUsb.Segurando().Any(p => p.MinhaSessao))
                 return Depois(Agir("programa da NovaStar saiu e o servidor ficou"));
             return r;
         }
@@ -251,9 +251,9 @@ public static class LiberarSozinho
             }
         }
 
-        var fim = Conectar();
-        Log($"nova/usb: liberar sozinho: {(fim is null ? "conectado pelo USB" : "não conectou: " + fim)}");
+        var erroConexao = Conectar();
+        Log($"nova/usb: liberar sozinho: {(erroConexao is null ? "conectado pelo USB" : "não conectou: " + erroConexao)}");
         // Agiu is always true here; Conexao carries the failure reason, or empty on success.
-        return new Resultado(true, encerrados, fechados, ficaram, fim ?? "");
+        return new Resultado(true, encerrados, fechados, ficaram, erroConexao ?? "");
     }
 }

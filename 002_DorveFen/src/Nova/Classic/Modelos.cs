@@ -13,17 +13,17 @@ public static class Modelos
 
     private static readonly ModeloClassico[] lista =
     [
-        new((ushort)25105, "VX400", "classica", 4),
-        new((ushort)25102, "VX600", "classica", 6),
-        new((ushort)25100, "VX1000", "classica", 10),
-        new((ushort)25099, "VX16s", "classica", 16),
-        new((ushort)25112, "VC2", "vc", 2),
-        new((ushort)25113, "VC4", "vc", 4),
-        new((ushort)25141, "VC4S", "vc", 4),
-        new((ushort)25118, "VC6", "vc", 6),
-        new((ushort)25109, "VC10", "vc", 10),
-        new((ushort)25134, "VC16", "vc", 16),
-        new((ushort)25114, "VC24", "vc", 24),
+        new(25105, "VX400", "classica", 4),
+        new(25102, "VX600", "classica", 6),
+        new(25100, "VX1000", "classica", 10),
+        new(25099, "VX16s", "classica", 16),
+        new(25112, "VC2", "vc", 2),
+        new(25113, "VC4", "vc", 4),
+        new(25141, "VC4S", "vc", 4),
+        new(25118, "VC6", "vc", 6),
+        new(25109, "VC10", "vc", 10),
+        new(25134, "VC16", "vc", 16),
+        new(25114, "VC24", "vc", 24),
     ];
 
     /// <summary>

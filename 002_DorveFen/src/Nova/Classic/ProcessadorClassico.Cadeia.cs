@@ -26,10 +26,10 @@ public sealed partial class ProcessadorClassico : IProcessador, IAsyncDisposable
                 if (ct.IsCancellationRequested) return;
                 var f = b[20];
                 var agora = DateTime.Now;
-                var agorar = string.Concat(
+                var texto = string.Concat(
                     $"VIGIA {i}/{n} às {agora:HH:mm:ss.fff}: entrada {ReceitasCamada.NomeHex(f)}",
                     " · ", await SinaisEntradas());
-                Registrar(agorar);
+                Registrar(texto);
                 if (f != atual)
                 {
                     // Writes are counted from desde, the start of the watch, not from the previous
@@ -72,16 +72,16 @@ public sealed partial class ProcessadorClassico : IProcessador, IAsyncDisposable
             try { a = await cli.Ler(TipoDestino.Receptora, (byte)porta, (ushort)rx, 0x02000017, 4, timeoutMs: TimeoutSonda, tentativas: 1); }
             catch (Exception ex) when (Falha(ex)) { break; }
             if (a.Length < 4) break;
-            // Two little-endian 16-bit values. For example, bytes 80 00 40 00 give area 128 and
+            // Two little-endian 16-bit values. For example, bytes 80 00 40 00 give largura 128 and
             // altura 64.
-            int area = a[0] | a[1] << 8, altura = a[2] | a[3] << 8;
+            int largura = a[0] | a[1] << 8, altura = a[2] | a[3] << 8;
             string mod = null, fw = null;
-            // Model and firmware are read only for a card reporting nonzero area and height.
-            if (area > 0 && altura > 0)
+            // Model and firmware are read only for a card reporting nonzero width and height.
+            if (largura > 0 && altura > 0)
             {
                 try
                 {
-                    var p = InfoReceptora.Ler(await cli.Ler(TipoDestino.Receptora, (byte)porta, (ushort)rx, 0x08000000, 256, timeoutMs: TimeoutLeituraRx, tentativas: 1));
+                    var p = InfoReceptora.Ler(await cli.Ler(TipoDestino.Receptora, (byte)porta, (ushort)rx, InfoReceptora.RegPrograma, InfoReceptora.BytesPrograma, timeoutMs: TimeoutLeituraRx, tentativas: 1));
                     mod = p?.Modelo; fw = p?.Firmware;
                     // An empty model leaves any earlier model for this card in place.
                     if (!string.IsNullOrWhiteSpace(mod)) modelosCabo[(porta, rx)] = mod.Trim();
@@ -101,7 +101,7 @@ public sealed partial class ProcessadorClassico : IProcessador, IAsyncDisposable
                 var m = await ModuloDaReceptora(porta, rx);
                 modA = m?.Altura;
             }
-            lidas.Add(new(rx, area, altura, mod, fw, varr, modA));
+            lidas.Add(new(rx, largura, altura, mod, fw, varr, modA));
             mod = null; fw = null; varr = null; modA = null;
         }
         return lidas;
@@ -129,7 +129,7 @@ public sealed partial class ProcessadorClassico : IProcessador, IAsyncDisposable
         RcfgClassica.Modulo lido = null;
         try
         {
-            var b = await cli.Ler(TipoDestino.Receptora, (byte)porta, (ushort)rx, 0x03004000, 2048, timeoutMs: TimeoutLeituraRx, tentativas: 1);
+            var b = await cli.Ler(TipoDestino.Receptora, (byte)porta, (ushort)rx, RcfgClassica.BlocoGabinete, 2048, timeoutMs: TimeoutLeituraRx, tentativas: 1);
             // An unparsable block becomes null instead of failing the match. OutOfMemoryException
             // still propagates.
             try { lido = RcfgClassica.LerModulo(b); } catch (Exception ex) when (ex is not OutOfMemoryException) { lido = null; }
@@ -288,7 +288,7 @@ public sealed partial class ProcessadorClassico : IProcessador, IAsyncDisposable
             try
             {
                 // A failed read-back is logged in place of the block and never stops the loop.
-                depois = Pacote55AA.Hex(await GravadoresTela.LerDepois(cli, TipoDestino.Receptora, (byte)p.Porta, (ushort)p.Rx, 0x0200009B, 100, default, TimeoutLeituraRx, 1));
+                depois = Pacote55AA.Hex(await GravadoresTela.LerDepois(cli, TipoDestino.Receptora, (byte)p.Porta, (ushort)p.Rx, GiroClassico.RegRotacao, GiroClassico.TamBlocoRotacao, default, TimeoutLeituraRx, 1));
             }
             catch (Exception ex) when (Falha(ex)) { depois = "não lido (" + ex.Message + ")"; }
             var a = antes(p);

@@ -342,8 +342,7 @@ public sealed partial class ProcessadorClassico
         try
         {
             await cli.Escrever(TipoDestino.PeerNovaStar1126Siso, 0, 0, 0x13022000u,
-                Convert.FromHexString(
-                "0000000000FF0000000000000000000000000000000000050000000500000000000000000000006400000001000000000000000000000000000000001400D007000000000000000000000000000000000002000000020000000000FF000F02000000020000000000FF00000000000000000000000000000000000000000000000000000000FF0000000000000000000000000000000000050000000500000000000000000000006400000001000000000000000000000000000000001400D007000000000000000000000000000000000002000000020000000000FF000F02000000020000000000FF00000000000000000000000000000000000000000000000000000000FF0000000000000000000000000000000000050000000500000000000000000000006400000001000000000000000000000000000000001400D007000000000000000000000000000000000002000000020000000000FF000F02000000020000000000FF0000000000000000000000000000000000000000000000"),
+                Convert.FromHexString(ReceitasCamada.Bloco2Gravacao),
                 CancellationToken.None, null, 384);
             ack = "00";
         }
@@ -396,11 +395,11 @@ public sealed partial class ProcessadorClassico
             // A count outside 1..16 skips the list without adding "lista não lida".
             if (q is >= 1 and <= 16)
             {
-                var edids = await LerConferido(0x13010001u, q * 32, CancellationToken.None);
+                var lista = await LerConferido(0x13010001u, q * 32, CancellationToken.None);
                 for (var i = 0; i < q; i++)
                 {
                     var o = i * 32;
-                    partes.Add($"{edids[o]:X2} {(edids[o + 2] == 1 ? "sinal" : edids[o + 2] == 0 ? "sem sinal" : $"?{edids[o + 2]:X2}")} {edids[o + 3] | edids[o + 4] << 8}×{edids[o + 5] | edids[o + 6] << 8}");
+                    partes.Add($"{lista[o]:X2} {(lista[o + 2] == 1 ? "sinal" : lista[o + 2] == 0 ? "sem sinal" : $"?{lista[o + 2]:X2}")} {lista[o + 3] | lista[o + 4] << 8}×{lista[o + 5] | lista[o + 6] << 8}");
                 }
             }
         }

@@ -10,7 +10,7 @@ namespace DorveFen.Nova.Classic;
 /// </summary>
 public sealed partial class ProcessadorClassico : IProcessador, IAsyncDisposable
 {
-    /// <summary>Resposta no formato do UsbClient: toda regra "ok/erro" ficou no <see cref="ClienteClassico"/>, aqui só achata.</summary>
+    /// <summary>Resposta no formato de <see cref="Resultado"/>: toda regra "ok/erro" ficou no <see cref="ClienteClassico"/>, aqui só achata.</summary>
     private static object Resposta((List<int> portas, List<string> falhas) r, object? extra) =>
         r.portas.Count == 0
             ? Resultado.Erro(r.falhas.FirstOrDefault() ?? "Nenhuma porta respondeu.")
@@ -39,7 +39,7 @@ public sealed partial class ProcessadorClassico : IProcessador, IAsyncDisposable
         // This maps 0..100 onto 0..255 with Math.Round's default round-half-to-even. For example,
         // 50% gives 127.5, which becomes 128; 100% gives 255.
         byte b = (byte)Math.Round(pct * 255.0 / 100.0);
-        var r = await EscreverEmTodas(0x02000001u, [b]);
+        var r = await EscreverEmTodas(Reg.BrilhoGlobal, [b]);
         return Resposta(r, new { brilho = pct, valor = b });
     }
 
@@ -53,7 +53,7 @@ public sealed partial class ProcessadorClassico : IProcessador, IAsyncDisposable
         // Pattern value 0 is written as two bytes; every other pattern is written as its single
         // byte.
         byte[] valor = v == 0 ? [0x00, 0x01] : [v.Value];
-        var r = await EscreverEmTodas(0x02000101u, valor);
+        var r = await EscreverEmTodas(Reg.PadraoTeste, valor);
         return Resposta(r, new { padrao = PadroesTeste.Nome(v.Value) });
     }
 
@@ -61,7 +61,7 @@ public sealed partial class ProcessadorClassico : IProcessador, IAsyncDisposable
     {
         if (Recusar(out var recusa))
             return recusa;
-        var r = await EscreverEmTodas(0x02000100u, [on ? (byte)0xFF : (byte)0x00]);
+        var r = await EscreverEmTodas(Reg.Preto, [on ? (byte)0xFF : (byte)0x00]);
         return Resposta(r, new { preto = on });
     }
 
@@ -69,7 +69,7 @@ public sealed partial class ProcessadorClassico : IProcessador, IAsyncDisposable
     {
         if (Recusar(out var recusa))
             return recusa;
-        var r = await EscreverEmTodas(0x02000102u, [on ? (byte)0xFF : (byte)0x00]);
+        var r = await EscreverEmTodas(Reg.Congelar, [on ? (byte)0xFF : (byte)0x00]);
         return Resposta(r, new { congelado = on });
     }
 
@@ -97,7 +97,7 @@ public sealed partial class ProcessadorClassico : IProcessador, IAsyncDisposable
     public async Task<object> EnviarTela(byte[] scr, bool salvarNoReceiver)
     {
         using var operacao = Ocupar("envio");
-        using var quemEnvioPro = ClienteClassico.Quem("envio (.scr)", true);
+        using var quem = ClienteClassico.Quem("envio (.scr)", true);
         var gravador = GravadoresTela.Para(modelo);
         if (gravador is null)
             return Resultado.NaoSuporta(GravadoresTela.MotivoSem(modelo.Nome));
@@ -131,7 +131,7 @@ public sealed partial class ProcessadorClassico : IProcessador, IAsyncDisposable
         if (!Liberado("giro")) return RecusaCombinacao();
         // The confirmation must match this text exactly, character for character. Any other value,
         // including null, is refused.
-        if (confirmacao != "Girar os gabinetes escolhidos: a imagem dessas placas muda na hora (não grava na memória)")
+        if (confirmacao != GiroClassico.TextoConfirmacao)
             return new { ok = false, precisaConfirmar = true, erro = "Envio com giro recusado: falta a confirmação do giro na tela." };
         if (giros.Count > 512) return Resultado.Erro("Gabinetes demais num giro só (máx. 512).");
         // Two requests for the same (porta, rx) are rejected, even if they ask for the same angle.
@@ -159,8 +159,8 @@ public sealed partial class ProcessadorClassico : IProcessador, IAsyncDisposable
         {
             // A failed read leaves the receiver out of the list instead of aborting. Later steps
             // treat it as having no block.
-            try { antes.Add(new ItemGiro((int)p.Porta, (int)p.Rx, $"0x{0x0200009Bu:X8}",
-                Pacote55AA.Hex(await GravadoresTela.LerDepois(cli, TipoDestino.Receptora, (byte)p.Porta, (ushort)p.Rx, 0x0200009Bu, 100,
+            try { antes.Add(new ItemGiro(p.Porta, p.Rx, $"0x{GiroClassico.RegRotacao:X8}",
+                Pacote55AA.Hex(await GravadoresTela.LerDepois(cli, TipoDestino.Receptora, (byte)p.Porta, (ushort)p.Rx, GiroClassico.RegRotacao, GiroClassico.TamBlocoRotacao,
                     CancellationToken.None, TimeoutLeituraRx, 1)))); }
             catch (Exception ex) when (Falha(ex)) { }
         }
@@ -198,7 +198,7 @@ public sealed partial class ProcessadorClassico : IProcessador, IAsyncDisposable
                 foreach (var p in semBloco)
                 {
                     try { bloco[(p.Porta, p.Rx)] = await GravadoresTela.LerDepois(cli, TipoDestino.Receptora, (byte)p.Porta, (ushort)p.Rx,
-                        0x0200009Bu, 100, CancellationToken.None, TimeoutLeituraRx, 1); }
+                        GiroClassico.RegRotacao, GiroClassico.TamBlocoRotacao, CancellationToken.None, TimeoutLeituraRx, 1); }
                     catch (Exception ex) when (Falha(ex))
                     {
                         // Receivers in daCaptura get only a different label. Every step has
@@ -232,7 +232,7 @@ public sealed partial class ProcessadorClassico : IProcessador, IAsyncDisposable
                     var log = Registrar($"GIRO do envio parou ({erroExec}) · backup {Path.GetFileName(arq)}"
                         + (pendentesRcfg.Count > 0 ? " · precisa do rcfg" : ""));
                     return new { ok = false, erro = erroExec + (pendentesRcfg.Count > 0
-                        ? " Esta receptora precisa do arquivo de configuração (.rcfgx) para girar; envio de rcfg em pausa." : ""), escritos = 0, podeRestaurar = true,
+                        ? " " + GiroClassico.TextoPrecisaRcfgFrase : ""), escritos = 0, podeRestaurar = true,
                         podeCaminho2 = precisaRcfg, naoPegou = precisaRcfg, precisaRcfg = pendentesRcfg.Count > 0, gabinetesRcfg = pendentesRcfg,
                         backup = Path.GetFileName(arq), registro = log };
                 }
@@ -240,7 +240,7 @@ public sealed partial class ProcessadorClassico : IProcessador, IAsyncDisposable
             // Confere, lendo de volta, as receptoras do giro.
             var falhosConfere = new List<GiroClassico.Pedido>();
             // Every requested receiver is checked, not just those in mudar.
-            var (procuraRx, errosRx) = await ConferirGiro(giros, falhosConfere);
+            var (lidosRx, errosRx) = await ConferirGiro(giros, falhosConfere);
             var descRx = mudar.Count == 0 ? "nada a girar (a VX já tinha o giro pedido)"
                 : string.Join(", ", mudar.Select(p => $"{Nome(p)} → {GiroClassico.Rotulo(p.Angulo)}"));
             var logRx = Registrar("GIRO no envio, caminho 1: " + descRx + (errosRx.Count == 0 ? " · ✓ confere"
@@ -249,13 +249,13 @@ public sealed partial class ProcessadorClassico : IProcessador, IAsyncDisposable
             {
                 var precisaRcfg = falhosConfere.Select(p => (object)PrecisaRcfg(p.Porta, p.Rx)).ToList();
                 return new { ok = false, naoPegou = true, podeCaminho2 = true, podeRestaurar = true, caminho = 1,
-                    erro = string.Join("; ", errosRx.Take(6)) + " Esta receptora precisa do arquivo de configuração (.rcfgx) para girar; envio de rcfg em pausa.",
-                    lidos = procuraRx, escritos = mudar.Count, precisaRcfg = precisaRcfg.Count > 0, gabinetesRcfg = precisaRcfg,
+                    erro = string.Join("; ", errosRx.Take(6)) + " " + GiroClassico.TextoPrecisaRcfgFrase,
+                    lidos = lidosRx, escritos = mudar.Count, precisaRcfg = precisaRcfg.Count > 0, gabinetesRcfg = precisaRcfg,
                     backup = Path.GetFileName(arq), registro = logRx };
             }
             // Restore is offered only when something was actually written.
-            return new { ok = true, conferido = true, caminho = 1, lidos = procuraRx, escritos = mudar.Count,
-                podeRestaurar = mudar.Count > 0, backup = Path.GetFileName(arq), registro = logRx, sentido = "↻ horário" };
+            return new { ok = true, conferido = true, caminho = 1, lidos = lidosRx, escritos = mudar.Count,
+                podeRestaurar = mudar.Count > 0, backup = Path.GetFileName(arq), registro = logRx, sentido = GiroClassico.Sentido };
         }
         finally { quem.Dispose(); }
     }

@@ -65,7 +65,7 @@ public sealed partial class ProcessadorClassico : IProcessador, IAsyncDisposable
         // Only the first configured port is waited on. With no ports, the wait is skipped and
         // reported as ok after 0 ms.
         var (txOkRestaura, esperouRestaura) = portasCfg.Count > 0 ? await EsperarReceptoras(portasCfg[0]) : (true, 0);
-        var faltavaTerDestravado = new List<string>();
+        var naoBate = new List<string>();
         foreach (var i in (backup?.Passos ?? []).Where(i => i.Tipo == 0 && i.Conferir && i.Hex != null && !i.Todas))
         {
             try
@@ -76,20 +76,20 @@ public sealed partial class ProcessadorClassico : IProcessador, IAsyncDisposable
                 // This is an exact string comparison, so the backup hex must use the same format
                 // that Pacote55AA.Hex produces. Collection stops at 6 mismatches, and a read
                 // failure stops it at once.
-                if (relido != i.Hex) { faltavaTerDestravado.Add($"{i.End}: backup {i.Hex}, lido {relido}"); if (faltavaTerDestravado.Count >= 6) break; }
+                if (relido != i.Hex) { naoBate.Add($"{i.End}: backup {i.Hex}, lido {relido}"); if (naoBate.Count >= 6) break; }
             }
-            catch (Exception ex) when (Falha(ex)) { faltavaTerDestravado.Add(i.End + ": não lido (" + ex.Message + ")"); break; }
+            catch (Exception ex) when (Falha(ex)) { naoBate.Add(i.End + ": não lido (" + ex.Message + ")"); break; }
         }
         // The log line shows at most 4 differences, while the error in the result lists all of
         // them.
-        var trava = faltavaTerDestravado.Count == 0 ? " · ✓ confere" : " · leitura de volta NÃO bate: " + string.Join("; ", faltavaTerDestravado.Take(4));
-        var linha = Registrar("RESTAURADO e GRAVADO o backup " + Path.GetFileName(arq) + trava);
+        var conferencia = naoBate.Count == 0 ? " · ✓ confere" : " · leitura de volta NÃO bate: " + string.Join("; ", naoBate.Take(4));
+        var linha = Registrar("RESTAURADO e GRAVADO o backup " + Path.GetFileName(arq) + conferencia);
         var pendentes = new List<string>();
         if (!txOkRestaura) pendentes.Add($"As receptoras não voltaram a responder em {GravacaoClassica.EsperaMaxMs / 1000} s depois de gravar: confira a tela.");
         // When the read-back differs, restaurado stays true but ok is false, because the restore
         // and the write did happen.
-        return faltavaTerDestravado.Count > 0
-            ? (object)new { ok = false, restaurado = true, erro = "Restaurado e gravado, mas a leitura de volta NÃO bate: " + string.Join("; ", faltavaTerDestravado), backup = arq, esperouMs = esperouRestaura, registro = linha, avisos = pendentes }
+        return naoBate.Count > 0
+            ? (object)new { ok = false, restaurado = true, erro = "Restaurado e gravado, mas a leitura de volta NÃO bate: " + string.Join("; ", naoBate), backup = arq, esperouMs = esperouRestaura, registro = linha, avisos = pendentes }
             : new { ok = true, restaurado = true, gravado = true, backup = arq, esperouMs = esperouRestaura, registro = linha, avisos = pendentes };
     }
 
@@ -301,9 +301,9 @@ public sealed partial class ProcessadorClassico : IProcessador, IAsyncDisposable
             var diferencas = CargaPortas.Diferencas(lidasPorPorta, plano);
             var cargaPortas = new
             {
-                capacidadeBase = 650000, capacidade = capPorta, fps = fpsEntrada,
+                capacidadeBase = CargaPortas.CapacidadeBase, capacidade = capPorta, fps = fpsEntrada,
                 bits = 8, portasUsadas = portasComPlaca, portasComLink, totalPortas = layout.Count,
-                pctAviso = 90.0, pctEstouro = 100.0,
+                pctAviso = CargaPortas.PctAviso, pctEstouro = CargaPortas.PctEstouro,
                 comparouPlano = plano is not null,
                 diferencas = diferencas.Select(x => new { porta = x.Porta, lidas = x.Lidas, plano = x.Plano, texto = x.Texto }).ToArray()
             };

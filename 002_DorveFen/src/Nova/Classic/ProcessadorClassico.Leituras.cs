@@ -22,11 +22,11 @@ public sealed partial class ProcessadorClassico : IProcessador, IAsyncDisposable
 
         // The length is big-endian, with byte 16 high and byte 17 low, because the shift binds
         // tighter than the OR. For example 0x01, 0x02 gives 258.
-        int crus = d[17] | d[16] << 8;
+        int tamanho = d[17] | d[16] << 8;
         // A declared length longer than the buffer is cut to what is present. For example a
         // 30-byte reply claiming 40 yields 12 bytes of text.
-        crus = Math.Clamp(crus, 0, d.Length - 18);
-        return System.Text.Encoding.UTF8.GetString(d, 18, crus).TrimEnd('\0', ' ');
+        tamanho = Math.Clamp(tamanho, 0, d.Length - 18);
+        return System.Text.Encoding.UTF8.GetString(d, 18, tamanho).TrimEnd('\0', ' ');
     }
 
     /// <summary>
@@ -496,15 +496,15 @@ public sealed partial class ProcessadorClassico : IProcessador, IAsyncDisposable
             List<CargaPortas.Diferenca> diferencas = CargaPortas.Diferencas(lidasPorPorta, plano);
             object cargaGeral = new
             {
-                capacidadeBase = 650000,
-                capacidade = CargaPortas.Capacidade(hz, null, 650000),
+                capacidadeBase = CargaPortas.CapacidadeBase,
+                capacidade = CargaPortas.Capacidade(hz, null, CargaPortas.CapacidadeBase),
                 fps = hz,
                 bits = 8,
                 portasUsadas = portasComPlaca,
                 portasComLink,
                 totalPortas = q.Length,
-                pctAviso = 90d,
-                pctEstouro = 100d,
+                pctAviso = CargaPortas.PctAviso,
+                pctEstouro = CargaPortas.PctEstouro,
                 comparouPlano = plano is not null,
                 diferencas = diferencas.Select(x => new { porta = x.Porta, lidas = x.Lidas, plano = x.Plano, texto = x.Texto }).ToArray(),
             };
@@ -515,10 +515,10 @@ public sealed partial class ProcessadorClassico : IProcessador, IAsyncDisposable
             int? padrao = null;
             if (pRef >= 0)
             {
-                brilho = await LerReceptora1B(pRef, 0, 0x02000001u);
-                preto = await LerReceptora1B(pRef, 0, 0x02000100u);
-                cong = await LerReceptora1B(pRef, 0, 0x02000102u);
-                padrao = await LerReceptora1B(pRef, 0, 0x02000101u);
+                brilho = await LerReceptora1B(pRef, 0, Reg.BrilhoGlobal);
+                preto = await LerReceptora1B(pRef, 0, Reg.Preto);
+                cong = await LerReceptora1B(pRef, 0, Reg.Congelar);
+                padrao = await LerReceptora1B(pRef, 0, Reg.PadraoTeste);
             }
             else
             {

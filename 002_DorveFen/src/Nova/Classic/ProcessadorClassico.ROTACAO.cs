@@ -72,14 +72,14 @@ public sealed partial class ProcessadorClassico
                     if (EmOperacao) return Pausado();
                     // Once three reads in a row fail, the count only grows, so every remaining
                     // receiver on this port is skipped without a read.
-                    int? cod = falhas >= 3 ? null : await LerReceptora1B(p, i, 0x0200009Bu);
+                    int? cod = falhas >= 3 ? null : await LerReceptora1B(p, i, GiroClassico.RegRotacao);
                     falhas = cod == null ? falhas + 1 : 0;
                     // Skipped or failed receivers still get an entry with null values, which keeps
                     // one entry per configured receiver.
                     gabinetes.Add(new { porta = p + 1, ordem = i + 1, bruto = cod, angulo = cod == null ? (int?)null : GiroClassico.Angulo(cod.Value) });
                 }
             }
-            return new { ok = true, giros = gabinetes, sentido = "↻ horário" };
+            return new { ok = true, giros = gabinetes, sentido = GiroClassico.Sentido };
         }
         catch (Exception e) when (Falha(e)) { return Resultado.Erro(e.Message); }
     }
@@ -87,7 +87,7 @@ public sealed partial class ProcessadorClassico
     /// <summary>Grava o backup do giro e devolve o caminho do arquivo; lança se o disco não grava.</summary>
     private async Task<string> GravarBackupGiro(int caminho, List<GiroClassico.Pedido> pedidos, List<ItemGiro> itens)
     {
-        var arq = new ArquivoGiro("dorvefen-backup-giro-classica", 1, modelo.Nome, modelo.Id, Info.Serie,
+        var arq = new ArquivoGiro(GiroClassico.FormatoBackup, 1, modelo.Nome, modelo.Id, Info.Serie,
             $"{cli.Transporte.Tipo} {cli.Transporte.Endereco}", DateTime.Now, caminho, pedidos, itens);
         Directory.CreateDirectory(PastaBackup);
         // Characters not allowed in file names become '_', so a serial "A/B" gives "giro-A_B-…".
@@ -110,23 +110,23 @@ public sealed partial class ProcessadorClassico
         var naoConfere = new List<string>();
         foreach (var p in pedidos)
         {
-            int? art = null;
+            int? bruto = null;
             try
             {
                 var d = await GravadoresTela.LerDepois(cli, TipoDestino.Receptora, (byte)p.Porta,
-                    (ushort)p.Rx, 0x0200009Bu, 1, default, TimeoutLeituraRx, 1);
-                art = d[0];
+                    (ushort)p.Rx, GiroClassico.RegRotacao, 1, default, TimeoutLeituraRx, 1);
+                bruto = d[0];
             }
             catch (Exception e) when (Falha(e)) { }
-            int? angulo = art == null ? null : GiroClassico.Angulo(art.Value);
+            int? angulo = bruto == null ? null : GiroClassico.Angulo(bruto.Value);
             AnotarGiro(p.Porta, p.Rx, angulo);
-            lidos.Add(new { porta = p.Porta + 1, ordem = p.Rx + 1, pedido = p.Angulo, lido = angulo, bruto = art });
+            lidos.Add(new { porta = p.Porta + 1, ordem = p.Rx + 1, pedido = p.Angulo, lido = angulo, bruto });
             // A failed read counts as a mismatch too, since a null angle never equals the
             // requested one.
             if (angulo != p.Angulo) falhos?.Add(p);
             if (angulo != p.Angulo)
                 naoConfere.Add($"{Nome(p)}: pedi {GiroClassico.Rotulo(p.Angulo)}, li " +
-                    (art == null ? "nada" : angulo == null ? $"0x{art:X2}" : GiroClassico.Rotulo(angulo.Value)));
+                    (bruto == null ? "nada" : angulo == null ? $"0x{bruto:X2}" : GiroClassico.Rotulo(angulo.Value)));
         }
         return (lidos, naoConfere);
     }
@@ -155,8 +155,8 @@ public sealed partial class ProcessadorClassico
         porta,
         rx,
         precisaRcfg = true,
-        aviso = "esta receptora precisa do arquivo de configuração (.rcfgx) para girar; envio de rcfg em pausa",
-        texto = $"{Rotulo.Rx(porta, rx)}: esta receptora precisa do arquivo de configuração (.rcfgx) para girar; envio de rcfg em pausa"
+        aviso = GiroClassico.TextoPrecisaRcfg,
+        texto = $"{Rotulo.Rx(porta, rx)}: {GiroClassico.TextoPrecisaRcfg}"
     };
 
     /// <summary>O passo citado em "Parou no passo N" (contado a partir de 1), ou null.</summary>
@@ -172,7 +172,7 @@ public sealed partial class ProcessadorClassico
     {
         // Only a rotation step aimed at one port below 255 and one receiver below 65535 yields an
         // entry.
-        if (p is null || p.Endereco != 0x0200009Bu || p.Porta == 255 || p.Receptora == 65535)
+        if (p is null || p.Endereco != GiroClassico.RegRotacao || p.Porta == 255 || p.Receptora == 65535)
             return new List<object>();
         return new List<object> { PrecisaRcfg(p.Porta, p.Receptora) };
     }
@@ -186,11 +186,11 @@ public sealed partial class ProcessadorClassico
             {
                 // A missing read entry for this receiver throws here, so nothing is written to it
                 // and the loop moves on to the next receiver.
-                byte st = lidos[(p.Porta, p.Rx)][0x02000101u][0];
+                byte st = lidos[(p.Porta, p.Rx)][GiroClassico.SelfTestMode][0];
                 // Zero is written first, then the saved value raised to at least 1. For example, a
                 // saved 0 gives the writes 0 then 1, and a saved 3 gives 0 then 3.
-                await cli.Escrever(TipoDestino.Receptora, (byte)p.Porta, (ushort)p.Rx, 0x02000101u, new byte[1], default, null, 256, null, null);
-                await cli.Escrever(TipoDestino.Receptora, (byte)p.Porta, (ushort)p.Rx, 0x02000101u, new[] { st <= 1 ? (byte)1 : st }, default, null, 256, null, null);
+                await cli.Escrever(TipoDestino.Receptora, (byte)p.Porta, (ushort)p.Rx, GiroClassico.SelfTestMode, new byte[1], default, null, 256, null, null);
+                await cli.Escrever(TipoDestino.Receptora, (byte)p.Porta, (ushort)p.Rx, GiroClassico.SelfTestMode, new[] { st <= 1 ? (byte)1 : st }, default, null, 256, null, null);
             }
             catch (Exception e) when (Falha(e))
             {
@@ -238,10 +238,9 @@ public sealed partial class ProcessadorClassico
         {
             // The whole 100-byte block is rewritten with angle 0, so the other bytes keep the
             // values just read.
-            var blocoRtr = await GravadoresTela.LerDepois(cli, TipoDestino.Receptora, (byte)porta,
-                (ushort)rx, 0x0200009Bu, 100, default, TimeoutLeituraRx, 1);
-            bloco = blocoRtr;
-            antes = GiroClassico.Angulo(blocoRtr[0]);
+            bloco = await GravadoresTela.LerDepois(cli, TipoDestino.Receptora, (byte)porta,
+                (ushort)rx, GiroClassico.RegRotacao, GiroClassico.TamBlocoRotacao, default, TimeoutLeituraRx, 1);
+            antes = GiroClassico.Angulo(bloco[0]);
         }
         catch (Exception e) when (Falha(e))
         {
@@ -316,7 +315,7 @@ public sealed partial class ProcessadorClassico
         {
             return Resultado.Erro($"Backup do giro ilegível: {e.Message}");
         }
-        if (b == null || b.Formato != "dorvefen-backup-giro-classica" || b.Itens == null || b.Itens.Count == 0)
+        if (b == null || b.Formato != GiroClassico.FormatoBackup || b.Itens == null || b.Itens.Count == 0)
             return Resultado.Erro("Arquivo não é um backup de giro do DorveFen.");
         // The model id must always match. Serials are compared only when both are non-empty.
         if (b.IdModelo != modelo.Id || (!String.IsNullOrEmpty(b.Serie) && !String.IsNullOrEmpty(Info.Serie) && b.Serie != Info.Serie))
@@ -327,8 +326,8 @@ public sealed partial class ProcessadorClassico
             uint end = Convert.ToUInt32(it.End, 16);
             byte[] d = Convert.FromHexString(it.Hex);
             passos.Add(new PassoEscrita(TipoDestino.Receptora, (byte)it.Porta, (ushort)it.Rx, end, d,
-                $"P{it.Porta + 1}·{it.Rx + 1} volta 0x{end:X8}", end == 0x0200009Bu, false,
-                end == 0x0200009Bu ? 1 : null));
+                $"P{it.Porta + 1}·{it.Rx + 1} volta 0x{end:X8}", end == GiroClassico.RegRotacao, false,
+                end == GiroClassico.RegRotacao ? 1 : null));
         }
         // Aplicar runs once, after every item is written.
         passos.Add(GiroClassico.Aplicar());
@@ -339,7 +338,7 @@ public sealed partial class ProcessadorClassico
             return new { ok = false, erro = $"A volta do giro parou: {comErro} Desligar e ligar a receptora também volta ao giro gravado.", backup = Path.GetFileName(arq), registro = reg };
         }
         // Só os itens do giro entram na leitura de volta.
-        var pedidos = b.Itens.Where(i => Convert.ToUInt32(i.End, 16) == 0x0200009Bu)
+        var pedidos = b.Itens.Where(i => Convert.ToUInt32(i.End, 16) == GiroClassico.RegRotacao)
             .Select(i => new GiroClassico.Pedido(i.Porta, i.Rx, GiroClassico.Angulo(Convert.FromHexString(i.Hex)[0]) ?? -1)).ToList();
         var (lidos, naoConfere) = await ConferirGiro(pedidos.Where(v => v.Angulo >= 0));
         string msg = Registrar($"RESTAURADO o giro do backup {Path.GetFileName(arq)} (caminho {b.Caminho})"
@@ -361,7 +360,7 @@ public sealed partial class ProcessadorClassico
         var a = JsonSerializer.Deserialize<ArquivoBackup>(json);
         if (a == null || a.Giros == null || a.Giros.Count == 0) return null;
         // A converted screen backup gets caminho 1 and no requests, only its stored rotations.
-        return new ArquivoGiro("dorvefen-backup-giro-classica", 1, a.Modelo, a.IdModelo, a.Serie, a.Conexao, a.Em, 1,
+        return new ArquivoGiro(GiroClassico.FormatoBackup, 1, a.Modelo, a.IdModelo, a.Serie, a.Conexao, a.Em, 1,
             new List<GiroClassico.Pedido>(), a.Giros);
     }
 

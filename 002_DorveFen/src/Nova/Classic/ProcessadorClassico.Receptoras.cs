@@ -81,7 +81,7 @@ namespace DorveFen.Nova.Classic
             // returned above.
             if (b.Giros is { Count: > 0 })
             {
-                var passosG = b.Giros.Select(i => new PassoEscrita(TipoDestino.Receptora, (byte)i.Porta, (ushort)i.Rx, 0x0200009Bu,
+                var passosG = b.Giros.Select(i => new PassoEscrita(TipoDestino.Receptora, (byte)i.Porta, (ushort)i.Rx, GiroClassico.RegRotacao,
                     Convert.FromHexString(i.Hex), $"P{i.Porta + 1}·{i.Rx + 1} volta o giro 0x0200009B", true, false, 1)).ToList();
                 // The apply step goes last so it runs after every cabinet's value has been
                 // written.
@@ -174,7 +174,7 @@ namespace DorveFen.Nova.Classic
                 {
                     var b = await cli.Ler(TipoDestino.Receptora, (byte)porta, (ushort)rx, end, len);
                     // The 0x03004000 block is kept to decode the module after all blocks are read.
-                    if (end == 0x03004000u) gabinete = b;
+                    if (end == RcfgClassica.BlocoGabinete) gabinete = b;
                     total += b.Length;
                     blocos.Add(new { end = $"0x{end:X8}", n = b.Length, hex = Pacote55AA.Hex(b) });
                 }
@@ -188,7 +188,7 @@ namespace DorveFen.Nova.Classic
             RcfgClassica.Modulo? mod = gabinete == null ? null : RcfgClassica.LerModulo(gabinete);
             var folha = new
             {
-                formato = "dorvefen-rcfg-classica", versao = 1,
+                formato = RcfgClassica.Formato, versao = RcfgClassica.Versao,
                 modelo = modelo.Nome, idModelo = modelo.Id, serie = Info.Serie,
                 conexao = cli.Transporte.Tipo + " " + cli.Transporte.Endereco,
                 porta = porta + 1, receptora = rx + 1, enderecamento = new { tipo = 1, porta, rx },
@@ -295,7 +295,7 @@ namespace DorveFen.Nova.Classic
             try
             {
                 // Bloco curto + retry rápido: a identificação da receptora.
-                info = await cli.Ler(TipoDestino.Receptora, (byte)porta, (ushort)ordem, 0x08000000, 256,
+                info = await cli.Ler(TipoDestino.Receptora, (byte)porta, (ushort)ordem, InfoReceptora.RegPrograma, InfoReceptora.BytesPrograma,
                     default, TimeoutLeituraRx, 2);
             }
             catch (Exception e) when (Falha(e)) { return new ReceptoraLida(false, null, null, null, null, null, rodada, null, null, null, null); }
@@ -305,12 +305,12 @@ namespace DorveFen.Nova.Classic
             // Each later read is skipped once an operation starts, and a failed read only leaves
             // its field null.
             if (!EmOperacao)
-                try { var b = await cli.Ler(TipoDestino.Receptora, (byte)porta, (ushort)ordem, 0x03004000, 2048, default, TimeoutLeituraRx, 2); mod = RcfgClassica.LerModulo(b); }
+                try { var b = await cli.Ler(TipoDestino.Receptora, (byte)porta, (ushort)ordem, RcfgClassica.BlocoGabinete, 2048, default, TimeoutLeituraRx, 2); mod = RcfgClassica.LerModulo(b); }
                 catch (Exception e) when (Falha(e)) { }
             // giro (0x0200009B)
             int? giro = null;
             if (!EmOperacao && GiroSuportado(modelo))
-                try { var b = await cli.Ler(TipoDestino.Receptora, (byte)porta, (ushort)ordem, 0x0200009B, 1, default, TimeoutLeituraRx, 2); giro = GiroClassico.Angulo(b[0]); }
+                try { var b = await cli.Ler(TipoDestino.Receptora, (byte)porta, (ushort)ordem, GiroClassico.RegRotacao, 1, default, TimeoutLeituraRx, 2); giro = GiroClassico.Angulo(b[0]); }
                 catch (Exception e) when (Falha(e)) { }
             // tamanho físico da receptora: largura e altura em 16 bits little-endian (0x02000017)
             int? rxW = null, rxH = null;

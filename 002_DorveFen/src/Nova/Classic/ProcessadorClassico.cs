@@ -334,7 +334,7 @@ public sealed partial class ProcessadorClassico : IProcessador, IAsyncDisposable
             // The wait comes before every read, including the first, because the processor may not
             // show the written value right away.
             await Task.Delay(Espera0220Ms);
-            dep = await Ler0220((uint)end, dados.Length);
+            dep = await Ler0220(end, dados.Length);
             // A write counts as confirmed only when the readback matches every byte written. The
             // first match ends the loop.
             if (dep.AsSpan().SequenceEqual(dados)) return null;

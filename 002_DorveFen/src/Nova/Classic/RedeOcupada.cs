@@ -75,10 +75,10 @@ public static class RedeOcupada
         string[] falha = ["recusou", "fechou", "caiu", "tempo"];
         bool generica = falha.Contains(ex.Motivo);
         // True when at least one owner is connected.
-        bool ninguemConectado = donos.Any(d => d.Conectado);
+        bool alguemConectado = donos.Any(d => d.Conectado);
         // The error passes through untouched only when its reason is not generic and no NovaStar
         // program holds the port.
-        if (!generica && !ninguemConectado) return ex;
+        if (!generica && !alguemConectado) return ex;
         var conectados = donos.Where(d => d.Conectado).ToList();
         var vistos = donos.Where(d => !d.Conectado).ToList();
         var pedacos = conectados.Concat(vistos).Select(d => $"{d.Nome} (PID {d.Pid})").ToList();
@@ -112,12 +112,12 @@ public static class RedeOcupada
         // Owners are looked up again now, so a PID from an older diagnosis that no longer holds
         // the port is refused.
         var ligados = Quem(ip, porta);
-        var feitos = new List<string>(); var falta = new List<string>(); var viraram = new List<string>();
+        var feitos = new List<string>(); var falta = new List<string>(); var recusados = new List<string>();
         foreach (var pid in pids.Distinct())
         {
             var d = ligados.FirstOrDefault(x => x.Pid == pid);
-            if (d == null) { viraram.Add($"PID {pid}: não é um programa da NovaStar ligado a esta VX (nada fechado)"); continue; }
-            if (!d.MinhaSessao) { viraram.Add($"{d.Nome} (PID {pid}) é de outro usuário do Windows: feche por lá"); continue; }
+            if (d == null) { recusados.Add($"PID {pid}: não é um programa da NovaStar ligado a esta VX (nada fechado)"); continue; }
+            if (!d.MinhaSessao) { recusados.Add($"{d.Nome} (PID {pid}) é de outro usuário do Windows: feche por lá"); continue; }
             var erro = Fechar(pid, d.Nome);
             if (erro == null) { feitos.Add($"{d.Nome} (PID {pid})"); Log($"nova/rede: fechou {d.Nome} (PID {pid}) a pedido do usuário (estava ligado à VX {ip}:{porta})"); }
             else { falta.Add($"{d.Nome} (PID {pid}): {erro}"); Log($"nova/rede: não fechou {d.Nome} (PID {pid}): {erro}"); }
@@ -133,11 +133,11 @@ public static class RedeOcupada
             ok = pronto,
             fechados = feitos,
             falhou = falta,
-            recusados = viraram,
+            recusados,
             aindaConectados = ainda,
             erro = pronto ? "" : falta.Count > 0
                 ? "O Windows não deixou fechar: " + string.Join("; ", falta) + ". Feche pela bandeja (ícone perto do relógio › Exit)."
-                : viraram.Count > 0 ? string.Join("; ", viraram) : "Nada para fechar.",
+                : recusados.Count > 0 ? string.Join("; ", recusados) : "Nada para fechar.",
         };
     }
 
@@ -176,11 +176,11 @@ public static class RedeOcupada
             // A PID reused by another program is left alone and reported as closed, since the
             // original is gone.
             if (!string.Equals(p.ProcessName, nome, StringComparison.OrdinalIgnoreCase)) return null; // o PID foi reutilizado por outro programa
-            bool pendurado = false;
-            try { pendurado = p.CloseMainWindow(); } catch { }
+            bool pedidoFechar = false;
+            try { pedidoFechar = p.CloseMainWindow(); } catch { }
             // Kill when no close message was sent or the program is still running after 5 s, then
             // wait up to 4 s more.
-            if (!pendurado || !p.WaitForExit(5000)) { p.Kill(); p.WaitForExit(4000); }
+            if (!pedidoFechar || !p.WaitForExit(5000)) { p.Kill(); p.WaitForExit(4000); }
             return null;
         }
         catch (ArgumentException) { return null; } // saiu entre a tabela e o fechamento
