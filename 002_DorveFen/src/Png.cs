@@ -1,3 +1,5 @@
+using System.Buffers.Binary;
+
 namespace DorveFen;
 
 // PNG mínimo (8 bits por canal, RGBA, sem entrelaçamento). LerBmp32 lê de volta um BMP de 32 bits.
@@ -19,17 +21,13 @@ public static class Png
     private static void Bloco(Stream s, string tipo, byte[] dados)
     {
         var b = new byte[8 + dados.Length + 4];
-        BinaryPrimitivesBE(b, 0, (uint)dados.Length);
+        BinaryPrimitives.WriteUInt32BigEndian(b, (uint)dados.Length);
         System.Text.Encoding.ASCII.GetBytes(tipo).CopyTo(b, 4);
         dados.CopyTo(b, 8);
         // The CRC covers the chunk type and data but not the length field, so it starts at offset
         // 4 and spans 4 + data length bytes.
-        BinaryPrimitivesBE(b, 8 + dados.Length, Crc(b, 4, 4 + dados.Length));
+        BinaryPrimitives.WriteUInt32BigEndian(b.AsSpan(8 + dados.Length), Crc(b, 4, 4 + dados.Length));
         s.Write(b);
-    }
-    private static void BinaryPrimitivesBE(byte[] b, int i, uint v)
-    {
-        b[i] = (byte)(v >> 24); b[i + 1] = (byte)(v >> 16); b[i + 2] = (byte)(v >> 8); b[i + 3] = (byte)v;
     }
 
     // px w*h*4 pixels; "bgra" diz a ordem dos canais de entrada.
@@ -38,7 +36,7 @@ public static class Png
         using var ms = new MemoryStream();
         ms.Write(new byte[] { 137, 80, 78, 71, 13, 10, 26, 10 });
         var ihdr = new byte[13];
-        BinaryPrimitivesBE(ihdr, 0, (uint)w); BinaryPrimitivesBE(ihdr, 4, (uint)h);
+        BinaryPrimitives.WriteUInt32BigEndian(ihdr, (uint)w); BinaryPrimitives.WriteUInt32BigEndian(ihdr.AsSpan(4), (uint)h);
         // Bit depth 8 and colour type 6 mean RGBA. Compression, filter and interlace stay 0.
         ihdr[8] = 8; ihdr[9] = 6;
         Bloco(ms, "IHDR", ihdr);
