@@ -474,37 +474,37 @@ namespace DorveFen.Apresentacao
         // Todo teclado do computador, com os que parecem clicker marcados.
         static List<Kb> Keyboards()
         {
-            var outok = new List<Kb>();
+            var teclados = new List<Kb>();
             try
             {
                 // RAWINPUTDEVICELIST{IntPtr hDevice; RIM_TYPE dwType;} = 16 bytes, em x64 com o alinhamento
                 uint n = 0; int stride = Marshal.SizeOf<RAWINPUTDEVICELIST>();
                 // With no buffer, this call only fills n with the count.
                 GetRawInputDeviceList(IntPtr.Zero, ref n, (uint)stride);
-                if (n == 0) return outok;
+                if (n == 0) return teclados;
                 nint buf = Marshal.AllocHGlobal((int)n * stride);
                 try
                 {
                     // The loop uses the count this call returns, not the one asked for.
                     n = GetRawInputDeviceList(buf, ref n, (uint)stride);
-                    if (n == uint.MaxValue) return outok;
+                    if (n == uint.MaxValue) return teclados;
                     for (int i = 0; i < n; i++)
                     {
                         var d = Marshal.PtrToStructure<RAWINPUTDEVICELIST>(buf + i * stride);
                         if (d.dwType != 1 /*RIM_TYPEKEYBOARD*/) continue;
                         var (key, name) = KeyOf(DeviceName(d.hDevice));
                         // Several handles can share one VID:PID; only the first is listed.
-                        if (outok.Any(x => x.key == key)) continue;
+                        if (teclados.Any(x => x.key == key)) continue;
                         // A keyboard counts as a clicker by its name, by vendor 047D, or by a
                         // Known id.
                         bool ok = Presenter.IsMatch(name) || key.StartsWith("047D") || Known.ContainsKey(key);
-                        outok.Add(new Kb(key, name, ok));
+                        teclados.Add(new Kb(key, name, ok));
                     }
                 }
                 finally { Marshal.FreeHGlobal(buf); }
             }
             catch (Exception e) { MainForm.Log("passador lista: " + e.Message); }
-            return outok;
+            return teclados;
         }
 
         /// <summary>

@@ -105,7 +105,7 @@ public static class Midias
                 case "apres/midias/loja":   return AbrirLoja(S("id"));
                 case "apres/midias/escolher": return Escolher(S("nome"));
                 case "apres/midias/converter": return Converter(S("path") == "" ? Atual() : S("path"), B("ffmpeg"), Relinks(data));
-                case "apres/midias/job": lock (_jobLock) return (object)_job ?? new { ok = true, rodando = false, nada = true };
+                case "apres/midias/job": lock (_jobLock) return _job ?? new { ok = true, rodando = false, nada = true };
                 case "apres/midias/audio": return AudioStatus();
                 case "apres/midias/pc":    return Pc();
                 default: return new { ok = false, erro = "rota" };
@@ -549,20 +549,20 @@ public static class Midias
             // Same base name with another extension earlier in this queue: the source extension stays in the name.
             if (File.Exists(saida)) saida = Path.Combine(pasta, Path.GetFileName(it.Nome) + (soAudio ? ".m4a" : ".mp4"));
             string motor = null, falha = null;
-            void BeatStep(double p) => Job(new { ok = true, rodando = true, etapa = "convertendo", atual = it.Nome, n, total = fila.Count, pct = Math.Round(p, 1), motor });
+            void Progresso(double p) => Job(new { ok = true, rodando = true, etapa = "convertendo", atual = it.Nome, n, total = fila.Count, pct = Math.Round(p, 1), motor });
             bool podeMF = sab.ok && so.Faixas.All(f => { var su = MidiasMF.Subtypes(f); return su != null && (su.Length == 0 || su.Any(g => MidiasMF.Decoder(f.Tipo == "video", g) != null)); }) && decOk;
             // The Windows transcoder is tried first; on failure its partial output is deleted and
             // ffmpeg runs only if it was asked for and found.
             if (podeMF && !so.Protegida)
             {
-                motor = "windows"; BeatStep(0);
-                try { TranscodeWindows(fonte, saida, soAudio, so, BeatStep).GetAwaiter().GetResult(); }
+                motor = "windows"; Progresso(0);
+                try { TranscodeWindows(fonte, saida, soAudio, so, Progresso).GetAwaiter().GetResult(); }
                 catch (Exception e) { falha = e.Message; motor = null; try { File.Delete(saida); } catch { } }
             }
             if (motor == null && usarFfmpeg)
             {
-                motor = "ffmpeg"; BeatStep(0);
-                try { falha = null; TranscodeFfmpeg(fonte, saida, soAudio, so.Duracao, BeatStep); }
+                motor = "ffmpeg"; Progresso(0);
+                try { falha = null; TranscodeFfmpeg(fonte, saida, soAudio, so.Duracao, Progresso); }
                 catch (Exception e) { falha = e.Message; motor = null; }
             }
             // Error code is the last failure text, else "precisaFfmpeg" when ffmpeg exists but was

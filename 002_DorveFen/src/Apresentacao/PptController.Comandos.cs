@@ -13,21 +13,20 @@ namespace DorveFen.Apresentacao
     {
 
         // ---------- comandos ----------
-        public void Prev() { if ((int)((dynamic)View).State == 3) ((dynamic)View).State = 1; View.Previous(); }
+        public void Prev() { if ((int)View.State == ppSlideShowBlackScreen) View.State = ppSlideShowRunning; View.Previous(); }
 
         /// <summary>
-        /// State 3 is black (see StateName), so the black screen is cleared before jumping; -1 is
-        /// msoTrue for ResetSlide.
+        /// The black screen is cleared before jumping; msoTrue is for ResetSlide.
         /// </summary>
-        public void Goto(int n) { if ((int)((dynamic)View).State == 3) ((dynamic)View).State = 1; View.GotoSlide(n, -1); }
+        public void Goto(int n) { if ((int)View.State == ppSlideShowBlackScreen) View.State = ppSlideShowRunning; View.GotoSlide(n, msoTrue); }
 
-        public void Resume() { if ((int)((dynamic)View).State != 1) ((dynamic)View).State = 1; }
+        public void Resume() { if ((int)View.State != ppSlideShowRunning) View.State = ppSlideShowRunning; }
 
         /// <summary>
         /// Any state other than black, including paused or white, turns black; only black turns
         /// back to running.
         /// </summary>
-        public void Black() => ((dynamic)View).State = ((int)((dynamic)View).State == 3) ? 1 : 3; // alterna entre preto e running
+        public void Black() => View.State = ((int)View.State == ppSlideShowBlackScreen) ? ppSlideShowRunning : ppSlideShowBlackScreen; // alterna entre preto e running
 
         /// <summary>
         /// Status atual: (open, kind, path, slide, total, state, w, h, window, foreground, taskbar, protegido)
@@ -46,7 +45,7 @@ namespace DorveFen.Apresentacao
                 // Falls back to the current slide's index when the show position fails or is not
                 // positive; if both fail, slide is reported as 0.
                 if (idx <= 0) { try { idx = (int)v.Slide.SlideIndex; } catch { } }
-                int total = (int)((dynamic)_pres!).Slides.Count;
+                int total = (int)_pres!.Slides.Count;
 
                 Interop.RECT cr; Interop.GetClientRect(ContentHwnd, out cr);
                 Interop.RECT wr; Interop.GetWindowRect(TopHwnd, out wr);

@@ -49,9 +49,8 @@ namespace DorveFen.Apresentacao
             {
                 try
                 {
-                    var objeto = o;
-                    if (objeto != null)
-                        Marshal.FinalReleaseComObject(objeto);
+                    if (o != null)
+                        Marshal.FinalReleaseComObject(o);
                 }
                 catch { }
             }
@@ -80,7 +79,7 @@ namespace DorveFen.Apresentacao
 
         public void Close()
         {
-            IntPtr prevEsquerda = W.GetForegroundWindow();   // onde a interação está — o fechamento não pode roubar AQUI
+            IntPtr emFoco = W.GetForegroundWindow();   // onde a interação está — o fechamento não pode roubar AQUI
             bool haviaShow = _ssw != null;
 
             // FinalReleaseComObject (não ReleaseComObject): solta todas as referências
@@ -103,7 +102,7 @@ namespace DorveFen.Apresentacao
             InTaskbar = true;
             Pid = 0;
             // Restores focus only when a show was actually closed.
-            if (haviaShow) Focus.Restaurar(prevEsquerda);
+            if (haviaShow) Focus.Restaurar(emFoco);
         }
 
         public void Dispose()

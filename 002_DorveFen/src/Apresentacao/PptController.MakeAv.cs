@@ -9,16 +9,16 @@ namespace DorveFen.Apresentacao
         public static void MakeAv(string outFile, string video)
         {
             dynamic app = CreateApp(out var launched);
-            dynamic pres = app.Presentations.Add(0);
+            dynamic pres = app.Presentations.Add(msoFalse);
             try
             {
                 // 960 by 540 points gives a 16:9 widescreen slide.
                 pres.PageSetup.SlideWidth  = 960f;
                 pres.PageSetup.SlideHeight = 540f;
                 dynamic slide = pres.Slides.Add(1, 12); // blank
-                dynamic shape = slide.Shapes.AddMediaObject2(video, 0, -1, 0f, 0f, 960f, 540f);
-                shape.AnimationSettings.PlaySettings.PlayOnEntry = -1;
-                shape.AnimationSettings.PlaySettings.LoopUntilStopped = -1;
+                dynamic shape = slide.Shapes.AddMediaObject2(video, msoFalse, msoTrue, 0f, 0f, 960f, 540f);
+                shape.AnimationSettings.PlaySettings.PlayOnEntry = msoTrue;
+                shape.AnimationSettings.PlaySettings.LoopUntilStopped = msoTrue;
                 dynamic main = slide.TimeLine.MainSequence;
                 // Office collections are 1-based, so indexing runs from 1 to Count inclusive.
                 for (int i = 1; i <= (int)main.Count; i++)

@@ -8,7 +8,7 @@ public sealed partial class PptController : IDisposable
     public static void MakeTest(string outDir, string video)
     {
         dynamic app = CreateApp(out bool quitWhenDone);
-        dynamic pres = app.Presentations.Add(0); // sem janela
+        dynamic pres = app.Presentations.Add(msoFalse); // sem janela
         try
         {
             // 960 × 540 points is a 16:9 slide (960 / 540 ≈ 1.78).
@@ -39,13 +39,13 @@ public sealed partial class PptController : IDisposable
             dynamic s4 = Title(pres, 4, 0x101010, "Slide 4 – vídeo embutido", null);
             s4.SlideShowTransition.EntryEffect = 3849; // fade suave
             s4.SlideShowTransition.Duration = 0.5f;
-            // LinkToFile 0 and SaveWithDocument -1 store the video inside the presentation instead
+            // LinkToFile false and SaveWithDocument true store the video inside the presentation instead
             // of linking to the source path.
-            dynamic vid = s4.Shapes.AddMediaObject2(video, 0, -1, 160f, 110f, 640f, 360f);
+            dynamic vid = s4.Shapes.AddMediaObject2(video, msoFalse, msoTrue, 160f, 110f, 640f, 360f);
             // Office booleans use -1 for true and 0 for false.
-            vid.AnimationSettings.PlaySettings.PlayOnEntry = -1; // toca sozinho no slide
-            vid.AnimationSettings.PlaySettings.LoopUntilStopped = -1;
-            vid.AnimationSettings.PlaySettings.HideWhileNotPlaying = 0;
+            vid.AnimationSettings.PlaySettings.PlayOnEntry = msoTrue; // toca sozinho no slide
+            vid.AnimationSettings.PlaySettings.LoopUntilStopped = msoTrue;
+            vid.AnimationSettings.PlaySettings.HideWhileNotPlaying = msoFalse;
 
             string pptPath = System.IO.Path.Combine(outDir, "teste.pptx");
             string pdfPath = System.IO.Path.Combine(outDir, "teste.pdf");

@@ -10,7 +10,7 @@ public sealed partial class PptController : IDisposable
         // Slide só com título: fundo sólido na cor indicada e texto branco.
     dynamic slide = pres.Slides.Add(idx, 11);
     // Cleared first so the slide stops using the master background and the fill below shows.
-    slide.FollowMasterBackground = 0;
+    slide.FollowMasterBackground = msoFalse;
     slide.Background.Fill.Solid();
     slide.Background.Fill.ForeColor.RGB = rgb;
 
@@ -20,7 +20,7 @@ public sealed partial class PptController : IDisposable
     titulo.Font.Size = 54;
     titulo.Font.Color.RGB = 16777215;
     // Automation expects -1 for true.
-    titulo.Font.Bold = -1;
+    titulo.Font.Bold = msoTrue;
 
     // Null skips the box; empty text still adds one.
     if (sub != null)

@@ -37,7 +37,7 @@ public sealed partial class PptController : IDisposable
         weStarted = Process.GetProcessesByName("POWERPNT").Length == 0
                     || Environment.GetEnvironmentVariable("PPTSPOUT_OWN_PPT") == "1";  // o teste de vizinho pede processo próprio
 
-        var progId = Type.GetTypeFromProgID("PowerPoint.Application", throwOnError: true)!;
+        var tipo = Type.GetTypeFromProgID("PowerPoint.Application", throwOnError: true)!;
 
         // Disparamos o servidor dedicado primeiro e deixamos o CreateInstance esperar por ele (até ~30 s).
         if (Process.GetProcessesByName("POWERPNT").Length == 0)                 // o /AUTOMATION nem checa se já tem outro
@@ -57,7 +57,7 @@ public sealed partial class PptController : IDisposable
         // no longer caught and propagates to the caller.
         for (int i = 0; ; i++)                          // CreateInstance pode devolver RPC_E_SERVERCALL_RETRYLATER por instantes
             try
-            { app = Activator.CreateInstance(progId)!; break; }
+            { app = Activator.CreateInstance(tipo)!; break; }
             catch (COMException) when (i < 60)
             { Thread.Sleep(500); }
 
@@ -172,12 +172,12 @@ public sealed partial class PptController : IDisposable
         {
             bool ir = false;                            // permissão ativa (IRM)
             try { ir = (bool)_pres.Permission.Enabled; } catch { }
-            bool dor = false;                           // afinidade de exibição na janela do slideshow
+            bool afinidade = false;                           // afinidade de exibição na janela do slideshow
             try { uint aff;
                   // Any nonzero affinity counts as protected. If the call fails or throws, the
                   // value stays false.
-                  dor = W.GetWindowDisplayAffinity(TopHwnd, out aff) && aff != 0; } catch { }
-            return ir || dor;
+                  afinidade = W.GetWindowDisplayAffinity(TopHwnd, out aff) && aff != 0; } catch { }
+            return ir || afinidade;
         }
     }
 }
