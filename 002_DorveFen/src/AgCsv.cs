@@ -119,7 +119,7 @@ public static class AgCsv
         // here, and the range check is what bounds the values.
         if (h > 23 || mi > 59 || s > 59) return Erro($"hora \"{hora}\" fora da faixa (até 23:59:59)");
 
-        int mask = 127; DateOnly? data = null;
+        int mask = AgEntrada.TodosOsDias; DateOnly? data = null;
         if (dias.Length > 0 && !dias.Equals("todos", StringComparison.OrdinalIgnoreCase)
                             && !dias.Equals("diario", StringComparison.OrdinalIgnoreCase)
                             && !dias.Equals("diário", StringComparison.OrdinalIgnoreCase))
@@ -179,7 +179,7 @@ public static class AgCsv
         return true;
     }
 
-    internal static string fpl(DateOnly? d) => d?.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture) ?? "";
+    internal static string DataTexto(DateOnly? d) => d?.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture) ?? "";
 
     // --------- escrita
 
@@ -194,8 +194,8 @@ public static class AgCsv
         var s = new System.Text.StringBuilder("nome;hora;dias;acao;valor;de;ate;excecoes\n");
         foreach (var e in entradas)
             s.Append(C(e.Nome)).Append(';').Append(e.HoraTexto).Append(';').Append(DiasTexto(e)).Append(';')
-             .Append(C(e.Endereco)).Append(';').Append(C(e.Valor)).Append(';').Append(fpl(e.De)).Append(';').Append(fpl(e.Ate)).Append(';')
-             .Append(string.Join("|", e.Excecoes.Select(x => fpl(x)))).Append('\n');
+             .Append(C(e.Endereco)).Append(';').Append(C(e.Valor)).Append(';').Append(DataTexto(e.De)).Append(';').Append(DataTexto(e.Ate)).Append(';')
+             .Append(string.Join("|", e.Excecoes.Select(x => DataTexto(x)))).Append('\n');
         return s.ToString();
     }
 
@@ -203,7 +203,7 @@ public static class AgCsv
     public static string DiasTexto(AgEntrada e)
     {
         if (e.Data is { } d) return d.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
-        if (e.DiasSemana == 127) return "todos";
+        if (e.DiasSemana == AgEntrada.TodosOsDias) return "todos";
         // Bit i maps to NomesDia[i], with 0 as Sunday: mask 17 gives "dom,qui".
         return string.Join(",", Enumerable.Range(0, 7).Where(i => (e.DiasSemana >> i & 1) != 0).Select(i => NomesDia[i]));
     }

@@ -24,7 +24,7 @@ public static class AtalhoPretoRegra {
         // Ctrl+Alt+Shift juntos.
         bool altgr = mod.Contains("ctrl") && mod.Contains("alt") && mod.Contains("shift");
         // Tecla rara, de navegação ou F1–F12.
-        bool deLado = rara || key is "insert" or "pageup" or "home" or "pgup" or "pgdn" or "end" or "pagedown" || (key.Length >= 2 && key[0] == 'f' && int.TryParse(key.AsSpan(1), out var fka) && fka is >= 1 and <= 12);
+        bool deLado = rara || key is "insert" or "pageup" or "home" or "pgup" or "pgdn" or "end" or "pagedown" || (key.Length >= 2 && key[0] == 'f' && int.TryParse(key.AsSpan(1), out var fNum) && fNum is >= 1 and <= 12);
         // Ctrl+Alt+Shift+Home gives "", Ctrl+Alt+Shift+X gives "altgr", Ctrl+Pause gives "", and
         // Ctrl+Shift+X gives "comum".
         if (altgr) return deLado ? "" : "altgr";

@@ -369,12 +369,12 @@ public sealed class DeckServidor : IDisposable
             var p = await MiniHttp.Ler(s);
             if (p == null) { await MiniHttp.Responder(s, 400, "text/plain; charset=utf-8", Encoding.UTF8.GetBytes("Pedido inválido."), false); return; }
             // HEAD is routed as GET, and the body is then left out of the response.
-            bool so = p.Metodo == "HEAD";
-            if (p.Metodo != "GET" && p.Metodo != "POST" && !so)
-            { await MiniHttp.Responder(s, 405, "text/plain; charset=utf-8", Encoding.UTF8.GetBytes("Método não aceito."), so); return; }
+            bool head = p.Metodo == "HEAD";
+            if (p.Metodo != "GET" && p.Metodo != "POST" && !head)
+            { await MiniHttp.Responder(s, 405, "text/plain; charset=utf-8", Encoding.UTF8.GetBytes("Método não aceito."), head); return; }
             var (r, q) = PalcoServidor.Separar(p.Alvo);
-            var (st, tipo, corpo) = Rota(so ? "GET" : p.Metodo, r, q, p.Corpo, ip.ToString(), p.Cab);
-            await MiniHttp.Responder(s, st, tipo, corpo, so, st == 302 ? "/deck" : null);
+            var (st, tipo, corpo) = Rota(head ? "GET" : p.Metodo, r, q, p.Corpo, ip.ToString(), p.Cab);
+            await MiniHttp.Responder(s, st, tipo, corpo, head, st == 302 ? "/deck" : null);
         }
         catch { }
     }

@@ -50,7 +50,7 @@ public static class DmxPerfil
             case CanalComando: return Achar(Comando, valor);
             // Auto answers 1..9 with its first zone. Values 0 and 60..255 give -1.
             case CanalAuto:    return Achar(Auto, valor);
-            case CanalCena:    return valor is >= 1 and <= 12 ? valor : -1;
+            case CanalCena:    return valor is >= 1 and <= MaxCena ? valor : -1;
             case CanalRoteiro: return valor is >= 1 and <= MaxRoteiro ? valor : -1;
             case CanalItem:
             case CanalItemAr:  return valor is >= 1 and <= MaxItem ? valor : -1;
@@ -90,7 +90,7 @@ public static class DmxPerfil
     {
         1 => "Comando", 2 => "Confirma", 3 => "Cena", 4 => "Roteiro", 5 => "Item na prévia/ar",
         6 => "Item no ar agora", 7 => "Vídeo", 8 => "Vídeo na prévia", 9 => "Duração do AUTO",
-        _ => c is >= 10 and <= 12 ? "Reservado" : "?",
+        _ => c is >= 10 and <= Canais ? "Reservado" : "?",
     };
 
     /// <summary>A lista de itens quando a Mesa não publicou a dela.</summary>

@@ -70,8 +70,8 @@ public sealed class DmxControle
     /// </summary>
     private static DmxConfig Normalizar(DmxConfig c) => c with
     {
-        ArtNetPorta = c.ArtNetPorta is >= 1024 and <= 65535 ? c.ArtNetPorta : 6454,
-        SacnPorta = c.SacnPorta is >= 1024 and <= 65535 ? c.SacnPorta : 5568,
+        ArtNetPorta = c.ArtNetPorta is >= 1024 and <= 65535 ? c.ArtNetPorta : ArtNet.Porta,
+        SacnPorta = c.SacnPorta is >= 1024 and <= 65535 ? c.SacnPorta : Sacn.Porta,
         ArtNetUniverso = Math.Clamp(c.ArtNetUniverso, 0, 32767),
         SacnUniverso = Math.Clamp(c.SacnUniverso, 1, 63999),
         ArtNetEndereco = Math.Clamp(c.ArtNetEndereco, 1, 501),

@@ -57,7 +57,7 @@ internal static class DmxRede
     {
         // Mesmo portão do ouvido: sem o uso profissional ligado, não há o que liberar.
         if (!Canal.Motor || !RecursosTeste.Ligado)
-            return new { ok = false, canal = true, erro = "DMX só no canal de teste" };
+            return new { ok = false, canal = true, erro = DmxControle.TextoCanal };
         // Non-string and empty entries are dropped. A missing or non-array "liberadas" sends an
         // empty list.
         var chaves = new List<string>();
@@ -79,8 +79,8 @@ internal static class DmxRede
         // Os dois endereços são 1..512 (DMX não tem canal 0). O universo padrão do Art-Net é 0,
         // o do sACN é 1.
         var cfg = new DmxConfig(
-            B(art, "on"), N(art, "porta", 6454), N(art, "universo", 0), N(art, "endereco", 1),
-            B(sacn, "on"), N(sacn, "porta", 5568), N(sacn, "universo", 1), N(sacn, "endereco", 1));
+            B(art, "on"), N(art, "porta", ArtNet.Porta), N(art, "universo", 0), N(art, "endereco", 1),
+            B(sacn, "on"), N(sacn, "porta", Sacn.Porta), N(sacn, "universo", 1), N(sacn, "endereco", 1));
         var s = ligar ? ctl.Ligar(cfg) : ctl.Desligar();
         var status = Status();
         // Reports the first error in the order general, Art-Net, sACN, and the text below follows
@@ -115,8 +115,8 @@ internal static class DmxRede
             semResposta = true,
             padrao = new
             {
-                artnet = new { porta = 6454, universo = 0, endereco = 1 },
-                sacn = new { porta = 5568, universo = 1, endereco = 1 },
+                artnet = new { porta = ArtNet.Porta, universo = 0, endereco = 1 },
+                sacn = new { porta = Sacn.Porta, universo = 1, endereco = 1 },
             },
             artnet = new
             {

@@ -335,8 +335,8 @@ public sealed class LtcDecodificador
                 int passo = !rev
                     ? (t.F == 0 ? ultimo.F + 1 : 0)
                     : (ultimo.F == 0 ? t.F + 1 : 0);
-                TcTaxa? dedicado = passo switch { 30 => TcTaxa.F30, 25 => TcTaxa.F25, 24 => TcTaxa.F24, _ => null };
-                if (dedicado is { } nd)
+                TcTaxa? deduzida = passo switch { 30 => TcTaxa.F30, 25 => TcTaxa.F25, 24 => TcTaxa.F24, _ => null };
+                if (deduzida is { } nd)
                 {
                     taxaConf = nd;
                     periodoConf = periodo;

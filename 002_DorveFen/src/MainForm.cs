@@ -298,10 +298,10 @@ public class MainForm : Form {
                 if (root.ValueKind == JsonValueKind.Object && root.TryGetProperty("motionFrame", out JsonElement _)) { MotionSpout.Frame(); return; }
                 // A message that is not an object or has no "ajudante" field is ignored without a
                 // reply.
-                if (root.ValueKind != JsonValueKind.Object || !root.TryGetProperty("ajudante", out var ajESP)) return;
+                if (root.ValueKind != JsonValueKind.Object || !root.TryGetProperty("ajudante", out var ajudante)) return;
                 id = root.TryGetProperty("id", out var i) ? i.GetString() ?? "" : "";
                 var method = root.TryGetProperty("method", out var m) ? m.GetString() ?? "GET" : "GET";
-                var route = ajESP.GetString() ?? "";
+                var route = ajudante.GetString() ?? "";
                 // Rota que abre janela: não roda (senão encerra uma verificação à toa).
                 if (Verificacao.RotaProibida(route)) {
                     cw.PostWebMessageAsJson(JsonSerializer.Serialize(new { id, ok = false, erro = "verificacao: rota que abre janela" }));

@@ -28,8 +28,8 @@ static class MappingJanela
         var path = d.ValueKind == JsonValueKind.Object && d.TryGetProperty("path", out var pe) ? (pe.GetString() ?? "") : "";
         // A missing or non-numeric field reads as 0, and numbers are rounded, so 1919.6 becomes
         // 1920. A missing w or h then fails the 64-pixel check.
-        int gvr(string k) => d.ValueKind == JsonValueKind.Object && d.TryGetProperty(k, out var e) && e.ValueKind == JsonValueKind.Number ? (int)Math.Round(e.GetDouble()) : 0;
-        int x = gvr("x"), y = gvr("y"), w = gvr("w"), h = gvr("h");
+        int Int(string k) => d.ValueKind == JsonValueKind.Object && d.TryGetProperty(k, out var e) && e.ValueKind == JsonValueKind.Number ? (int)Math.Round(e.GetDouble()) : 0;
+        int x = Int("x"), y = Int("y"), w = Int("w"), h = Int("h");
         if (!File.Exists(path) || !path.EndsWith(".png", StringComparison.OrdinalIgnoreCase))
             return new { ok = false, erro = "arquivo" };
         if (w < 64 || h < 64)

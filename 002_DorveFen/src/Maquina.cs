@@ -65,8 +65,8 @@ static class Maquina
                 // The constructor primes the counters, so the first Amostra already measures
                 // against that baseline.
                 c ??= new Coletor();
-                var took = c.Amostra();
-                if (took != null) { Volatile.Write(ref ultimo, took); Interlocked.Exchange(ref ultimoEm, Environment.TickCount64); }
+                var amostra = c.Amostra();
+                if (amostra != null) { Volatile.Write(ref ultimo, amostra); Interlocked.Exchange(ref ultimoEm, Environment.TickCount64); }
             }
             catch (Exception e)
             {

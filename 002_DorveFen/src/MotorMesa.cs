@@ -525,7 +525,7 @@ public static class MotorMesa
                     var divs = m.SombraDivergencias();
                     // Entries are removed from index 0 until the serialized array is at most
                     // 1,400,000 bytes. The array is re-serialized after each removal.
-                    while (divs.Count > 0 && Encoding(divs) > 1_400_000)
+                    while (divs.Count > 0 && BytesUtf8(divs) > 1_400_000)
                         divs.RemoveAt(0);
                     r["divergencias"] = divs;
                     if (MotorProtocolo.B(d, "imagens", false))
@@ -573,7 +573,7 @@ public static class MotorMesa
     }
 
     /// <summary>Tamanho em bytes de um array JSON já montado (pra limitar o tamanho do relatório).</summary>
-    static int Encoding(JsonArray a) => System.Text.Encoding.UTF8.GetByteCount(a.ToJsonString());
+    static int BytesUtf8(JsonArray a) => System.Text.Encoding.UTF8.GetByteCount(a.ToJsonString());
 
     /// <summary>Manda o relatório de uma pasta para o site.</summary>
     static object RelatorioEnviar(JsonElement d)
@@ -716,7 +716,7 @@ public static class MotorMesa
             {
                 ok = true, tecla = "", registrado = false, erro = recusa,
                 disparos = atalhoPreto?.Disparos ?? 0L, pedidoOk = false,
-                sugestao = "Pause, ScrollLock ou F13 a F24 (o Stream Deck e o Companion mandam essas teclas e ninguém mais usa)"
+                sugestao = AtalhoPretoRegra.Sugestao
             };
         }
         atalhoPreto ??= new AtalhoGlobal("atalho global (preto)") { Disparou = AoAtalhoPreto };

@@ -230,34 +230,34 @@ public sealed class MotorPonte : IDisposable
         var temDecisao = SaidaEmergencia.TemDecisao(s);
         var modo = s["modo"]?.GetValue<string>() ?? "tela";
 
-        SaidaEmergencia.Ret mesaX64 = null;
-        SaidaEmergencia.Ret pedidoX64 = null;
-        List<(string ID, SaidaEmergencia.Ret r)> monitoresX64 = null;
+        SaidaEmergencia.Ret mesa = null;
+        SaidaEmergencia.Ret pedido = null;
+        List<(string ID, SaidaEmergencia.Ret r)> monitores = null;
         if (SaidaEmergencia.PrecisaGeometria(s, modo))
         {
-            mesaX64 = Mesa();
+            mesa = Mesa();
             try
             {
                 // If the monitor list fails, the failure is logged and the decision is made
                 // without monitors (null).
                 var mon = Pedir("monitores", null, 3000);
                 if (mon.TryGetProperty("monitores", out var lista) && lista.ValueKind == JsonValueKind.Array)
-                    monitoresX64 = lista.EnumerateArray().Select(m => (
+                    monitores = lista.EnumerateArray().Select(m => (
                         DorveFen.Motor.MotorProtocolo.S(m, "id", ""),
                         new SaidaEmergencia.Ret((int)DorveFen.Motor.MotorProtocolo.N(m, "x", 0), (int)DorveFen.Motor.MotorProtocolo.N(m, "y", 0), (int)DorveFen.Motor.MotorProtocolo.N(m, "w", 0), (int)DorveFen.Motor.MotorProtocolo.N(m, "h", 0)))).ToList();
             }
             catch (Exception e) { MainForm.Log("motor: lista de monitores para a decisão do abrir: " + e.Message); }
-            pedidoX64 = SaidaEmergencia.RetSaida(s["monitor"]?.GetValue<string>() ?? "", monitoresX64);
+            pedido = SaidaEmergencia.RetSaida(s["monitor"]?.GetValue<string>() ?? "", monitores);
         }
 
-        envio = SaidaEmergencia.PrepararAbrir(s, monitoresX64, mesaX64);
+        envio = SaidaEmergencia.PrepararAbrir(s, monitores, mesa);
         // The prepared request carries the topmost decision; it is stored as saida and read again
         // by AoFechar and the coverage check.
         var cobrindo = envio["topmost"].GetValue<bool>();
         if (modo == "tela")
         {
-            MainForm.Log("motor: " + SaidaEmergencia.LinhaDecisao(temDecisao, mesaX64 != null && pedidoX64 != null, cobrindo));
-            if (!temDecisao) MainForm.Log("motor: " + SaidaEmergencia.LinhaCobertura(mesaX64, pedidoX64, cobrindo));
+            MainForm.Log("motor: " + SaidaEmergencia.LinhaDecisao(temDecisao, mesa != null && pedido != null, cobrindo));
+            if (!temDecisao) MainForm.Log("motor: " + SaidaEmergencia.LinhaCobertura(mesa, pedido, cobrindo));
         }
         // Marks the open time and re-arms the coverage warning for the new window.
         abrirEm = Environment.TickCount64; avisouCobrindo = false;
@@ -286,7 +286,7 @@ public sealed class MotorPonte : IDisposable
         if (!SaidaEmergencia.Avisar(modo, topmost, cobertura, mesa, avisouCobrindo)) return;
         // The warning is given once per open; AbrirNoMotor clears the flag.
         avisouCobrindo = true;
-        const string aviso = "A saída do show está cobrindo a Mesa: use Alt+Tab ou a tecla Windows para chegar ao DorveFen.";
+        const string aviso = SaidaEmergencia.MsgCobrindo;
         MainForm.Log("motor: " + aviso);
         BalaoEmergencia.Mostrar(aviso);
         try { AvisarPagina?.Invoke(JsonSerializer.Serialize(new { motor = new { aviso = "cobrindo-mesa", texto = aviso } })); } catch { }
@@ -480,7 +480,7 @@ public sealed class MotorPonte : IDisposable
         if (modo == "") { saida = null; return; }
         var j = e.TryGetProperty("janela", out var jj) ? jj : default;
         // a decisão de ficar por cima vem exata do motor
-        var emv = e.TryGetProperty("topmost", out var tp) && (tp.ValueKind == JsonValueKind.True || tp.ValueKind == JsonValueKind.False)
+        var topmost = e.TryGetProperty("topmost", out var tp) && (tp.ValueKind == JsonValueKind.True || tp.ValueKind == JsonValueKind.False)
             ? tp.GetBoolean() : (bool?)null;
         // A missing window size falls back to 960×540.
         saida = SaidaEmergencia.AdotarDecisao(new JsonObject
@@ -488,7 +488,7 @@ public sealed class MotorPonte : IDisposable
             ["modo"] = modo, ["monitor"] = DorveFen.Motor.MotorProtocolo.S(e, "monitor"),
             ["x"] = (int)DorveFen.Motor.MotorProtocolo.N(j, "x"), ["y"] = (int)DorveFen.Motor.MotorProtocolo.N(j, "y"),
             ["w"] = (int)DorveFen.Motor.MotorProtocolo.N(j, "w", 960), ["h"] = (int)DorveFen.Motor.MotorProtocolo.N(j, "h", 540)
-        }, emv);
+        }, topmost);
     }
 
     private bool Conectar(string name, int ms)
@@ -850,11 +850,11 @@ public sealed class MotorPonte : IDisposable
     {
         try
         {
-            var oi = Pedir("apresentacao", new { modo = apresentacao }, 5000);
-            if (DorveFen.Motor.MotorProtocolo.B(oi, "ok") != true)
-            { MainForm.Log($"motor: apresentação ({porque}): pedido {apresentacao}, motor recusou: {DorveFen.Motor.MotorProtocolo.S(oi, "erro")}"); return; }
-            var motivo = DorveFen.Motor.MotorProtocolo.S(oi, "presentMotivo");
-            MainForm.Log($"motor: apresentação ({porque}): pedido {apresentacao} × em vigor {DorveFen.Motor.MotorProtocolo.S(oi, "presentEmVigor", "?")}{(motivo != "" ? " (" + motivo + ")" : "")}");
+            var resposta = Pedir("apresentacao", new { modo = apresentacao }, 5000);
+            if (DorveFen.Motor.MotorProtocolo.B(resposta, "ok") != true)
+            { MainForm.Log($"motor: apresentação ({porque}): pedido {apresentacao}, motor recusou: {DorveFen.Motor.MotorProtocolo.S(resposta, "erro")}"); return; }
+            var motivo = DorveFen.Motor.MotorProtocolo.S(resposta, "presentMotivo");
+            MainForm.Log($"motor: apresentação ({porque}): pedido {apresentacao} × em vigor {DorveFen.Motor.MotorProtocolo.S(resposta, "presentEmVigor", "?")}{(motivo != "" ? " (" + motivo + ")" : "")}");
         }
         catch (Exception e) { MainForm.Log("motor: apresentação: " + e.Message); }
     }

@@ -227,22 +227,22 @@ public static class MotorRelatorio
     public static string Resumo(JsonObject rel)
     {
         var sb = new StringBuilder();
-        sb.Append($"DorveFen {frd(rel["versao"])} (canal {frd(rel["canal"])}), motor {frd(rel["saude"]?["versao"])}. ");
+        sb.Append($"DorveFen {Texto(rel["versao"])} (canal {Texto(rel["canal"])}), motor {Texto(rel["saude"]?["versao"])}. ");
         if (rel["maquina"] is JsonObject ms)
-            sb.Append($"Máquina: {frd(ms["modelo"])} · {frd(ms["cpu"])} · {frd(ms["gpu"])} (driver {frd(ms["driver"])}) · {frd(ms["energia"])} · {frd(ms["hz"])} Hz. ");
-        if (rel["avisos"] is JsonArray av && av.Count > 0) sb.Append("Avisos: " + string.Join("; ", av.Select(frd)) + ". ");
+            sb.Append($"Máquina: {Texto(ms["modelo"])} · {Texto(ms["cpu"])} · {Texto(ms["gpu"])} (driver {Texto(ms["driver"])}) · {Texto(ms["energia"])} · {Texto(ms["hz"])} Hz. ");
+        if (rel["avisos"] is JsonArray av && av.Count > 0) sb.Append("Avisos: " + string.Join("; ", av.Select(Texto)) + ". ");
         if (rel["saude"] is JsonObject sd)
-            sb.Append($"Saúde: {frd(sd["qps"])} qps, {frd(sd["perdidos"])} quadros perdidos, pior intervalo {frd(sd["piorIntervaloMs"])} ms. ");
+            sb.Append($"Saúde: {Texto(sd["qps"])} qps, {Texto(sd["perdidos"])} quadros perdidos, pior intervalo {Texto(sd["piorIntervaloMs"])} ms. ");
         // The shadow section is written only when ativa is true.
         if (rel["sombra"] is JsonObject sh && (sh["ativa"]?.GetValue<bool>() ?? false))
-            sb.Append($"Sombra ({frd(sh["fonte"])}): {frd(sh["comparacoes"])} comparações, {frd(sh["comparacoesIguaisPct"])}% iguais, {frd(sh["divergencias"])} divergências; modo {(sh["modo"] == null ? "—" : frd(sh["modo"]))}; Resolume {frd(sh["qpsResolume"] ?? sh["resolume"]?["qpsSaida"])} qps de {frd(sh["resolume"]?["hz"])} Hz; estado {frd(sh["estado"])}{(sh["dda"]?["pausas"] is JsonNode pp && frd(pp) != "0" ? "; " + frd(pp) + " pausa(s) com a DDA fechada" : "")}{(sh["aviso"] is JsonNode aw ? "; " + frd(aw) : "")}. ");
-        if (rel["passos"] is JsonNode pp2 && frd(pp2) != "") sb.Append("Passos: " + (pp2 is JsonArray aa ? string.Join(" → ", aa.Select(frd)) : frd(pp2)));
+            sb.Append($"Sombra ({Texto(sh["fonte"])}): {Texto(sh["comparacoes"])} comparações, {Texto(sh["comparacoesIguaisPct"])}% iguais, {Texto(sh["divergencias"])} divergências; modo {(sh["modo"] == null ? "—" : Texto(sh["modo"]))}; Resolume {Texto(sh["qpsResolume"] ?? sh["resolume"]?["qpsSaida"])} qps de {Texto(sh["resolume"]?["hz"])} Hz; estado {Texto(sh["estado"])}{(sh["dda"]?["pausas"] is JsonNode pp && Texto(pp) != "0" ? "; " + Texto(pp) + " pausa(s) com a DDA fechada" : "")}{(sh["aviso"] is JsonNode aw ? "; " + Texto(aw) : "")}. ");
+        if (rel["passos"] is JsonNode pp2 && Texto(pp2) != "") sb.Append("Passos: " + (pp2 is JsonArray aa ? string.Join(" → ", aa.Select(Texto)) : Texto(pp2)));
         var tx = sb.ToString().Trim();
         // Cuts to 1999 characters plus "…", so the result is never longer than MaxResumo.
         return tx.Length <= MaxResumo ? tx : tx[..(MaxResumo - 1)] + "…";
     }
 
-    internal static string frd(JsonNode? n) => n?.ToString() ?? "";
+    internal static string Texto(JsonNode? n) => n?.ToString() ?? "";
 
     /// <summary>Até <see cref="MaxImagens"/> imagens por envio.</summary>
     public sealed record Imagem(string Nome, string Tipo, byte[] Dados);

@@ -387,14 +387,14 @@ internal static class NovaLctEmbutido
             }
             // The window is looked up only while a process runs; otherwise Elevada gets
             // IntPtr.Zero.
-            var wndSit = pids.Count > 0 ? NovaLctEmbutido.P.AcharJanela() : IntPtr.Zero;
+            var janela = pids.Count > 0 ? NovaLctEmbutido.P.AcharJanela() : IntPtr.Zero;
             return new
             {
                 ok = true,
                 instalado = NovaLctPrograma.Original() != null || NovaLctPrograma.SemAdmin() != null,
                 rodando = pids.Count > 0,
-                janela = wndSit != 0,
-                elevado = NovaLctEmbutido.P.Elevada(wndSit),
+                janela = janela != 0,
+                elevado = NovaLctEmbutido.P.Elevada(janela),
                 telaConfig = aberta,
                 mensagens = msgs,
                 marsServer = System.Diagnostics.Process.GetProcessesByName("MarsServerProvider").Length > 0,

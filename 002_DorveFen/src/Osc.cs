@@ -21,19 +21,19 @@ public static class Osc
     /// louco (limite de nível) e contagem (passou de 64 mensagens, o resto é ignorado).</summary>
     public static List<Mensagem> Ler(ReadOnlySpan<byte> p)
     {
-        var fora = new List<Mensagem>();
+        var mensagens = new List<Mensagem>();
         // Messages read before an exception stay in the list, so a bad bundle element still
         // returns the ones before it.
-        try { LerEm(p, fora, 0); }
-        catch { /* pacote torto: pra fora, quem manda que arrume o formato */ }
-        return fora;
+        try { LerEm(p, mensagens, 0); }
+        catch { /* pacote torto: pra mensagens, quem manda que arrume o formato */ }
+        return mensagens;
     }
 
-    static void LerEm(ReadOnlySpan<byte> p, List<Mensagem> fora, int nivel)
+    static void LerEm(ReadOnlySpan<byte> p, List<Mensagem> mensagens, int nivel)
     {
         // Levels 0 to 4 are read, and deeper bundles are skipped. Anything under 4 bytes cannot
         // hold a message.
-        if (nivel > 4 || p.Length < 4 || fora.Count > 64) return;
+        if (nivel > 4 || p.Length < 4 || mensagens.Count > 64) return;
         if (p[0] == '#')
         {   // #bundle\0 + timetag(8) + [tamanho(4) + mensagem]...
             if (!Texto(p, 0, out var tag, out _) || tag != "#bundle") return;
@@ -46,7 +46,7 @@ public static class Osc
                 // A bad element size stops the rest of this bundle, but messages already added
                 // from earlier elements are kept.
                 if (t < 0 || t % 4 != 0 || q + t > p.Length) return;
-                LerEm(p.Slice(q, t), fora, nivel + 1);
+                LerEm(p.Slice(q, t), mensagens, nivel + 1);
                 q += t;
             }
             return;
@@ -87,7 +87,7 @@ public static class Osc
                 }
             }
         }
-        fora.Add(new Mensagem(endereco, args));
+        mensagens.Add(new Mensagem(endereco, args));
     }
 
     static bool Texto(ReadOnlySpan<byte> p, int de, out string s, out int pos)

@@ -20,7 +20,7 @@ public sealed class OscControle
         this.lerEstado = lerEstado; this.enfileirar = enfileirar; this.bind = bind;
         this.log = log ?? (_ => { });
         // Without podeLigar, starting is always allowed.
-        this.canalTeste = podeLigar ?? (() => true);
+        this.podeLigar = podeLigar ?? (() => true);
     }
 
     OscServidor? srv;
@@ -28,12 +28,12 @@ public sealed class OscControle
     readonly object lk = new();
     string erro = "";       // OscServidor.ErroCodigo: "ocupada" | "falha" | ""
     string erroTexto = "";  // a mensagem completa do erro
-    int portaConfigurada = 7000;
+    int portaConfigurada = Osc.PortaPadrao;
     readonly Func<string> lerEstado;
     readonly Action<string, string, string> enfileirar;
     readonly IPAddress? bind;
     readonly Action<string> log;
-    readonly Func<bool> canalTeste;
+    readonly Func<bool> podeLigar;
 
     public OscServidor? Servidor { get { lock (lk) return srv; } }
 
@@ -45,14 +45,14 @@ public sealed class OscControle
         {
             // While the gate is closed, the current state is returned marked "canal". The stored
             // error and any running server are left as they are.
-            if (!canalTeste())
+            if (!podeLigar())
             {
                 var atual = Ler();
                 log("osc: recusado (só no canal de teste)");
                 return atual with { Erro = "canal", ErroTexto = TextoCanal };
             }
             // A port outside 1024–65535 becomes 7000, so both 80 and 70000 become 7000.
-            if (porta < 1024 || porta > 65535) porta = 7000;
+            if (porta < 1024 || porta > 65535) porta = Osc.PortaPadrao;
             portaConfigurada = porta;
 
             // A server already on the same port is kept and only its error is cleared. A different

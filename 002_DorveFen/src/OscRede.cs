@@ -41,7 +41,7 @@ internal static class OscRede
 
     static object Redes(JsonElement d)
     {
-        if (!Canal.Motor || !RecursosTeste.Ligado) return new { ok = false, canal = true, erro = "OSC só no canal de teste" };
+        if (!Canal.Motor || !RecursosTeste.Ligado) return new { ok = false, canal = true, erro = OscControle.TextoCanal };
         var liberadas = new List<string>();
         // A missing or non-array "liberadas" passes an empty list on. Non-string and empty items
         // are dropped.
@@ -77,7 +77,7 @@ internal static class OscRede
             erro = sit.Erro, erroTexto = sit.ErroTexto,
             botoes = sit.Erro == null ? Array.Empty<string>() : new[] { "trocarPorta", "tentarDeNovo" },
             podeLigar = Canal.Motor && RecursosTeste.Ligado,
-            padrao = 7000, prefixo = "/dorvefen",
+            padrao = Osc.PortaPadrao, prefixo = Osc.Prefixo,
             semSenha = true, soRedeLocal = true,
             ips = ips.Select(i => new { ip = i.Item1, placa = i.Item2, gateway = i.Item3 }).ToArray(),
             redes = OrigemRede.Descrever(null).Select(r => new { id = r.Id, chave = r.Chave, nome = r.Nome, ip = r.Ip, subRede = r.SubRede, prefixo = r.Prefixo, @virtual = r.Virtual, grande = r.Grande, aviso = r.Aviso, aceita = r.Aceita, liberada = r.Liberada, soDaMaquina = r.SoDaMaquina,

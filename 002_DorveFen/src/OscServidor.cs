@@ -122,8 +122,8 @@ public sealed class OscServidor : IDisposable
         // the per-second budget. Their IP is not written to the log.
         if (!OrigemValida(origem)) { Recusar("", "", null, "pacote de fora da sub-rede deste PC"); return; }
 
-        // A packet is accepted only between 1 and 8192 bytes.
-        if (r.Buffer.Length == 0 || r.Buffer.Length > 8192) { Recusar(origem.ToString(), "", null, "pacote vazio ou grande demais"); return; }
+        // A packet is accepted only between 1 and Osc.MaxPacote bytes.
+        if (r.Buffer.Length == 0 || r.Buffer.Length > Osc.MaxPacote) { Recusar(origem.ToString(), "", null, "pacote vazio ou grande demais"); return; }
         // Rate-limited packets are counted but not logged, so a flood cannot push other entries
         // out of the 20-line log.
         if (!Cabe(origem.ToString())) { Interlocked.Increment(ref recusados); return; }

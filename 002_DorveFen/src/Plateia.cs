@@ -258,12 +258,12 @@ static class Plateia
 
     static object Adicionar(string texto, string nome)
     {
-        var limpo = PlateiaFila.Limpar(texto, 500);
+        var limpo = PlateiaFila.Limpar(texto, PlateiaFila.MaxTexto);
         if (limpo.Length == 0) return new { ok = false, erro = "vazia" };
         string m, c, t; lock (lk) { m = modo; c = codigo; t = token; }
         if (m == "internet")
         {
-            var r = api.Adicionar(c, t, limpo, PlateiaFila.Limpar(nome, 40)).GetAwaiter().GetResult();
+            var r = api.Adicionar(c, t, limpo, PlateiaFila.Limpar(nome, PlateiaFila.MaxNome)).GetAwaiter().GetResult();
             if (r.Ok)
             {
                 var id = r.S("id");
@@ -441,11 +441,11 @@ static class Plateia
     static object Estado()
     {
         var ips = PalcoServidor.IpsLocais();
-        // srv is read once so every field describes the same server. hie and hif run only when s
+        // srv is read once so every field describes the same server. Urls and ConectadosDe run only when s
         // is not null.
         var s = srv;
-        string[] hie(string p) => ips.Select(i => $"http://{i.Item1}:{s!.Porta}/{p}?c={s.Codigo(p)}").ToArray();
-        object hif(string p) => s!.Conectados(p).Select(x =>
+        string[] Urls(string p) => ips.Select(i => $"http://{i.Item1}:{s!.Porta}/{p}?c={s.Codigo(p)}").ToArray();
+        object ConectadosDe(string p) => s!.Conectados(p).Select(x =>
         {
             var (codigo, ap) = x;
             var ip = ap.Ip;
@@ -454,8 +454,8 @@ static class Plateia
         object rede = s != null && s.Ligado
             ? new { on = true, porta = s.Porta, pergunta = s.PerguntaLigada,
                     codigos = new { pergunta = s.Codigo("pergunta"), moderar = s.Codigo("moderar"), diretor = s.Codigo("diretor") },
-                    urls = new { pergunta = hie("pergunta"), moderar = hie("moderar"), diretor = hie("diretor") },
-                    conectados = new { pergunta = s.Conectados("pergunta").Count, moderar = hif("moderar"), diretor = hif("diretor") } }
+                    urls = new { pergunta = Urls("pergunta"), moderar = Urls("moderar"), diretor = Urls("diretor") },
+                    conectados = new { pergunta = s.Conectados("pergunta").Count, moderar = ConectadosDe("moderar"), diretor = ConectadosDe("diretor") } }
             : (object)new { on = false };
         // The sala fields are read under the lock so the snapshot is consistent across them.
         lock (lk)

@@ -271,14 +271,14 @@ public sealed class PlateiaServidor : IDisposable
             // The device key is the query "id" when it is 1 to 40 characters long. Otherwise the
             // caller's IP is used, and all phones behind that IP share one entry.
             var aparelho = id is { Length: > 0 and <= 40 } ? id : ip;
-            var aparelhoNorm = PlateiaFila.Limpar(nome, 40);
+            var aparelhoNorm = PlateiaFila.Limpar(nome, PlateiaFila.MaxNome);
             long agora = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
             switch (rota)
             {
                 case "/pergunta/info":
                     Visto("pergunta", aparelho, ip, aparelhoNorm);
                     return J(200, new { ok = true, aberta = PerguntaLigada, titulo = fila.Titulo,
-                        lang = Lang, max = 500 });
+                        lang = Lang, max = PlateiaFila.MaxTexto });
                 case "/pergunta/enviar":
                     if (!PerguntaLigada) return J(410, new { ok = false, erro = "fechada" });
                     // Leaves the switch, and the send is handled after it. Every other case
@@ -312,7 +312,7 @@ public sealed class PlateiaServidor : IDisposable
             }
             // The text is checked before Limite, so an empty or one-character question uses up
             // none of the quota.
-            var textoPergunta = PlateiaFila.Limpar(Str(o, "texto"), 500);
+            var textoPergunta = PlateiaFila.Limpar(Str(o, "texto"), PlateiaFila.MaxTexto);
             if (textoPergunta.Length < 2) return J(400, new { ok = false, erro = "vazia" });
             var lim = Limite(ip);
             if (lim > 0) return J(429, new { ok = false, erro = "limite", espera = lim });

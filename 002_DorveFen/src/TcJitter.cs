@@ -43,16 +43,16 @@ public sealed class TcJitter
     {
         if (n < 2) return new TcMedida(n, n == 1 ? jan[0] * 1000 : 0, 0, 0, 0, 0);
         double s = 0; for (int i = 0; i < n; i++) s += jan[i];
-        double med = s / n, var = 0, max = 0; var abs_ = new double[n];
-        for (int i = 0; i < n; i++) { double d = jan[i] - med; var += d * d; abs_[i] = Math.Abs(d); if (abs_[i] > max) max = abs_[i]; }
-        Array.Sort(abs_);
+        double med = s / n, somaQuad = 0, max = 0; var desvios = new double[n];
+        for (int i = 0; i < n; i++) { double d = jan[i] - med; somaQuad += d * d; desvios[i] = Math.Abs(d); if (desvios[i] > max) max = desvios[i]; }
+        Array.Sort(desvios);
         // Deviation is measured from the window mean. Example: n=250 gives index ceil(247.5)-1 =
         // 247.
-        double p99 = abs_[Math.Min(n - 1, (int)Math.Ceiling(0.99 * n) - 1)];
+        double p99 = desvios[Math.Min(n - 1, (int)Math.Ceiling(0.99 * n) - 1)];
         // Example: a 40.1 ms mean against a 40 ms nominal gives +2500 ppm. A non-positive nominal
         // gives 0.
         double ppm = nominalSeg > 0 ? (med / nominalSeg - 1) * 1e6 : 0;
-        return new TcMedida(n, med * 1000, Math.Sqrt(var / n) * 1000, p99 * 1000, max * 1000, ppm);
+        return new TcMedida(n, med * 1000, Math.Sqrt(somaQuad / n) * 1000, p99 * 1000, max * 1000, ppm);
     }
     public static TcSemaforo Classificar(TcMedida m, double verdeMs, double amareloMs, int minAmostras = 20)
         => m.Amostras < minAmostras ? TcSemaforo.Indefinido : m.P99Ms <= verdeMs ? TcSemaforo.Verde : m.P99Ms <= amareloMs ? TcSemaforo.Amarelo : TcSemaforo.Vermelho;

@@ -434,9 +434,7 @@ public sealed class TimecodeControle
             if (on && ltc != null)
             {
                 medida = ltc.Medida;
-                // Green/yellow limits in ms (1 and 3 for LTC, 3 and 8 for MTC) must match the
-                // limites block reported below.
-                semaforo = TcJitter.Classificar(medida, 1.0, 3.0, 20);
+                semaforo = TcJitter.Classificar(medida, TcJitter.LtcVerdeMs, TcJitter.LtcAmareloMs, 20);
                 velocidade = ltc.Velocidade;
                 nivel = ltc.NivelPico;
                 // Order matters. Loss of signal wins over everything, then no valid frame yet,
@@ -462,7 +460,7 @@ public sealed class TimecodeControle
             else if (on && mtc != null)
             {
                 medida = mtc.Medida;
-                semaforo = TcJitter.Classificar(medida, 3.0, 8.0, 20);
+                semaforo = TcJitter.Classificar(medida, TcJitter.MtcVerdeMs, TcJitter.MtcAmareloMs, 20);
                 velocidade = 1.0;
                 // ultimoT is the time of the last MTC frame, compared with relogio(), so both must
                 // share a time base. More than 0.5 s without a frame counts as no signal.
@@ -510,8 +508,8 @@ public sealed class TimecodeControle
                 semaforo = semaforo.ToString().ToLowerInvariant(),
                 limites = new
                 {
-                    verdeMs = ehMtc ? 3.0 : 1.0,
-                    amareloMs = ehMtc ? 8.0 : 3.0,
+                    verdeMs = ehMtc ? TcJitter.MtcVerdeMs : TcJitter.LtcVerdeMs,
+                    amareloMs = ehMtc ? TcJitter.MtcAmareloMs : TcJitter.LtcAmareloMs,
                     aCalibrar = true,
                 },
                 contadores,

@@ -74,7 +74,7 @@ static class TimecodeRede
     {
         // Só no canal de teste, com os recursos em teste ligados.
         if (!(Canal.Motor && RecursosTeste.Ligado))
-            return new { ok = false, erro = "Timecode só no canal de teste, com \"Recursos em teste\" ligado", codigo = "canal" };
+            return new { ok = false, erro = TimecodeControle.TextoCanal, codigo = "canal" };
         object? preview = null;
         bool gravou = false;
         string csv = S(d, "csv");

@@ -54,13 +54,13 @@ static class Deck
     }
     static object[] Cmds()
     {
-        var outLocal = new List<DeckServidor.Comando>();
-        while (filaExterna.TryDequeue(out var ce)) outLocal.Add(ce);
+        var comandos = new List<DeckServidor.Comando>();
+        while (filaExterna.TryDequeue(out var ce)) comandos.Add(ce);
         // Local copy because Rede can swap or clear srv under the lock, which is not taken here.
         var s = srv;
-        if (s != null) outLocal.AddRange(s.Retirar());
-        if (outLocal.Count == 0) return Array.Empty<object>();
-        return outLocal.Select(c => (object)new
+        if (s != null) comandos.AddRange(s.Retirar());
+        if (comandos.Count == 0) return Array.Empty<object>();
+        return comandos.Select(c => (object)new
         {
             seq = c.Seq,
             acao = c.Acao,

@@ -24,7 +24,7 @@ internal static class AgendaRede
 
     static bool Pode => Canal.Motor && RecursosTeste.Ligado;
 
-    static object Recusa() => new { ok = false, erro = "Agenda só no canal de teste, com \"Recursos em teste\" ligado", codigo = "canal" };
+    static object Recusa() => new { ok = false, erro = AgendaControle.TextoCanal, codigo = "canal" };
 
     static object Rede(JsonElement d)
     {

@@ -490,10 +490,10 @@ public static class Baixador
     {
         // Read on every chunk, so a changed limit takes effect mid-download. Zero or negative
         // means no cap.
-        long limiteKbps = Local.Dados.LimiteKBs;
-        if (limiteKbps <= 0)
+        long limiteKBs = Local.Dados.LimiteKBs;
+        if (limiteKBs <= 0)
             return;
-        double taxa = limiteKbps * 1024.0;
+        double taxa = limiteKBs * 1024.0;
         double esperar;
         // fichas and ultimo are static, so the cap is shared by all parallel downloads rather than
         // applied to each one.
