@@ -23,7 +23,7 @@ public static class ConfirmacaoCamadas
     public static string Chave(string modelo, string serie, string endereco) =>
         modelo + ":" + (string.IsNullOrWhiteSpace(serie) ? "end:" + endereco : serie.Trim().ToUpperInvariant());
 
-    private static Dictionary<string, Registro> Tudo()
+    private static Dictionary<string, Registro> Tudo(bool paraGravar = false)
     {
         try
         {
@@ -31,20 +31,12 @@ public static class ConfirmacaoCamadas
                 ? new()
                 : JsonSerializer.Deserialize<Dictionary<string, Registro>>(File.ReadAllText(Arquivo)) ?? new();
         }
-        catch (Exception ex) when (ex is IOException or JsonException or UnauthorizedAccessException)
+        catch (Exception ex) when (ex is JsonException || (!paraGravar && ex is IOException or UnauthorizedAccessException))
         {
-            // A missing, unreadable or malformed file reads as empty here; Salvar and Apagar only
-            // rewrite over a missing or malformed file.
+            // A missing, unreadable or malformed file reads as empty; for Salvar and Apagar only a
+            // missing or malformed one does, so an unreadable file is never rewritten.
             return new();
         }
-    }
-
-    private static Dictionary<string, Registro> TudoParaGravar()
-    {
-        if (!File.Exists(Arquivo)) return new();
-        var texto = File.ReadAllText(Arquivo);
-        try { return JsonSerializer.Deserialize<Dictionary<string, Registro>>(texto) ?? new(); }
-        catch (JsonException) { return new(); }
     }
 
     public static Registro? Ler(string chave)
@@ -57,7 +49,7 @@ public static class ConfirmacaoCamadas
         // The lock serializes read-modify-write only within this process.
         lock (trava)
         {
-            var tudo = TudoParaGravar();
+            var tudo = Tudo(paraGravar: true);
             tudo[chave] = r;
             Directory.CreateDirectory(Path.GetDirectoryName(Arquivo)!);
             // Write to a temp file first, so a failed write leaves the previous file intact.
@@ -71,7 +63,7 @@ public static class ConfirmacaoCamadas
     {
         lock (trava)
         {
-            var tudo = TudoParaGravar();
+            var tudo = Tudo(paraGravar: true);
             if (!tudo.Remove(chave)) return false;
             Directory.CreateDirectory(Path.GetDirectoryName(Arquivo)!);
             File.WriteAllText(Arquivo, JsonSerializer.Serialize(tudo, opc));
